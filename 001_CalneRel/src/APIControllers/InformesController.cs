@@ -1,0 +1,43 @@
+using ApiObjects;
+using Microsoft.AspNetCore.Mvc;
+using System;
+using System.Threading.Tasks;
+
+
+
+namespace ApiControllers
+{
+    [ApiController]
+    public class InformesController : Controller
+    {
+        public InformesController()
+        {
+        }
+
+
+        /// <summary>
+        /// Convierte un informe a PDF
+        /// </summary>
+        /// <returns>El informe en PDF</returns>
+        /// <response code="200">Ejecución Correcta</response>
+        /// <response code="400">Error de validación</response>       
+        [HttpPost]
+        [Route("api/informes/convertirPDF")]
+        [ApiExplorerSettings(IgnoreApi = true)]
+        public async Task<byte[]> convertirPDF(DataReport data)
+        {
+            try {
+                string htmlReport = data.html;
+                string orientation = data.orientation;
+                string format = data.format;
+                string header = data.header;
+                return await (new Informe { _html = htmlReport, _orientation = orientation, _format = format, _header = header}).convertPDF();
+            }
+            catch(Exception e) {
+                return System.Text.Encoding.ASCII.GetBytes(e.Message);
+            }
+
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalneRel.Provider
+{
+    public class LoadExternalAssembliesProvider
+    {
+        public LoadExternalAssembliesProvider()
+        {
+           
+        }
+    }
+}

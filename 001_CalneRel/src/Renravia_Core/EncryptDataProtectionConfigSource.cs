@@ -1,0 +1,36 @@
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Configuration.Json;
+using Microsoft.Extensions.DependencyInjection;
+using System.IO;
+
+public class EncryptDataProtectionConfigSource : JsonConfigurationSource
+{
+    public override IConfigurationProvider Build(IConfigurationBuilder builder)
+    {
+        EnsureDefaults(builder);
+        return new EncryptDataProtectionConfigProvider(this);
+    }
+}
+
+public class EncryptDataProtectionConfigProvider : JsonConfigurationProvider
+{
+    public EncryptDataProtectionConfigProvider(EncryptDataProtectionConfigSource source) : base(source) { }
+
+    public override void Load(Stream stream)
+    {
+        base.Load(stream);
+        var services = new ServiceCollection();
+        Microsoft.Extensions.DependencyInjection.DataProtectionServiceCollectionExtensions.AddDataProtection(services);
+        var serviceProvider = services.BuildServiceProvider();
+        var _protectorProvider = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<ApiObjects.ApiEncryption>(serviceProvider);
+        if (Data.ContainsKey("Data:user"))
+        {
+            Data["Data:user"] = _protectorProvider.Decrypt(Data["Data:user"]);
+        }
+        if (Data.ContainsKey("Data:password"))
+        {
+            Data["Data:password"] = _protectorProvider.Decrypt(Data["Data:password"]);
+        }
+    }
+}
