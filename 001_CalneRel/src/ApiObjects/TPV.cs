@@ -1,4 +1,3 @@
-using APIEntidades;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using System;

@@ -6,12 +6,11 @@ using System.Linq;
 using System.Xml;
 using System.Threading;
 using Microsoft.Extensions.Logging;
-using AplicacionWeb;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Security.Policy;
-using CalneRel.Excepciones;
+using CalneRel.Exceptions;
 
 namespace ApiObjects
 {
@@ -610,7 +609,7 @@ namespace ApiObjects
             }
             if (setSesion && IdDocSesion != 0)
             {
-                sqlString += @"IF NOT EXISTS(SELECT 1 FROM Renravia_Sesion WHERE Iddoc = " + IdDocSesion.ToString() + ") RAISERROR('Los datos de sesión son incorrectos. Vuelva a loguearse', 12, 10) ELSE BEGIN SET CONTEXT_INFO " + IdDocSesion.ToString() + ";" + sqlStatement + " END;";
+                sqlString += @"IF NOT EXISTS(SELECT 1 FROM Ahora_Sesion WHERE Iddoc = " + IdDocSesion.ToString() + ") RAISERROR('Los datos de sesión son incorrectos. Vuelva a loguearse', 12, 10) ELSE BEGIN SET CONTEXT_INFO " + IdDocSesion.ToString() + ";" + sqlStatement + " END;";
             }
             else
             {

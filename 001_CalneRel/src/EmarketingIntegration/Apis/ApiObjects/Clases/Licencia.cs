@@ -53,8 +53,8 @@ namespace ApiObjects
         {
             try
             {
-                _dbOptions = AhoraServiceLocator.Current.GetService<IOptions<DatabaseOptions>>();
-                _ls = AhoraServiceLocator.Current.GetService<ILicenseStatus>();
+                _dbOptions = RenraviaServiceLocator.Current.GetService<IOptions<DatabaseOptions>>();
+                _ls = RenraviaServiceLocator.Current.GetService<ILicenseStatus>();
                 string ErrorMessage;
                 IdTipoLicencia = Convert.ToInt32(_ls.GetValue("TypeId", out ErrorMessage));
 

@@ -1,5 +1,4 @@
-using Renravia.Services;
-using Renravia.Utils;
+using CalneRel.Exceptions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
