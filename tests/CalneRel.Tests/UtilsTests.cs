@@ -1,0 +1,44 @@
+using System.Net;
+using System.Net.Http.Json;
+using ApiObjects;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace CalneRel.Tests;
+
+/// <summary>The jobs that need no database: utils, the token check, the settings provider.</summary>
+public class UtilsTests : IClassFixture<WebApplicationFactory<Program>>
+{
+    private readonly HttpClient _client;
+
+    public UtilsTests(WebApplicationFactory<Program> factory) => _client = factory.CreateClient();
+
+    [Fact]
+    public async Task AliveAndVivo()
+    {
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("api/utils/alive")).StatusCode);
+        Assert.Equal("OK", JObject.Parse(await _client.GetStringAsync("api/utils/vivo"))["data"]!.ToString());
+    }
+
+    [Fact]
+    public async Task EncryptedValueIsReadBackByTheSettingsProvider()
+    {
+        var posted = JObject.Parse(await (await _client.PostAsJsonAsync("api/utils/encrypt", "secreto")).Content.ReadAsStringAsync())["data"]!.ToString();
+        var got = JObject.Parse(await _client.GetStringAsync("api/utils/Encriptar?Cadena=secreto"))["data"]!.ToString();
+        Assert.Equal(posted, got);
+        Assert.NotEqual("secreto", got);
+
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $"{{\"Data\":{{\"user\":\"{got}\"}}}}");
+        var config = new ConfigurationBuilder().AddEncryptedAESProvider(file).Build();
+        Assert.Equal("secreto", config["Data:user"]);
+    }
+
+    [Fact]
+    public async Task ListWithoutTokenIsUnauthorized()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _client.PostAsJsonAsync("api/List/Articulos", new { })).StatusCode);
+    }
+}
