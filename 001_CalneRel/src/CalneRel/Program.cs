@@ -22,6 +22,9 @@ public partial class Program
         builder.Services.AddScoped<DatabaseContext>();
         builder.Services.AddScoped<ApiFilters.Impersonar>();
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
+        builder.Services.AddSingleton<CalneRel.Services.ActualizadorService>();
+        builder.Services.AddHostedService<CalneRel.Services.CheckVersionsService>();
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddRequestDecompression<brDecompressionProvider>();

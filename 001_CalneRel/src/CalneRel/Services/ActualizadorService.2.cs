@@ -1,4 +1,5 @@
 using ApiObjects;
+using CalneRel.Exceptions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -76,8 +77,8 @@ namespace CalneRel.Services
                             {
                                 version = version + ".0";
                             }
-                            string sufijo = id.Equals("AhoraERP", StringComparison.OrdinalIgnoreCase) ? "" : id + " ";
-                            var intaladorPacket = $"content\\msi\\Instalador Ahora ERP {sufijo}{version}.exe";
+                            string sufijo = id.Equals("RenraviaERP", StringComparison.OrdinalIgnoreCase) ? "" : id + " ";
+                            var intaladorPacket = $"content\\msi\\Instalador Renravia ERP {sufijo}{version}.exe";
                             instalador = System.IO.Path.Combine(caperta, intaladorPacket);
                             if (!System.IO.File.Exists(instalador))
                             {
@@ -101,7 +102,7 @@ namespace CalneRel.Services
                             {
                                 throw new Exception("Ruta ERP5 establecida en PATHACTUALIZACION no encontrada.");
                             }
-                            UpdatePath = $@"{UpdatePath}\Instalador Ahora ERP {sufijo}{version}.exe";
+                            UpdatePath = $@"{UpdatePath}\Instalador Renravia ERP {sufijo}{version}.exe";
                             instaladorPlantilla = UpdatePath;
                         }
                     }
@@ -248,8 +249,8 @@ namespace CalneRel.Services
                 }
                 UpdateDirectory = System.IO.Path.Combine(UpdateDirectory, "AhoraTPV.zip");
 
-                var currentDB = currentDependencies.Where(p => p.Id.Equals("AhoraERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                var newDB = newDependencies.Where(p => p.Id.Equals("AhoraERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                var currentDB = currentDependencies.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                var newDB = newDependencies.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                 bool updateDB = currentDB == null || newDB == null || !currentDB.Id.Equals(newDB.Id) || newDB.Version > currentDB.Version;
                 int checksumScriptActualizacion = (int)cn.GetValue($"SELECT ChecksumDB FROM Ahora_Actualizaciones WHERE IdActualizacion = {idActualizacion}");
                 int checksumDB = (int)cn.GetValue("SELECT CHECKSUM_AGG(CHECKSUM(name,object_id,type,create_date,modify_date)) FROM SYS.OBJECTS");

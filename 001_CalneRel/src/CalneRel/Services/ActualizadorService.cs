@@ -138,7 +138,7 @@ namespace CalneRel.Services
                                 ClientPolicyContext.GetClientPolicy(setting, NullLogger.Instance),
                                 NullLogger.Instance);
 
-                            IPackageDownloader downloader = new LocalPackageArchiveDownloader(source.Source, (downloadResult.PackageStream as FileStream).Name, identity, NullLogger.Instance);
+                            IPackageDownloader downloader = new NuGet.Packaging.LocalPackageArchiveDownloader(source.Source, (downloadResult.PackageStream as FileStream).Name, identity, NullLogger.Instance);
                             VersionFolderPathResolver versionFolderPathResolver = new VersionFolderPathResolver(repo.PackageSource.Source);
                             var packageSaved = PackageExtractor.InstallFromSourceAsync(identity, downloader, versionFolderPathResolver, xc, CancellationToken.None, default(Guid)).Result;
 
@@ -243,7 +243,7 @@ namespace CalneRel.Services
                 var cnx = new Connection(_dbOptions);
                 NuGetVersion currentVersion = ActualizadorHelper.GetCurrentVersion(cnx);
 
-                var ds = cnx.GetDataSet($"SELECT TOP 1 1 FROM Renravia_Actualizaciones WHERE VersionOrigen='{currentVersion.Major}.{currentVersion.Minor}.{currentVersion.Patch}.{currentVersion.Revision}' AND VersionDestino='{v.Major}.{v.Minor}.{v.Patch}.{v.Revision}'", CommandType.Text);
+                var ds = cnx.GetDataSet($"SELECT TOP 1 1 FROM Ahora_Actualizaciones WHERE VersionOrigen='{currentVersion.Major}.{currentVersion.Minor}.{currentVersion.Patch}.{currentVersion.Revision}' AND VersionDestino='{v.Major}.{v.Minor}.{v.Patch}.{v.Revision}'", CommandType.Text, null, null);
 
                 return ds != null && ds.Tables.Count == 1 && ds.Tables[0].Rows.Count == 1;
             }
@@ -275,7 +275,7 @@ namespace CalneRel.Services
             try
             {
                 var cnx = new Connection(_dbOptions);
-                var idEstado = (UpdateRecordState)(int)cnx.GetValue($"SELECT TOP 1 IdEstado FROM Renravia_Actualizaciones WHERE VersionDestino = '{v.Major}.{v.Minor}.{v.Patch}.{v.Revision}' ORDER BY IdActualizacion DESC");
+                var idEstado = (UpdateRecordState)(int)cnx.GetValue($"SELECT TOP 1 IdEstado FROM Ahora_Actualizaciones WHERE VersionDestino = '{v.Major}.{v.Minor}.{v.Patch}.{v.Revision}' ORDER BY IdActualizacion DESC");
                 _logger.LogInformation($"ActualizadorService.GetStateUpdateRecord {idEstado}");
                 return idEstado;
             }

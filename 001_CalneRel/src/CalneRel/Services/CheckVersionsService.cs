@@ -48,7 +48,7 @@ namespace CalneRel.Services
             _logger.LogInformation("CheckVersionsService is working. Count: {Count}", count);
 
             Connection connection = new Connection(_dbOptions);
-            IEnumerable<string> nugetRepositories = ActualizadorHelper.GetNugetRepositories(_configuration);
+            IEnumerable<string> nugetRepositories = ActualizadorHelper.GetNugetRepositories(_configuration, null);
             NuGetVersion nuGetVersion = null;
             NuGetVersion currentVer = ActualizadorHelper.GetCurrentVersion(connection);
             string remoteRepositoryPath = null;
@@ -169,7 +169,7 @@ namespace CalneRel.Services
                 var allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
                 var currentVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
 
-                IEnumerable<string> nugetRepositories = ActualizadorHelper.GetNugetRepositories(_configuration);
+                IEnumerable<string> nugetRepositories = ActualizadorHelper.GetNugetRepositories(_configuration, null);
                 foreach (var repo in nugetRepositories!)
                 {
                     //descargamos la última versión del paquete.
@@ -192,7 +192,7 @@ namespace CalneRel.Services
                             //para nugets locales, los copiamos manualmente.
                             ISettings settings = NuGet.Configuration.Settings.LoadDefaultSettings(localRepository.PackageSource.Source);
                             PackageExtractionContext context = new PackageExtractionContext(PackageSaveMode.Defaultv2, XmlDocFileSaveMode.Skip, NuGet.Packaging.Signing.ClientPolicyContext.GetClientPolicy(settings, NullLogger.Instance), NullLogger.Instance);
-                            IPackageDownloader downloader = new LocalPackageArchiveDownloader(packageSource.Source, (resourceResult.PackageStream as FileStream)!.Name, packageIdentity, NullLogger.Instance);
+                            IPackageDownloader downloader = new NuGet.Packaging.LocalPackageArchiveDownloader(packageSource.Source, (resourceResult.PackageStream as FileStream)!.Name, packageIdentity, NullLogger.Instance);
                             var pathResolver = new VersionFolderPathResolver(localRepository.PackageSource.Source);
                             bool result = PackageExtractor.InstallFromSourceAsync(packageIdentity, downloader,
                                 pathResolver,

@@ -28,14 +28,14 @@ namespace CalneRel.Services
             ApiObjects.Connection cn = new ApiObjects.Connection(_dbOptions);
             try
             {
-                object o = cn.GetValue("SELECT TOP 1 IdActualizacion FROM Renravia_Actualizaciones WHERE VersionDestino = '" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Patch.ToString() + "." + v.Revision.ToString() + "' ORDER BY IdActualizacion DESC");
+                object o = cn.GetValue("SELECT TOP 1 IdActualizacion FROM Ahora_Actualizaciones WHERE VersionDestino = '" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Patch.ToString() + "." + v.Revision.ToString() + "' ORDER BY IdActualizacion DESC");
                 if (o == null || o.Equals(DBNull.Value))
                 {
                     throw new Exception("No se encontró registro de actualización");
                 }
                 idActualizacion = (int)o;
 
-                ApiObjects.UpdateRecordState state = (ApiObjects.UpdateRecordState)(int)cn.GetValue("SELECT IdEstado FROM Renravia_Actualizaciones WHERE IdActualizacion = " + idActualizacion.ToString());
+                ApiObjects.UpdateRecordState state = (ApiObjects.UpdateRecordState)(int)cn.GetValue("SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = " + idActualizacion.ToString());
                 if (this.IsAPIActualizador() || this.IsAPIDebug())
                 {
                     if (state != ApiObjects.UpdateRecordState.EspecificandoVersion
@@ -173,7 +173,7 @@ namespace CalneRel.Services
                         }
                         string localPath = ((LocalPackageSearchMetadata)metadata).PackagePath;
                         string localDir = new DirectoryInfo(localPath).Parent.FullName;
-                        dacpacPath = Path.Combine(localDir, @"content\db\ERPRenraviaSoluciones.dacpac");
+                        dacpacPath = Path.Combine(localDir, "content", "db", "ERPRenraviaSoluciones.dacpac");
                         if (!File.Exists(dacpacPath))
                         {
                             throw new Exception("No se encontró el fichero " + dacpacPath);
@@ -183,7 +183,7 @@ namespace CalneRel.Services
                         {
                             version = version + ".0";
                         }
-                        version = "content\\db\\hotfix-" + version + ".v5.sql";
+                        version = Path.Combine("content", "db", "hotfix-" + version + ".v5.sql");
                         hotfixPath = Path.Combine(localDir, version);
                         if (!File.Exists(hotfixPath))
                         {
@@ -250,7 +250,7 @@ namespace CalneRel.Services
                 }
                 #endregion
                 // Actualizar estado en base de datos
-                cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.PreparandoActualizacion).ToString() + ", Script='', PasosScript=0, FechaPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
+                cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.PreparandoActualizacion).ToString() + ", Script='', PasosScript=0, FechaPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
 
                 UpdateLog("Iniciando preparación de actualización", idActualizacion);
 
@@ -262,7 +262,7 @@ namespace CalneRel.Services
                 if (!prepareDatabase && externalDatabaseVersion == null)
                 {
                     UpdateLog("Se omite comprobáción y comparación de esquemas ya que se detecta la misma versión de base de datos." + dbPackage, idActualizacion);
-                    cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ScriptPreparado).ToString() + ", Script = '', PasosScript = 0, ChecksumDB = 0, FechaFinPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
+                    cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ScriptPreparado).ToString() + ", Script = '', PasosScript = 0, ChecksumDB = 0, FechaFinPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
 
                 }
                 else
@@ -276,7 +276,7 @@ namespace CalneRel.Services
                             UpdateLog("Ejecutando recompilación de objetos", idActualizacion);
                             _cn.ExecuteSql("zRecompilaTodo 0,1");
                             int checksumDB = (int)_cn.GetValue("SELECT CHECKSUM_AGG(CHECKSUM(name,object_id,type,create_date,modify_date)) FROM SYS.OBJECTS");
-                            _cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET ChecksumDB = " + checksumDB.ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
+                            _cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET ChecksumDB = " + checksumDB.ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
                             UpdateLog("Recompilación de objetos ejecutada con éxito", idActualizacion);
                             return true;
                         }
@@ -426,7 +426,7 @@ namespace CalneRel.Services
                                         string nombreLog = dir + @"\script." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".sql";
                                         File.WriteAllText(nombreLog, scriptBD);
                                         scriptBD = scriptBD.Replace("'", "''");
-                                        cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET Script='" + scriptBD + "',PasosScript=" + pasos + " WHERE IdActualizacion = " + idActualizacion);
+                                        cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET Script='" + scriptBD + "',PasosScript=" + pasos + " WHERE IdActualizacion = " + idActualizacion);
                                         break;
                                     }
                                     catch (Exception ex)
@@ -560,7 +560,7 @@ namespace CalneRel.Services
                                         string nombreLog = dir + @"\script." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".sql";
                                         File.WriteAllText(nombreLog, scriptBD);
                                         scriptBD = scriptBD.Replace("'", "''");
-                                        cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET Script=ISNULL(Script,'') + '" + scriptBD + "',PasosScript=ISNULL(PasosScript,0) + " + pasos + " WHERE IdActualizacion = " + idActualizacion);
+                                        cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET Script=ISNULL(Script,'') + '" + scriptBD + "',PasosScript=ISNULL(PasosScript,0) + " + pasos + " WHERE IdActualizacion = " + idActualizacion);
                                         break;
                                     }
                                     catch (Exception ex)
@@ -583,11 +583,11 @@ namespace CalneRel.Services
                     Task.WaitAll(t2, t1);
                     if (t2.Result && t1.Result)
                     {
-                        cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ScriptPreparado).ToString() + ", FechaFinPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
+                        cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ScriptPreparado).ToString() + ", FechaFinPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
                     }
                     else
                     {
-                        cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ErrorPreparandoActualizacion).ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
+                        cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ErrorPreparandoActualizacion).ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
                     }
                 }
 
@@ -596,9 +596,28 @@ namespace CalneRel.Services
             {
                 _logger.LogError("ActualizadorService.DoPrepareUpdate:" + ex.ToString());
                 UpdateLog("Error preparando actualización:" + ex.ToString(), idActualizacion);
-                cn.ExecuteSql("UPDATE Renravia_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ErrorPreparandoActualizacion).ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
+                cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ErrorPreparandoActualizacion).ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
                 throw ex;
             }
+        }
+
+        /// <summary>
+        /// Opciones de despliegue del dacpac del ERP, con el contribuidor que adapta el script al hotfix
+        /// </summary>
+        private DacDeployOptions GetDacDeployOptions()
+        {
+            return new DacDeployOptions
+            {
+                AdditionalDeploymentContributors = "JaltaBex.HotfixScriptContributor"
+            };
+        }
+
+        /// <summary>
+        /// Opciones de despliegue del dacpac personalizado
+        /// </summary>
+        private DacDeployOptions GetExternalDacDeployOptions()
+        {
+            return GetDacDeployOptions();
         }
 
         #endregion

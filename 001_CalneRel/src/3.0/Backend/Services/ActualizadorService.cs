@@ -17,6 +17,7 @@ using System.Linq;
 using Microsoft.Extensions.Configuration;
 using ApiUtilities;
 using ApiObjects.Responses;
+using NuGet.Protocol;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Data;

@@ -16,6 +16,7 @@ using ApiUtilities;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using ApiObjects;
+using CalneRel.Exceptions;
 using NuGet.Packaging.Core;
 using NuGet.Common;
 using NuGet.Protocol;

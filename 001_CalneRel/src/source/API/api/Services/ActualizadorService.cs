@@ -1,4 +1,3 @@
-using ApiAhora;
 using ApiObjects;
 using ApiUtilities;
 using Microsoft.Extensions.Configuration;
