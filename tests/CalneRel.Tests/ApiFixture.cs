@@ -36,6 +36,8 @@ public class ApiFixture : IDisposable
         Environment.SetEnvironmentVariable("Data__Server", DbOptions.Server);
         Environment.SetEnvironmentVariable("Data__User", DbOptions.User);
         Environment.SetEnvironmentVariable("Data__Password", DbOptions.Password);
+        Environment.SetEnvironmentVariable("Actualizador__APIDebug", "true");
+        Environment.SetEnvironmentVariable("Actualizador__NugetRepository", Path.Combine(Path.GetTempPath(), "calnerel_feed_" + Environment.ProcessId));
         Factory = new WebApplicationFactory<Program>();
         Factory.CreateClient().Dispose();
     }

@@ -37,7 +37,7 @@ namespace CalneRel.Services
             _logger.LogInformation("CheckVersionsService Service running.");
             int dasToSearchForNewVersion = Convert.ToInt32(_configuration["Actualizador:HoursToSearchForNewVersion"]);
             if(dasToSearchForNewVersion == 0) { return Task.CompletedTask; }
-            _timer = new Timer(DoWork, null, TimeSpan.Zero, TimeSpan.FromHours(dasToSearchForNewVersion));
+            _timer = new Timer(state => { try { DoWork(state); } catch (Exception ex) { _logger.LogError("CheckVersionsService.DoWork:" + ex.ToString()); } }, null, TimeSpan.Zero, TimeSpan.FromHours(dasToSearchForNewVersion));
 
             return Task.CompletedTask;
         }

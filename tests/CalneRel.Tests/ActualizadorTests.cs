@@ -1,0 +1,257 @@
+using System.Net;
+using System.Text;
+using CalneRel.Services;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.SqlServer.Dac;
+using Microsoft.SqlServer.Dac.Model;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NuGet.Frameworks;
+using NuGet.Packaging;
+using NuGet.Packaging.Core;
+using NuGet.Versioning;
+using Xunit;
+
+namespace CalneRel.Tests;
+
+/// <summary>
+/// The updater (api/Actualizador): a local folder feed made here with the product package (PRODUCTO_NOMBRE, ZenneDor) in two
+/// versions and its database package; the installed version is 1.0.0.0 (95_actualizador.sql). Prepare and update run in
+/// process (Actualizador:APIDebug) and end where DacFx or SMO refuse the stand-in.
+/// </summary>
+[Collection("Api")]
+public class ActualizadorTests
+{
+    private const string Producto = "ZenneDor";
+    private readonly ApiFixture _fixture;
+    private readonly HttpClient _client;
+    private readonly string _feed;
+    private readonly string _cache = ActualizadorHelper.GetLocalPackageRepo().PackageSource.Source;
+
+    public ActualizadorTests(ApiFixture fixture)
+    {
+        _fixture = fixture;
+        _client = fixture.Client();
+        _feed = ((IConfiguration)fixture.Factory.Services.GetService(typeof(IConfiguration))!)["Actualizador:NugetRepository"]!;
+        foreach (var dir in new[] { "actualizacion/TPV", "actualizacion/ERP5", "listados", "importacion" })
+            Directory.CreateDirectory(Path.Combine("/tmp/calnerel", dir));
+        lock (typeof(ActualizadorTests))
+        {
+            if (!File.Exists(Path.Combine(_feed, "ZenneDor.2.0.0.nupkg")))
+            {
+                Directory.CreateDirectory(_feed);
+                Package("ZenneDor", "1.5.0", null);
+                Package("RenraviaERP.DB", "2.0.0", null, ("content/db/ERPRenraviaSoluciones.dacpac", Dacpac()),
+                    ("content/db/hotfix-2.0.0.0.v5.sql", Encoding.UTF8.GetBytes("PRINT 'Hotfix 2.0.0.0'\r\n--[@MARCADORSCRIPTESTRUCTURA@]\r\n")));
+                Package("ZenneDor", "2.0.0", "RenraviaERP.DB");
+            }
+        }
+    }
+
+    [Fact]
+    public async Task CheckVersion_AnswersTheNewestOnTheFeed_CachesItWithItsDependencies_AndCreatesTheRecord()
+    {
+        DeleteFromCache();
+        _fixture.Psql("DELETE FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'");
+
+        var (status, body) = await Post("CheckVersion", new { PackageName = Producto, RepositoryUrls = new[] { _feed }, PrereleaseVersions = false });
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        var result = JObject.Parse(body);
+        Assert.Equal("2.0.0.0", (string)result["LastVersion"]!);
+        Assert.Equal(new[] { "1.5.0", "2.0.0" }, result["VersionesDisponibles"]!.Select(v => (string)v!).OrderBy(v => v));
+        await WaitFor(() => _fixture.Psql("SELECT VersionOrigen || '>' || IdEstado FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'") == "1.0.0.0>0");
+        Assert.True(File.Exists(Path.Combine(_cache, "zennedor", "2.0.0", "zennedor.2.0.0.nupkg")));
+        Assert.True(File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
+    }
+
+    [Fact]
+    public async Task CheckVersionsService_FindsAndDownloadsTheNewerVersionByItself()
+    {
+        DeleteFromCache();
+        var service = _fixture.Factory.Services.GetServices<IHostedService>().OfType<CheckVersionsService>().Single();
+        await service.StopAsync(CancellationToken.None);
+        await service.StartAsync(CancellationToken.None);
+
+        await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
+        Assert.True(File.Exists(Path.Combine(_cache, "zennedor", "2.0.0", "zennedor.2.0.0.nupkg")));
+        Assert.False(Directory.Exists(Path.Combine(_cache, "zennedor", "1.5.0")));
+    }
+
+    [Theory]
+    [InlineData("BeginPrepare", 2, "Estado del registro no válido para comenzar la preparación")]
+    [InlineData("RetryPrepare", 0, "Estado del registro no válido para reintentar la preparación")]
+    [InlineData("RetryUpdate", 2, "Estado del registro no válido para reintentar la preparación")]
+    [InlineData("Update", 0, "Estado del registro no válido para actualizar")]
+    [InlineData("CancelTask", 2, "Estado del registro no válido para cancelar la tarea")]
+    [InlineData("DownloadScript", 1, "No se ha generado todavía script de actualización para este registro")]
+    public async Task StateChecks_RefuseARecordInTheWrongState(string action, int estado, string message)
+    {
+        int id = Record("9.0.0.1", estado);
+        var (status, body) = await Post(action, id);
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal(message, (string)JObject.Parse(body)["Error"]!);
+
+        (status, body) = await Post(action, 999999);
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("No se encontró el registro de actualización solicitado", (string)JObject.Parse(body)["Error"]!);
+    }
+
+    [Fact]
+    public async Task BeginPrepare_ReachesDacFx_RecordsItsRefusal_AndRetryPrepareStartsAgain()
+    {
+        await CacheVersion2();
+        int id = Record("2.0.0.0", 0);
+
+        var (status, body) = await Post("BeginPrepare", id);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("La preparación de la actualización se inició con éxito", body);
+        await WaitFor(() => Estado(id) == -1, 180);
+        string mensaje = _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
+        Assert.Contains("Iniciando preparación de actualización", mensaje);
+        Assert.Contains("Recompilación de objetos ejecutada con éxito", mensaje);
+        Assert.Contains("Error calculando script diferencial:", mensaje);
+        await Task.Delay(1000);
+
+        (status, body) = await Post("RetryPrepare", id);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("Se inició el reintento de preparación de actualización", body);
+        await WaitFor(() => Estado(id) == -1 && Count(_fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"), "Error calculando script diferencial:") == 2, 180);
+        await Task.Delay(1000);
+    }
+
+    [Fact]
+    public async Task RetryUpdate_CreatesANewRecordAndPreparesIt()
+    {
+        await CacheVersion2();
+        int id = Record("2.0.0.0", -2);
+
+        var (status, body) = await Post("RetryUpdate", id);
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("Se generó una nueva preparación de actualización con éxito", body);
+        int nuevo = int.Parse(_fixture.Psql("SELECT max(IdActualizacion) FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'"));
+        Assert.True(nuevo > id);
+        Assert.Equal("1.0.0.0", _fixture.Psql($"SELECT VersionOrigen FROM Ahora_Actualizaciones WHERE IdActualizacion = {nuevo}"));
+        await WaitFor(() => Estado(nuevo) == -1, 180);
+        Assert.Equal(-2, Estado(id));
+        await Task.Delay(1000);
+    }
+
+    [Fact]
+    public async Task UpdateV2_StartsTheUpdateTask_WhichEndsWhereSmoRefusesTheStandIn()
+    {
+        string checksum = _fixture.Psql("SELECT bit_xor(hashtext(concat_ws('|', name, object_id, type, create_date, modify_date))) FROM sys.objects");
+        int id = Record("3.0.0.0", 2, "PRINT 'Paso 1'", checksum);
+
+        var (status, body) = await Post("UpdateV2", new { IdActualizacion = id, Backup = false, SingleUser = false });
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("Actualización inicializada con éxito", body);
+        await WaitFor(() => Estado(id) == -2, 120);
+        string mensaje = _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
+        Assert.Contains("Iniciando ejecución de script de actualización", mensaje);
+        Assert.Contains("Error ejecutando actualización:", mensaje);
+        Assert.DoesNotContain("Se encontraron modificaciones de estructura", mensaje);
+        Assert.Equal("1.0.0.0", _fixture.Psql("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = 'PRODUCTO_VERSION'"));
+    }
+
+    [Fact]
+    public async Task DownloadScript_And_UpdateStatus_AnswerFromTheRecord()
+    {
+        int listo = Record("9.0.0.2", 2, "PRINT 'Paso 1'\r\nALTER TABLE Articulos ADD Peso numeric");
+        var response = await _client.PostAsync("api/Actualizador/DownloadScript", Json(listo));
+        Assert.Equal("text/plain", response.Content.Headers.ContentType!.MediaType);
+        Assert.Equal("PRINT 'Paso 1'\r\nALTER TABLE Articulos ADD Peso numeric", await response.Content.ReadAsStringAsync());
+
+        var estado = JObject.Parse((await Post("UpdateStatus", listo)).Body);
+        Assert.Equal(-1, (int)estado["Porcentaje"]!);
+        Assert.False((bool)estado["Finished"]!);
+
+        estado = JObject.Parse((await Post("UpdateStatus", Record("9.0.0.2", 4))).Body);
+        Assert.True((bool)estado["Finished"]!);
+        Assert.Null((string?)estado["LastMessage"]);
+
+        estado = JObject.Parse((await Post("UpdateStatus", Record("9.0.0.2", -1))).Body);
+        Assert.True((bool)estado["Finished"]!);
+
+        var (status, body) = await Post("UpdateStatus", 999999);
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("No se encontró registro de actualización", (string)JObject.Parse(body)["Error"]!);
+    }
+
+    [Fact]
+    public async Task CancelTask_OnAPreparingRecordWithNoTaskRunning_LeavesItAsItIs()
+    {
+        int id = Record("9.0.0.3", 1);
+        var (status, body) = await Post("CancelTask", id);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains("Se canceló con éxito la tarea", body);
+        Assert.Equal(1, Estado(id));
+    }
+
+    private async Task<(HttpStatusCode Status, string Body)> Post(string action, object body)
+    {
+        var response = await _client.PostAsync("api/Actualizador/" + action, Json(body));
+        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+    private int Record(string version, int estado, string? script = null, string checksum = "0") => int.Parse(_fixture.Psql(
+        $"INSERT INTO Ahora_Actualizaciones (VersionOrigen, VersionDestino, IdEstado, Script, PasosScript, ChecksumDB) VALUES ('1.0.0.0', '{version}', {estado}, " +
+        $"{(script == null ? "NULL" : "'" + script.Replace("'", "''") + "'")}, 1, {checksum}) RETURNING IdActualizacion"));
+
+    private int Estado(int id) => int.Parse(_fixture.Psql($"SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"));
+
+    private static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+
+    private static async Task WaitFor(Func<bool> condition, int seconds = 60)
+    {
+        for (var until = DateTime.Now.AddSeconds(seconds); !condition(); await Task.Delay(500))
+            Assert.True(DateTime.Now < until, "timed out");
+    }
+
+    /// <summary>The product and database packages 2.0.0 in the cache, as CheckVersion leaves them.</summary>
+    private async Task CacheVersion2()
+    {
+        if (!File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")))
+        {
+            await Post("CheckVersion", new { PackageName = Producto, RepositoryUrls = new[] { _feed } });
+            await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
+            await Task.Delay(2000);
+        }
+    }
+
+    private void DeleteFromCache()
+    {
+        foreach (var id in new[] { "zennedor", "renraviaerp.db" })
+            if (Directory.Exists(Path.Combine(_cache, id))) Directory.Delete(Path.Combine(_cache, id), true);
+    }
+
+    private void Package(string id, string version, string? dependency, params (string Path, byte[] Content)[] files)
+    {
+        var builder = new PackageBuilder { Id = id, Version = NuGetVersion.Parse(version), Description = id };
+        builder.Authors.Add("CalneRel");
+        if (dependency != null)
+            builder.DependencyGroups.Add(new PackageDependencyGroup(NuGetFramework.AnyFramework, new[] { new PackageDependency(dependency, VersionRange.Parse(version)) }));
+        foreach (var (path, content) in files.Length == 0 ? new[] { ("content/readme.txt", Encoding.UTF8.GetBytes(id)) } : files)
+            builder.Files.Add(new PhysicalPackageFile(new MemoryStream(content)) { TargetPath = path });
+        using var stream = File.Create(Path.Combine(_feed, $"{id}.{version}.nupkg"));
+        builder.Save(stream);
+    }
+
+    /// <summary>A real dacpac of a one-table model, built with DacFx.</summary>
+    private static byte[] Dacpac()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"calnerel_{Environment.ProcessId}.dacpac");
+        using (var model = new TSqlModel(SqlServerVersion.Sql160, new TSqlModelOptions()))
+        {
+            model.AddObjects("CREATE TABLE dbo.Articulos (IdArticulo int NOT NULL PRIMARY KEY, Descrip nvarchar(50) NULL)");
+            DacPackageExtensions.BuildPackage(path, model, new PackageMetadata { Name = "ERPRenraviaSoluciones", Version = "2.0.0.0" });
+        }
+        return File.ReadAllBytes(path);
+    }
+}
