@@ -12,12 +12,12 @@ CREATE TABLE Ahora_Sesion_Desconexion (Spid int, IdEmpleado int, IdAplic varchar
   Mensaje varchar(500), Fecha timestamp NOT NULL DEFAULT getdate());
 
 INSERT INTO Lornevan_Configuracion (Parametro, Valor, IdDelegacion) VALUES
-  ('PRODUCTO_NOMBRE', 'ZenneDor', -1),
-  ('PRODUCTO_VERSION', '1.0.0.0', -1),
-  ('PATHACTUALIZACION', '/tmp/calnerel/actualizacion', -1),
+  ('PRODUCTO_NOMBRE', 'CalneRel', -1),
+  ('PRODUCTO_VERSION', '5.1.0.0', -1),
+  ('PATHACTUALIZACION', '/tmp/calnerel/actualizaciones', -1),
   ('PATHLISTADOS', '/tmp/calnerel/listados', -1),
   ('PATHIMPORTACION', '/tmp/calnerel/importacion', -1),
-  ('HABILITAR_EFACTURA', 'OFF', -1)
+  ('HABILITAR_EFACTURA', '0', -1)
 ON CONFLICT DO NOTHING;
 
 -- zVersion: the installed product version

@@ -17,35 +17,40 @@ using Xunit;
 namespace CalneRel.Tests;
 
 /// <summary>
-/// The updater (api/Actualizador): a local folder feed made here with the product package (PRODUCTO_NOMBRE, ZenneDor) in two
-/// versions and its database package; the installed version is 1.0.0.0 (95_actualizador.sql). Prepare and update run in
-/// process (Actualizador:APIDebug) and end where DacFx or SMO refuse the stand-in.
+/// The updater (api/Actualizador): a local folder feed made here with the product package (PRODUCTO_NOMBRE) in two versions
+/// newer than the installed one (PRODUCTO_VERSION) and its database package. Prepare and update run in process
+/// (Actualizador:APIDebug) and end where DacFx or SMO refuse the stand-in.
 /// </summary>
 [Collection("Api")]
 public class ActualizadorTests
 {
-    private const string Producto = "ZenneDor";
     private readonly ApiFixture _fixture;
     private readonly HttpClient _client;
     private readonly string _feed;
     private readonly string _cache = ActualizadorHelper.GetLocalPackageRepo().PackageSource.Source;
+    private readonly string _producto, _instalada, _nueva, _intermedia;
 
     public ActualizadorTests(ApiFixture fixture)
     {
         _fixture = fixture;
         _client = fixture.Client();
         _feed = ((IConfiguration)fixture.Factory.Services.GetService(typeof(IConfiguration))!)["Actualizador:NugetRepository"]!;
-        foreach (var dir in new[] { "actualizacion/TPV", "actualizacion/ERP5", "listados", "importacion" })
-            Directory.CreateDirectory(Path.Combine("/tmp/calnerel", dir));
+        _producto = Parametro("PRODUCTO_NOMBRE");
+        _instalada = Parametro("PRODUCTO_VERSION");
+        var instalada = NuGetVersion.Parse(_instalada);
+        _nueva = new NuGetVersion(instalada.Major + 1, 0, 0).ToString();
+        _intermedia = new NuGetVersion(instalada.Major, instalada.Minor + 1, 0).ToString();
+        foreach (var dir in new[] { "PATHACTUALIZACION/TPV", "PATHACTUALIZACION/ERP5", "PATHLISTADOS", "PATHIMPORTACION" })
+            Directory.CreateDirectory(Parametro(dir.Split('/')[0]) + dir.Substring(dir.Split('/')[0].Length));
         lock (typeof(ActualizadorTests))
         {
-            if (!File.Exists(Path.Combine(_feed, "ZenneDor.2.0.0.nupkg")))
+            if (!File.Exists(Path.Combine(_feed, $"{_producto}.{_nueva}.nupkg")))
             {
                 Directory.CreateDirectory(_feed);
-                Package("ZenneDor", "1.5.0", null);
-                Package("RenraviaERP.DB", "2.0.0", null, ("content/db/ERPRenraviaSoluciones.dacpac", Dacpac()),
-                    ("content/db/hotfix-2.0.0.0.v5.sql", Encoding.UTF8.GetBytes("PRINT 'Hotfix 2.0.0.0'\r\n--[@MARCADORSCRIPTESTRUCTURA@]\r\n")));
-                Package("ZenneDor", "2.0.0", "RenraviaERP.DB");
+                Package(_producto, _intermedia, null);
+                Package("RenraviaERP.DB", _nueva, null, ("content/db/ERPRenraviaSoluciones.dacpac", Dacpac()),
+                    ($"content/db/hotfix-{_nueva}.0.v5.sql", Encoding.UTF8.GetBytes("PRINT 'Hotfix'\r\n--[@MARCADORSCRIPTESTRUCTURA@]\r\n")));
+                Package(_producto, _nueva, "RenraviaERP.DB");
             }
         }
     }
@@ -54,17 +59,17 @@ public class ActualizadorTests
     public async Task CheckVersion_AnswersTheNewestOnTheFeed_CachesItWithItsDependencies_AndCreatesTheRecord()
     {
         DeleteFromCache();
-        _fixture.Psql("DELETE FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'");
+        _fixture.Psql($"DELETE FROM Ahora_Actualizaciones WHERE VersionDestino = '{_nueva}.0'");
 
-        var (status, body) = await Post("CheckVersion", new { PackageName = Producto, RepositoryUrls = new[] { _feed }, PrereleaseVersions = false });
+        var (status, body) = await Post("CheckVersion", new { PackageName = _producto, RepositoryUrls = new[] { _feed }, PrereleaseVersions = false });
 
-        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(status == HttpStatusCode.OK, body);
         var result = JObject.Parse(body);
-        Assert.Equal("2.0.0.0", (string)result["LastVersion"]!);
-        Assert.Equal(new[] { "1.5.0", "2.0.0" }, result["VersionesDisponibles"]!.Select(v => (string)v!).OrderBy(v => v));
-        await WaitFor(() => _fixture.Psql("SELECT VersionOrigen || '>' || IdEstado FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'") == "1.0.0.0>0");
-        Assert.True(File.Exists(Path.Combine(_cache, "zennedor", "2.0.0", "zennedor.2.0.0.nupkg")));
-        Assert.True(File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
+        Assert.Equal(_nueva + ".0", (string)result["lastVersion"]!);
+        Assert.Equal(new[] { _intermedia, _nueva }, result["versionesDisponibles"]!.Select(v => (string)v!).OrderBy(v => v));
+        await WaitFor(() => _fixture.Psql($"SELECT VersionOrigen || '>' || IdEstado FROM Ahora_Actualizaciones WHERE VersionDestino = '{_nueva}.0'") == _instalada + ">0");
+        Assert.True(File.Exists(Path.Combine(_cache, _producto.ToLowerInvariant(), _nueva, $"{_producto.ToLowerInvariant()}.{_nueva}.nupkg")));
+        Assert.True(File.Exists(Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac")));
     }
 
     [Fact]
@@ -75,9 +80,9 @@ public class ActualizadorTests
         await service.StopAsync(CancellationToken.None);
         await service.StartAsync(CancellationToken.None);
 
-        await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
-        Assert.True(File.Exists(Path.Combine(_cache, "zennedor", "2.0.0", "zennedor.2.0.0.nupkg")));
-        Assert.False(Directory.Exists(Path.Combine(_cache, "zennedor", "1.5.0")));
+        await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac")));
+        Assert.True(File.Exists(Path.Combine(_cache, _producto.ToLowerInvariant(), _nueva, $"{_producto.ToLowerInvariant()}.{_nueva}.nupkg")));
+        Assert.False(Directory.Exists(Path.Combine(_cache, _producto.ToLowerInvariant(), _intermedia)));
     }
 
     [Theory]
@@ -92,18 +97,18 @@ public class ActualizadorTests
         int id = Record("9.0.0.1", estado);
         var (status, body) = await Post(action, id);
         Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal(message, (string)JObject.Parse(body)["Error"]!);
+        Assert.Equal(message, (string)JObject.Parse(body)["error"]!);
 
         (status, body) = await Post(action, 999999);
         Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal("No se encontró el registro de actualización solicitado", (string)JObject.Parse(body)["Error"]!);
+        Assert.Equal("No se encontró el registro de actualización solicitado", (string)JObject.Parse(body)["error"]!);
     }
 
     [Fact]
     public async Task BeginPrepare_ReachesDacFx_RecordsItsRefusal_AndRetryPrepareStartsAgain()
     {
         await CacheVersion2();
-        int id = Record("2.0.0.0", 0);
+        int id = Record(_nueva + ".0", 0);
 
         var (status, body) = await Post("BeginPrepare", id);
         Assert.Equal(HttpStatusCode.OK, status);
@@ -112,6 +117,7 @@ public class ActualizadorTests
         string mensaje = _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
         Assert.Contains("Iniciando preparación de actualización", mensaje);
         Assert.Contains("Recompilación de objetos ejecutada con éxito", mensaje);
+        Assert.Contains("Calculando script diferencial de estructura", mensaje);
         Assert.Contains("Error calculando script diferencial:", mensaje);
         await Task.Delay(1000);
 
@@ -126,15 +132,15 @@ public class ActualizadorTests
     public async Task RetryUpdate_CreatesANewRecordAndPreparesIt()
     {
         await CacheVersion2();
-        int id = Record("2.0.0.0", -2);
+        int id = Record(_nueva + ".0", -2);
 
         var (status, body) = await Post("RetryUpdate", id);
 
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("Se generó una nueva preparación de actualización con éxito", body);
-        int nuevo = int.Parse(_fixture.Psql("SELECT max(IdActualizacion) FROM Ahora_Actualizaciones WHERE VersionDestino = '2.0.0.0'"));
+        int nuevo = int.Parse(_fixture.Psql($"SELECT max(IdActualizacion) FROM Ahora_Actualizaciones WHERE VersionDestino = '{_nueva}.0'"));
         Assert.True(nuevo > id);
-        Assert.Equal("1.0.0.0", _fixture.Psql($"SELECT VersionOrigen FROM Ahora_Actualizaciones WHERE IdActualizacion = {nuevo}"));
+        Assert.Equal(_instalada, _fixture.Psql($"SELECT VersionOrigen FROM Ahora_Actualizaciones WHERE IdActualizacion = {nuevo}"));
         await WaitFor(() => Estado(nuevo) == -1, 180);
         Assert.Equal(-2, Estado(id));
         await Task.Delay(1000);
@@ -155,7 +161,7 @@ public class ActualizadorTests
         Assert.Contains("Iniciando ejecución de script de actualización", mensaje);
         Assert.Contains("Error ejecutando actualización:", mensaje);
         Assert.DoesNotContain("Se encontraron modificaciones de estructura", mensaje);
-        Assert.Equal("1.0.0.0", _fixture.Psql("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = 'PRODUCTO_VERSION'"));
+        Assert.Equal(_instalada, _fixture.Psql("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = 'PRODUCTO_VERSION'"));
     }
 
     [Fact]
@@ -167,19 +173,19 @@ public class ActualizadorTests
         Assert.Equal("PRINT 'Paso 1'\r\nALTER TABLE Articulos ADD Peso numeric", await response.Content.ReadAsStringAsync());
 
         var estado = JObject.Parse((await Post("UpdateStatus", listo)).Body);
-        Assert.Equal(-1, (int)estado["Porcentaje"]!);
-        Assert.False((bool)estado["Finished"]!);
+        Assert.Equal(-1, (int)estado["porcentaje"]!);
+        Assert.False((bool)estado["finished"]!);
 
         estado = JObject.Parse((await Post("UpdateStatus", Record("9.0.0.2", 4))).Body);
-        Assert.True((bool)estado["Finished"]!);
-        Assert.Null((string?)estado["LastMessage"]);
+        Assert.True((bool)estado["finished"]!);
+        Assert.Null((string?)estado["lastMessage"]);
 
         estado = JObject.Parse((await Post("UpdateStatus", Record("9.0.0.2", -1))).Body);
-        Assert.True((bool)estado["Finished"]!);
+        Assert.True((bool)estado["finished"]!);
 
         var (status, body) = await Post("UpdateStatus", 999999);
         Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal("No se encontró registro de actualización", (string)JObject.Parse(body)["Error"]!);
+        Assert.Equal("No se encontró registro de actualización", (string)JObject.Parse(body)["error"]!);
     }
 
     [Fact]
@@ -201,8 +207,10 @@ public class ActualizadorTests
     private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     private int Record(string version, int estado, string? script = null, string checksum = "0") => int.Parse(_fixture.Psql(
-        $"INSERT INTO Ahora_Actualizaciones (VersionOrigen, VersionDestino, IdEstado, Script, PasosScript, ChecksumDB) VALUES ('1.0.0.0', '{version}', {estado}, " +
-        $"{(script == null ? "NULL" : "'" + script.Replace("'", "''") + "'")}, 1, {checksum}) RETURNING IdActualizacion"));
+        $"INSERT INTO Ahora_Actualizaciones (VersionOrigen, VersionDestino, IdEstado, Script, PasosScript, ChecksumDB) VALUES ('{_instalada}', '{version}', {estado}, " +
+        $"{(script == null ? "NULL" : "'" + script.Replace("'", "''") + "'")}, 1, {checksum}) RETURNING IdActualizacion").Split('\n')[0]);
+
+    private string Parametro(string parametro) => _fixture.Psql($"SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = '{parametro}' AND IdDelegacion = -1");
 
     private int Estado(int id) => int.Parse(_fixture.Psql($"SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"));
 
@@ -214,20 +222,20 @@ public class ActualizadorTests
             Assert.True(DateTime.Now < until, "timed out");
     }
 
-    /// <summary>The product and database packages 2.0.0 in the cache, as CheckVersion leaves them.</summary>
+    /// <summary>The newest product and database packages in the cache, as CheckVersion leaves them.</summary>
     private async Task CacheVersion2()
     {
-        if (!File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")))
+        if (!File.Exists(Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac")))
         {
-            await Post("CheckVersion", new { PackageName = Producto, RepositoryUrls = new[] { _feed } });
-            await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", "2.0.0", "content", "db", "ERPRenraviaSoluciones.dacpac")));
+            await Post("CheckVersion", new { PackageName = _producto, RepositoryUrls = new[] { _feed } });
+            await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac")));
             await Task.Delay(2000);
         }
     }
 
     private void DeleteFromCache()
     {
-        foreach (var id in new[] { "zennedor", "renraviaerp.db" })
+        foreach (var id in new[] { _producto.ToLowerInvariant(), "renraviaerp.db" })
             if (Directory.Exists(Path.Combine(_cache, id))) Directory.Delete(Path.Combine(_cache, id), true);
     }
 
@@ -250,7 +258,7 @@ public class ActualizadorTests
         using (var model = new TSqlModel(SqlServerVersion.Sql160, new TSqlModelOptions()))
         {
             model.AddObjects("CREATE TABLE dbo.Articulos (IdArticulo int NOT NULL PRIMARY KEY, Descrip nvarchar(50) NULL)");
-            DacPackageExtensions.BuildPackage(path, model, new PackageMetadata { Name = "ERPRenraviaSoluciones", Version = "2.0.0.0" });
+            DacPackageExtensions.BuildPackage(path, model, new PackageMetadata { Name = "ERPRenraviaSoluciones", Version = "1.0.0.0" });
         }
         return File.ReadAllBytes(path);
     }

@@ -6,9 +6,9 @@ namespace ApiObjects
     public class ActualizadorCheckVersionParams
     {
         public string PackageName { get; set; }
-        public IEnumerable<string> RepositoryUrls { get; set; }
+        public IEnumerable<string>? RepositoryUrls { get; set; }
         public bool PrereleaseVersions { get; set; }
-        public string VersionSeleccionada { get; set; }
+        public string? VersionSeleccionada { get; set; }
     }
 
     /// <summary>
