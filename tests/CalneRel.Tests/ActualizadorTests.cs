@@ -10,7 +10,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NuGet.Frameworks;
 using NuGet.Packaging;
+using NuGet.Common;
 using NuGet.Packaging.Core;
+using NuGet.Protocol.Core.Types;
 using NuGet.Versioning;
 using Xunit;
 
@@ -83,6 +85,10 @@ public class ActualizadorTests
         await WaitFor(() => File.Exists(Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac")));
         Assert.True(File.Exists(Path.Combine(_cache, _producto.ToLowerInvariant(), _nueva, $"{_producto.ToLowerInvariant()}.{_nueva}.nupkg")));
         Assert.False(Directory.Exists(Path.Combine(_cache, _producto.ToLowerInvariant(), _intermedia)));
+        var cached = new HashSet<SourcePackageDependencyInfo>(PackageIdentityComparer.Default);
+        ActualizadorHelper.GetPackageDependencies(new PackageIdentity(_producto, NuGetVersion.Parse(_nueva)), NuGetFramework.AnyFramework, new SourceCacheContext(),
+            NullLogger.Instance, ActualizadorHelper.GetLocalPackageRepo(), cached);
+        Assert.Contains(cached, p => p.Id == "RenraviaERP.DB");
     }
 
     [Theory]

@@ -191,7 +191,7 @@ namespace CalneRel.Services
                         {
                             //para nugets locales, los copiamos manualmente.
                             ISettings settings = NuGet.Configuration.Settings.LoadDefaultSettings(localRepository.PackageSource.Source);
-                            PackageExtractionContext context = new PackageExtractionContext(PackageSaveMode.Defaultv2, XmlDocFileSaveMode.Skip, NuGet.Packaging.Signing.ClientPolicyContext.GetClientPolicy(settings, NullLogger.Instance), NullLogger.Instance);
+                            PackageExtractionContext context = new PackageExtractionContext(PackageSaveMode.Defaultv3, XmlDocFileSaveMode.Skip, NuGet.Packaging.Signing.ClientPolicyContext.GetClientPolicy(settings, NullLogger.Instance), NullLogger.Instance);
                             IPackageDownloader downloader = new NuGet.Packaging.LocalPackageArchiveDownloader(packageSource.Source, (resourceResult.PackageStream as FileStream)!.Name, packageIdentity, NullLogger.Instance);
                             var pathResolver = new VersionFolderPathResolver(localRepository.PackageSource.Source);
                             bool result = PackageExtractor.InstallFromSourceAsync(packageIdentity, downloader,
