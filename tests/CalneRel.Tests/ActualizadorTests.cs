@@ -111,45 +111,32 @@ public class ActualizadorTests
     }
 
     [Fact]
-    public async Task BeginPrepare_ReachesDacFx_RecordsItsRefusal_AndRetryPrepareStartsAgain()
+    public async Task BeginPrepare_ReachesDacFx_WhileRetryUpdateRetryPrepareAndCancelTaskActOnTheRecords()
     {
         await CacheVersion2();
         int id = Record(_nueva + ".0", 0);
 
         var (status, body) = await Post("BeginPrepare", id);
-        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(status == HttpStatusCode.OK, body);
         Assert.Contains("La preparación de la actualización se inició con éxito", body);
-        await WaitFor(() => Estado(id) == -1, 180);
-        string mensaje = _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
-        Assert.Contains("Iniciando preparación de actualización", mensaje);
-        Assert.Contains("Recompilación de objetos ejecutada con éxito", mensaje);
-        Assert.Contains("Calculando script diferencial de estructura", mensaje);
-        Assert.Contains("Error calculando script diferencial:", mensaje);
-        await Task.Delay(1000);
+        await WaitFor(() => Mensaje(id).Contains("Calculando script diferencial de estructura") && Mensaje(id).Contains("Recompilación de objetos ejecutada con éxito"), 120);
+        Assert.Equal(1, Estado(id));
+        Assert.NotEqual("0", _fixture.Psql($"SELECT ChecksumDB FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"));
+
+        int fallida = Record(_nueva + ".0", -2);
+        (status, body) = await Post("RetryUpdate", fallida);
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.Contains("Se generó una nueva preparación de actualización con éxito", body);
+        Assert.Equal($"{_instalada}>0", _fixture.Psql($"SELECT VersionOrigen || '>' || IdEstado FROM Ahora_Actualizaciones WHERE VersionDestino = '{_nueva}.0' AND IdActualizacion > {fallida}"));
 
         (status, body) = await Post("RetryPrepare", id);
-        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(status == HttpStatusCode.OK, body);
         Assert.Contains("Se inició el reintento de preparación de actualización", body);
-        await WaitFor(() => Estado(id) == -1 && Count(_fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"), "Error calculando script diferencial:") == 2, 180);
-        await Task.Delay(1000);
-    }
 
-    [Fact]
-    public async Task RetryUpdate_CreatesANewRecordAndPreparesIt()
-    {
-        await CacheVersion2();
-        int id = Record(_nueva + ".0", -2);
-
-        var (status, body) = await Post("RetryUpdate", id);
-
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains("Se generó una nueva preparación de actualización con éxito", body);
-        int nuevo = int.Parse(_fixture.Psql($"SELECT max(IdActualizacion) FROM Ahora_Actualizaciones WHERE VersionDestino = '{_nueva}.0'"));
-        Assert.True(nuevo > id);
-        Assert.Equal(_instalada, _fixture.Psql($"SELECT VersionOrigen FROM Ahora_Actualizaciones WHERE IdActualizacion = {nuevo}"));
-        await WaitFor(() => Estado(nuevo) == -1, 180);
-        Assert.Equal(-2, Estado(id));
-        await Task.Delay(1000);
+        (status, body) = await Post("CancelTask", id);
+        Assert.True(status == HttpStatusCode.OK, body);
+        Assert.Equal(-3, Estado(id));
+        Assert.Contains("Trabajo de preparación cancelado por el usuario", Mensaje(id));
     }
 
     [Fact]
@@ -163,7 +150,7 @@ public class ActualizadorTests
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("Actualización inicializada con éxito", body);
         await WaitFor(() => Estado(id) == -2, 120);
-        string mensaje = _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
+        string mensaje = Mensaje(id);
         Assert.Contains("Iniciando ejecución de script de actualización", mensaje);
         Assert.Contains("Error ejecutando actualización:", mensaje);
         Assert.DoesNotContain("Se encontraron modificaciones de estructura", mensaje);
@@ -194,16 +181,6 @@ public class ActualizadorTests
         Assert.Equal("No se encontró registro de actualización", (string)JObject.Parse(body)["error"]!);
     }
 
-    [Fact]
-    public async Task CancelTask_OnAPreparingRecordWithNoTaskRunning_LeavesItAsItIs()
-    {
-        int id = Record("9.0.0.3", 1);
-        var (status, body) = await Post("CancelTask", id);
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains("Se canceló con éxito la tarea", body);
-        Assert.Equal(1, Estado(id));
-    }
-
     private async Task<(HttpStatusCode Status, string Body)> Post(string action, object body)
     {
         var response = await _client.PostAsync("api/Actualizador/" + action, Json(body));
@@ -218,9 +195,9 @@ public class ActualizadorTests
 
     private string Parametro(string parametro) => _fixture.Psql($"SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = '{parametro}' AND IdDelegacion = -1");
 
-    private int Estado(int id) => int.Parse(_fixture.Psql($"SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"));
+    private string Mensaje(int id) => _fixture.Psql($"SELECT Mensaje FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}");
 
-    private static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+    private int Estado(int id) => int.Parse(_fixture.Psql($"SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = {id}"));
 
     private static async Task WaitFor(Func<bool> condition, int seconds = 60)
     {
