@@ -10,6 +10,7 @@ using System.Text;
 using System.Xml;
 using Microsoft.AspNetCore.Authorization;
 using ApiObjects;
+using CalneRel.Exceptions;
 using static ApiObjects.Imacash;
 using Newtonsoft.Json.Linq;
 using Swashbuckle.AspNetCore.Annotations;

@@ -21,6 +21,7 @@ public partial class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddScoped<DatabaseContext>();
         builder.Services.AddScoped<ApiFilters.Impersonar>();
+        builder.Services.AddScoped<ApiFilters.ValidaSesionPrincipal>();
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
 
         builder.Services.AddControllers().AddNewtonsoftJson();
