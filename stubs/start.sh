@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Starts the back end on this machine with its stand-ins: PostgreSQL with the stand-in ERP database,
+# the SQL Server stand-in on 127.0.0.1:14330 (appsettings.json Data:Server), then the API.
+set -e
+cd "$(dirname "$0")/.."
+bash stubs/setup.sh
+conn=$(bash stubs/SqlServer/setup-db.sh calnerel | tail -n 1)
+dotnet build stubs/SqlServer -v q -nologo >/dev/null
+dotnet run --no-build --project stubs/SqlServer -- 14330 "$conn" &
+trap 'kill $(jobs -p) 2>/dev/null' EXIT
+dotnet run --project 001_CalneRel/src -- "$@"
