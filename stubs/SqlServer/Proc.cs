@@ -7,6 +7,7 @@ using Npgsql;
 
 sealed partial class Session
 {
+    static readonly bool Log = Environment.GetEnvironmentVariable("SQLSTUB_LOG") == "1";   // prints each PostgreSQL statement
     static string QI(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     SqlErr ToErr(Exception e) => e switch
@@ -154,6 +155,7 @@ sealed partial class Session
 
     (List<(string Name, SqlType Type)> Cols, List<object[]> Rows) Pg(string sql, List<NpgsqlParameter> ps)
     {
+        if (Log) Console.Error.WriteLine($"[spid {spid}] {sql}");
         using var cmd = new NpgsqlCommand(sql, pg);
         cmd.Parameters.AddRange(ps.ToArray());
         try { using var rd = cmd.ExecuteReader(); var res = Read(rd); rd.Close(); lastAffected = Math.Max(0, rd.RecordsAffected); return res; }

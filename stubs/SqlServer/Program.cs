@@ -9,7 +9,8 @@ if (args.Length < 2 || !int.TryParse(args[0], out int port))
     Console.Error.WriteLine("uso: SqlServer <puerto> \"<cadena de conexión Npgsql>\"");
     return 2;
 }
-Session.PgConn = args[1];
+// one PostgreSQL connection per client session (SqlClient pools the sessions themselves)
+Session.PgConn = new Npgsql.NpgsqlConnectionStringBuilder(args[1]) { Pooling = false }.ConnectionString;
 try { using var c = new Npgsql.NpgsqlConnection(args[1]); c.Open(); }
 catch (Exception e) { Console.Error.WriteLine("No se puede abrir PostgreSQL: " + e.Message); return 1; }
 

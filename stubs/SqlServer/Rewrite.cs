@@ -165,12 +165,11 @@ sealed class Rewriter : TSqlFragmentVisitor
         string name = t.SchemaObject.BaseIdentifier.Value;
         if (!name.Equals(f.Alias?.Value ?? f.SchemaObject.BaseIdentifier.Value, StringComparison.OrdinalIgnoreCase))
             throw new NotSupportedException("UPDATE/DELETE con FROM de otra tabla no se admite en el servidor de pruebas.");
-        Del(t.FirstTokenIndex, t.LastTokenIndex);
-        for (int i = f.SchemaObject.FirstTokenIndex; i <= f.SchemaObject.LastTokenIndex; i++) moved[i] = true;
+        Del(t.FirstTokenIndex, t.LastTokenIndex); Del(from.FirstTokenIndex, from.LastTokenIndex);
+        for (int i = f.SchemaObject.FirstTokenIndex; i <= f.SchemaObject.LastTokenIndex; i++) { moved[i] = true; del[i] = false; }
         if (delete && tok[Prev(t.FirstTokenIndex)].TokenType != TSqlTokenType.From) Add(before, t.FirstTokenIndex, "FROM");
         Add(before, t.FirstTokenIndex, (f.SchemaObject.FirstTokenIndex, f.SchemaObject.LastTokenIndex));
         if (f.Alias != null) Add(before, t.FirstTokenIndex, "AS " + Q(f.Alias.Value));
-        Del(from.FirstTokenIndex, from.LastTokenIndex);
     }
 
     public override void Visit(InsertSpecification node)

@@ -100,7 +100,12 @@ sealed partial class Session
             cmd.Parameters.Add(new() { Value = user }); cmd.Parameters.Add(new() { Value = password });
             login = cmd.ExecuteScalar() as string;
         }
-        catch (Exception e) { Console.Error.WriteLine(e.Message); login = null; }
+        catch (Exception e)
+        {   // the stand-in's own database is out of reach
+            Console.Error.WriteLine(e.Message);
+            w.Message(true, 4060, 1, 11, $"No se puede abrir la base de datos \"{db}\" solicitada por el inicio de sesión (PostgreSQL: {e.Message}).", ServerName, "", 1);
+            w.Done(0xFD, W.Error, 0, 0); io.Send(Packets.Reply, w.M.ToArray()); return false;
+        }
         if (login == null)
         {
             w.Message(true, 18456, 1, 14, $"Login failed for user '{user}'.", ServerName, "", 1); w.Done(0xFD, W.Error, 0, 0);
