@@ -200,8 +200,8 @@ sealed class Rewriter : TSqlFragmentVisitor
 
     public override void Visit(IIfCall node)
     {   // IIF(p, a, b) -> CASE WHEN p THEN a ELSE b END
-        text[node.FirstTokenIndex] = "CASE"; text[Next(node.FirstTokenIndex)] = "WHEN";
-        text[Next(node.Predicate.LastTokenIndex)] = "THEN"; text[Next(node.ThenExpression.LastTokenIndex)] = "ELSE"; text[node.LastTokenIndex] = "END";
+        text[node.FirstTokenIndex] = "CASE"; text[Next(node.FirstTokenIndex)] = " WHEN ";
+        text[Next(node.Predicate.LastTokenIndex)] = " THEN "; text[Next(node.ThenExpression.LastTokenIndex)] = " ELSE "; text[node.LastTokenIndex] = " END ";
     }
 
     public override void Visit(ConvertCall node) => Convert(node.FirstTokenIndex, node.DataType, node.Parameter, node.Style, node.LastTokenIndex);

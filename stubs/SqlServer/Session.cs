@@ -193,7 +193,6 @@ sealed partial class Session
         foreach (Match m in WordRx.Matches(text))
         {
             string s = m.Value, k = s.ToLowerInvariant();
-            if (s == k) continue;
             if (counts == null) { d.TryAdd(k, s); continue; }
             counts[s] = counts.GetValueOrDefault(s) + 1;
             if (!d.TryGetValue(k, out var cur) || counts[s] > counts[cur]) d[k] = s;
