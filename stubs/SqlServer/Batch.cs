@@ -92,7 +92,13 @@ sealed partial class Session
                         contextInfo = v is byte[] b ? b.Take(4).Aggregate(0, (a, x) => (a << 8) | x) : Convert.ToInt32(v, CultureInfo.InvariantCulture); SyncPg();
                     }
                     else if (c is GeneralSetCommand { CommandType: GeneralSetCommandType.Language } lg)
-                        Emit(new SqlErr(5703, $"Se cambió la configuración de idioma a {SqlType.Text(Eval(lg.Parameter).V)}.", 0, 1, "", line));
+                    {   // Spanish (as the ERP's server speaks) reads dates day first
+                        string lang = SqlType.Text(Eval(lg.Parameter).V) ?? "";
+                        DateOrder(lang.StartsWith("espa", StringComparison.OrdinalIgnoreCase) || lang.StartsWith("spanish", StringComparison.OrdinalIgnoreCase) ? "DMY" : "MDY");
+                        Emit(new SqlErr(5703, $"Se cambió la configuración de idioma a {lang}.", 0, 1, "", line));
+                    }
+                    else if (c is GeneralSetCommand { CommandType: GeneralSetCommandType.DateFormat } df)
+                        DateOrder((SqlType.Text(Eval(df.Parameter).V) ?? "mdy").ToUpperInvariant() switch { "DMY" or "DYM" => "DMY", "YMD" or "YDM" => "YMD", _ => "MDY" });
                 break;
             case PredicateSetStatement ps: if ((ps.Options & SetOptions.NoCount) != 0) noCount = ps.IsOn; break;
             case SetTransactionIsolationLevelStatement or SetOnOffStatement or SetRowCountStatement or SetStatisticsStatement or SetErrorLevelStatement: break;
@@ -107,6 +113,8 @@ sealed partial class Session
             default: throw new NotSupportedException($"Instrucción no admitida por el servidor de pruebas: {st.GetType().Name}.");
         }
     }
+
+    void DateOrder(string order) => Pg($"SET datestyle = 'ISO, {order}'", new());
 
     void TryCatch(TryCatchStatement t)
     {
@@ -175,6 +183,7 @@ sealed partial class Session
             case null: case NullLiteral: return (null, null);
             case IntegerLiteral i: return long.TryParse(i.Value, out var l) && l is >= int.MinValue and <= int.MaxValue ? ((int)l, SqlType.Int) : (decimal.Parse(i.Value, CultureInfo.InvariantCulture), new SqlType("decimal", 0, 38, 0));
             case StringLiteral s: return (s.Value, SqlType.NVarMax);
+            case IdentifierLiteral il: return (il.Value, SqlType.NVarMax);
             case NumericLiteral n: return (decimal.Parse(n.Value, CultureInfo.InvariantCulture), new SqlType("decimal", 0, 38, 10));
             case VariableReference v: { var x = GetVar(v.Name); return (x.Value, x.Type); }
             case ParenthesisExpression p: return Eval(p.Expression);
@@ -200,6 +209,7 @@ sealed partial class Session
         "@@ERROR" => (lastError, SqlType.Int), "@@TRANCOUNT" => (tx != null ? 1 : 0, SqlType.Int), "@@NESTLEVEL" => (depth, SqlType.Int),
         "@@VERSION" => ("Microsoft SQL Server 2022 (servidor de pruebas sobre PostgreSQL)", SqlType.NVarMax), "@@LANGUAGE" => ("Español", SqlType.NVarMax),
         "@@DATEFIRST" => (1, SqlType.Int), "@@FETCH_STATUS" => (-1, SqlType.Int),
+        "@@IDENTITY" => (Pg("SELECT scope_identity()", new()).Rows[0][0], new SqlType("decimal", 0, 38, 0)),
         "ERROR_MESSAGE" => (caught?.Message, SqlType.NVarMax), "ERROR_NUMBER" => (caught?.Number, SqlType.Int), "ERROR_STATE" => (caught?.State, SqlType.Int),
         "ERROR_SEVERITY" => (caught?.Class, SqlType.Int), "ERROR_LINE" => (caught?.Line, SqlType.Int), "ERROR_PROCEDURE" => (caught?.Proc, SqlType.NVarMax),
         _ => throw new SqlErr(137, $"Debe declarar la variable escalar \"{name}\".", 15, 2, "", line)
@@ -305,6 +315,9 @@ sealed partial class Session
         }
         var fx = (s.QueryExpression as QuerySpecification)?.ForClause as XmlForClause;
         var (cols, data) = Query(s, "", fx != null);
+        if (s.QueryExpression is QuerySpecification qs && qs.SelectElements.Count == cols.Count)   // an expression without alias has no name
+            for (int i = 0; i < cols.Count; i++)
+                if (qs.SelectElements[i] is SelectScalarExpression { ColumnName: null } e && e.Expression is not ColumnReferenceExpression) cols[i] = ("", cols[i].Type);
         if (fx != null) (cols, data) = ForXml(fx, cols, data);
         SendRows(cols, data);
     }

@@ -61,7 +61,8 @@ sealed class Rewriter : TSqlFragmentVisitor
         var t = tok[i]; string s = t.Text;
         switch (t.TokenType)
         {
-            case TSqlTokenType.Variable: return bind(s);
+            case TSqlTokenType.Variable:   // "@v IS NULL" needs a type for a string parameter, which is otherwise typed by its use
+                return bind(s) + (Next(i) < tok.Count && tok[Next(i)].TokenType == TSqlTokenType.Is ? "::text" : "");
             case TSqlTokenType.UnicodeStringLiteral: return s[1..];
             case TSqlTokenType.QuotedIdentifier: return Q(s[1..^1].Replace("]]", "]").Replace("\"\"", "\""));
             case TSqlTokenType.HexLiteral: return "'\\x" + s[2..] + "'::bytea";
@@ -191,8 +192,8 @@ sealed class Rewriter : TSqlFragmentVisitor
             case "CHECKSUM":
                 text[name] = "hashtext(concat_ws"; Add(after, Next(name), "'|',"); Add(after, node.LastTokenIndex, ")"); break;
             case "DATEADD": case "DATEDIFF": case "DATEPART": case "DATENAME":
-                if (node.Parameters.Count > 0 && node.Parameters[0] is ColumnReferenceExpression c)
-                { text[c.FirstTokenIndex] = "'" + c.MultiPartIdentifier.Identifiers[0].Value.ToLowerInvariant() + "'"; Del(c.FirstTokenIndex + 1, c.LastTokenIndex); }
+                if (node.Parameters.Count > 0 && node.Parameters[0] is IdentifierLiteral or ColumnReferenceExpression)
+                { var p = node.Parameters[0]; text[p.FirstTokenIndex] = "'" + tok[p.FirstTokenIndex].Text.Trim('[', ']').ToLowerInvariant() + "'"; Del(p.FirstTokenIndex + 1, p.LastTokenIndex); }
                 break;
         }
     }
@@ -210,9 +211,19 @@ sealed class Rewriter : TSqlFragmentVisitor
     {   // CONVERT(type, value[, style]) -> CAST(value AS type)
         text[first] = "CAST";
         Del(type.FirstTokenIndex, value.FirstTokenIndex - 1);
-        Add(after, value.LastTokenIndex, "AS " + PgType(Session.TypeOf(type)));
+        var t = Session.TypeOf(type);
+        if (style is IntegerLiteral st && t.IsString && DateStyles.TryGetValue(int.Parse(st.Value), out var fmt))
+        {   // CONVERT(varchar, date, style) -> to_char
+            Add(before, value.FirstTokenIndex, "to_char(("); Add(after, value.LastTokenIndex, $")::timestamp, '{fmt}')");
+        }
+        Add(after, value.LastTokenIndex, "AS " + PgType(t));
         if (style != null) Del(value.LastTokenIndex + 1, last - 1);
     }
+    static readonly Dictionary<int, string> DateStyles = new()
+    {
+        [101] = "MM/DD/YYYY", [103] = "DD/MM/YYYY", [104] = "DD.MM.YYYY", [105] = "DD-MM-YYYY", [108] = "HH24:MI:SS", [112] = "YYYYMMDD",
+        [23] = "YYYY-MM-DD", [120] = "YYYY-MM-DD HH24:MI:SS", [121] = "YYYY-MM-DD HH24:MI:SS.MS", [126] = "YYYY-MM-DD\"T\"HH24:MI:SS.MS"
+    };
     public override void Visit(TryCastCall node) => text[node.FirstTokenIndex] = "CAST";
     public override void Visit(SqlDataTypeReference node) => TypeRef(node);
     public override void Visit(XmlDataTypeReference node) => TypeRef(node);

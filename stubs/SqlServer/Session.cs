@@ -125,7 +125,7 @@ sealed partial class Session
     {   // the pooled connection is handed on: forget EXECUTE AS, CONTEXT_INFO and SET options
         execAs.Clear(); contextInfo = null; noCount = false;
         if (tx != null) { tx.Rollback(); tx = null; }
-        SyncPg();
+        SyncPg(); DateOrder("MDY");
     }
 
     void SyncPg()
