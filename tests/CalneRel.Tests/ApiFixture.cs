@@ -41,7 +41,7 @@ public class ApiFixture : IDisposable
     }
 
     /// <summary>A client whose requests carry a token minted as the controllers mint theirs, for a session opened by User.Login.</summary>
-    public HttpClient Client(string user = "admin", string password = "admin", string app = "AhoraInicio", string equipo = "TEST")
+    public HttpClient Client(string user = "ana", string password = "Ana.1234", string app = "AhoraInicio", string equipo = "TEST")
     {
         var client = Factory.CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(user, password, app, equipo));
