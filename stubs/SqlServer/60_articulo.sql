@@ -1,9 +1,6 @@
 -- Article and family images (issue 6): GET api/Articulo/Imagen (pB2B_Articulo_Imagen), GET api/Articulo/Imagen/{Id} and api/TPV/Imagen/{Id}
--- (vImagenes_Articulos, vImagenes_Articulos_Familia, funTblValorParametro('PATHIMAGENES')). The image files themselves are made by the tests.
-
-INSERT INTO Lornevan_Configuracion (Parametro, Valor)
-SELECT 'PATHIMAGENES', '/tmp/calnerel-imagenes'
-WHERE NOT EXISTS (SELECT 1 FROM Lornevan_Configuracion WHERE Parametro = 'PATHIMAGENES');
+-- (vImagenes_Articulos, vImagenes_Articulos_Familia, funTblValorParametro('PATHIMAGENES')). PATHIMAGENES is set in 10_api.sql;
+-- the image files themselves are made by the tests.
 
 CREATE TABLE Articulos_Imagenes (IdArticulo varchar(50), NombreFichero varchar(255), Principal boolean DEFAULT false);
 CREATE TABLE Familias_Imagenes (IdFamilia varchar(50), NombreFichero varchar(255), Principal boolean DEFAULT false);

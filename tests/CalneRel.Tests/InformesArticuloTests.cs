@@ -78,7 +78,7 @@ public class InformesArticuloTests
     {
         Dibuja("art001.png", 40, 30, ImageFormat.Png);
         Dibuja("art002.jpg", 64, 48, ImageFormat.Jpeg);
-        var client = _fixture.Client();
+        var client = _fixture.Client("ana", "Ana.1234");
 
         foreach (var (articulo, ancho, alto) in new[] { ("ART001", 40, 30), ("ART002", 64, 48) })
         {
@@ -96,7 +96,7 @@ public class InformesArticuloTests
     {
         File.WriteAllText(Path.Combine(_pathImagenes, "art-nota.txt"), "no es una imagen");
         _fixture.Psql("INSERT INTO Articulos_Imagenes (IdArticulo, NombreFichero, Principal) VALUES ('ART-TXT', 'art-nota.txt', true), ('ART-SINFICHERO', 'no-existe.png', true)");
-        var client = _fixture.Client();
+        var client = _fixture.Client("ana", "Ana.1234");
 
         Assert.Equal("No ha sido posible obtener la imagen: El artículo no tiene imagen asociada.", await client.GetStringAsync("api/Articulo/Imagen?articulo=ART003"));
         Assert.Equal("No ha sido posible obtener la imagen: El fichero solicitado no es una imagen.", await client.GetStringAsync("api/Articulo/Imagen?articulo=ART-TXT"));
