@@ -69,9 +69,9 @@ CREATE TABLE API_EXEC_Parametros (ProcName varchar(128) REFERENCES API_EXEC, Ord
 CREATE TABLE Pedidos (IdPedido serial PRIMARY KEY, IdCliente int, Referencia varchar(50), Importe numeric(18, 2), Urgente boolean NOT NULL DEFAULT false,
   Fecha timestamp NOT NULL DEFAULT getdate(), Usuario varchar(128));
 
--- pAPI_Pedido_Crear: records an order; IdPedido and Mensaje are OUTPUT parameters
+-- pAPI_Pedido_Crear: records an order; IdPedido is its OUTPUT parameter (ExecDirect reads back a single output)
 CREATE FUNCTION pAPI_Pedido_Crear(IdCliente int, Referencia varchar, Importe numeric, Urgente boolean DEFAULT false,
-  IdPedido INOUT int DEFAULT NULL, Mensaje INOUT varchar DEFAULT NULL, OUT RETURN_VALUE int) LANGUAGE plpgsql AS $$
+  IdPedido INOUT int DEFAULT NULL, OUT RETURN_VALUE int) LANGUAGE plpgsql AS $$
 BEGIN
   IF coalesce(Importe, 0) <= 0 THEN RAISE EXCEPTION 'El importe del pedido debe ser mayor que cero.' USING HINT = '16,2'; END IF;
   IF NOT EXISTS (SELECT 1 FROM Clientes C WHERE C.IdCliente = pAPI_Pedido_Crear.IdCliente) THEN
@@ -79,7 +79,6 @@ BEGIN
   END IF;
   INSERT INTO Pedidos (IdCliente, Referencia, Importe, Urgente, Usuario) VALUES (pAPI_Pedido_Crear.IdCliente, Referencia, Importe, coalesce(Urgente, false), suser_sname())
     RETURNING Pedidos.IdPedido INTO IdPedido;
-  Mensaje := format('Pedido %s creado%s.', IdPedido, CASE WHEN Urgente THEN ' (urgente)' ELSE '' END);
   RETURN_VALUE := 0;
 END $$;
 
@@ -94,7 +93,7 @@ INSERT INTO API_EXEC VALUES
 INSERT INTO API_EXEC_Parametros VALUES
   ('pAPI_Pedido_Crear', 1, 'IdCliente', 'integer', 'Cliente del pedido', '1'), ('pAPI_Pedido_Crear', 2, 'Referencia', 'string', 'Referencia del cliente', 'REF-001'),
   ('pAPI_Pedido_Crear', 3, 'Importe', 'number', 'Importe total', '125.50'), ('pAPI_Pedido_Crear', 4, 'Urgente', 'boolean', 'Pedido urgente', 'false'),
-  ('pAPI_Pedido_Crear', 5, 'IdPedido', 'string', 'OUTPUT: número del pedido creado', 'OUTPUT'), ('pAPI_Pedido_Crear', 6, 'Mensaje', 'string', 'OUTPUT: resultado', 'OUTPUT'),
+  ('pAPI_Pedido_Crear', 5, 'IdPedido', 'string', 'OUTPUT: número del pedido creado', 'OUTPUT'),
   ('pAPI_GestionDocumental_Documentos', 1, 'oXML', 'string', 'OUTPUT: instrucción para el API', 'OUTPUT');
 
 -- Objects of api/Object/{ObjectName}: one procedure per HTTP action, taking the parameters and the message group MensajeXML
