@@ -1,4 +1,3 @@
-using APIControllers;
 using CalneRel.Services;
 using ApiObjects;
 using Microsoft.AspNetCore.Mvc;

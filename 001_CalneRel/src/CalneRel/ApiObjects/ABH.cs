@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using CalneRel.Utils;
 using Microsoft.Extensions.Logging;
 using CalneRel;
 using ApiUtilities;
