@@ -53,16 +53,20 @@ CREATE TABLE ABHsign_Documentos (
     Fecha timestamp DEFAULT now()
 );
 
-CREATE FUNCTION pABHSign_Crear(IdSign varchar, IdSignEstado int, IdSignObjetoDocumento varchar, Objeto varchar, IdDocObjeto int, FechaFirma timestamp)
-RETURNS void AS $$
-    INSERT INTO ABHsign (IdSign, IdSignEstado, IdSignObjetoDocumento, Objeto, IdDocObjeto, FechaFirma)
-    VALUES (IdSign, IdSignEstado, IdSignObjetoDocumento, Objeto, IdDocObjeto, FechaFirma);
+CREATE FUNCTION pABHSign_Crear(IdSign varchar, IdSignEstado int, IdSignObjetoDocumento varchar, Objeto varchar, IdDocObjeto int, FechaFirma timestamp, OUT ROW_COUNT int)
+AS $$
+    WITH i AS (
+        INSERT INTO ABHsign (IdSign, IdSignEstado, IdSignObjetoDocumento, Objeto, IdDocObjeto, FechaFirma)
+        VALUES (IdSign, IdSignEstado, IdSignObjetoDocumento, Objeto, IdDocObjeto, FechaFirma) RETURNING 1)
+    SELECT count(*)::int FROM i;
 $$ LANGUAGE sql;
 
-CREATE FUNCTION pABHSign_Actualizar(IdSign varchar, IdSignEstado int, IdGestDoc int DEFAULT NULL)
-RETURNS void AS $$
-    UPDATE ABHsign s SET IdSignEstado = pABHSign_Actualizar.IdSignEstado, IdGestDoc = COALESCE(pABHSign_Actualizar.IdGestDoc, s.IdGestDoc)
-    WHERE s.IdSign = pABHSign_Actualizar.IdSign;
+CREATE FUNCTION pABHSign_Actualizar(IdSign varchar, IdSignEstado int, IdGestDoc int DEFAULT NULL, OUT ROW_COUNT int)
+AS $$
+    WITH u AS (
+        UPDATE ABHsign s SET IdSignEstado = pABHSign_Actualizar.IdSignEstado, IdGestDoc = COALESCE(pABHSign_Actualizar.IdGestDoc, s.IdGestDoc)
+        WHERE s.IdSign = pABHSign_Actualizar.IdSign RETURNING 1)
+    SELECT count(*)::int FROM u;
 $$ LANGUAGE sql;
 
 CREATE FUNCTION pABHSign_Pendientes()

@@ -58,7 +58,6 @@ namespace CalneRel.Services
 			catch (Exception ex)
 			{
 				_logger.LogError("ABHSignService.ConsultarEstadoFirmas:" + ex.ToString());
-				throw ex;
 			}
 		}
 
