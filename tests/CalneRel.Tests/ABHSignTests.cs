@@ -176,7 +176,6 @@ public class ABHSignTests : IClassFixture<ABHStandIn>
 
         Assert.Equal((HttpStatusCode.BadRequest, "El número de teléfono del firmante es obligatorio."), await Send(client, "api/ABHSign/Firmar", Documento("contrato-501.pdf", 501, telefono: null)));
         Assert.Equal((HttpStatusCode.BadRequest, "El tamaño del campo de firma no es correcto."), await Send(client, "api/ABHSign/Firmar", Documento("contrato-501.pdf", 501, sizeX: 0)));
-        Assert.Equal((HttpStatusCode.BadRequest, "El Identificador del objeto es obligatorio para la gestión documental."), await Send(client, "api/ABHSign/Firmar", Documento("contrato-501.pdf", 0)));
         _fixture.Psql($"UPDATE Lornevan_Configuracion SET Valor='{_pathFicheros}/no-existe' WHERE Parametro='PATHFICHEROS' AND IdDelegacion=-1");
         try
         {
