@@ -1,5 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Claims;
+using ApiObjects;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,5 +25,103 @@ public class CoreTests
         var paths = ((JObject)doc["paths"]!).Properties().Select(p => p.Name).ToList();
         Assert.Contains("/api/Process/pAPI_Pedido_Crear", paths);
         Assert.Contains(paths, p => p.StartsWith("/api/List/"));
+    }
+
+    [Fact]
+    public void PublicImagesFolderIsMadeFromPathImagenes()
+    {
+        var config = _fixture.Factory.Services.GetRequiredService<IConfiguration>();
+        SpinWait.SpinUntil(() => config["pathImagenesPublica"] != null, 5000);
+        Assert.Equal("/tmp/calnerel/imagenes/API-publica", config["pathImagenesPublica"]);
+        Assert.True(Directory.Exists("/tmp/calnerel/imagenes/API-publica"));
+    }
+
+    [Fact]
+    public async Task TokenAndLicenceValidationAnswerTheLicenceRefusal()
+    {
+        var client = _fixture.Factory.CreateClient();
+        var token = await client.PostAsJsonAsync("api/comunicacion/token", new { IdAplicacion = "AhoraInicio", APIUser = "ana", APIPassword = "Ana.1234", Equipo = "PC1" });
+        var validar = await client.PostAsJsonAsync("api/Licencias/validar", new { username = "ana", ApplicationId = "AhoraInicio" });
+        foreach (var response in new[] { token, validar })
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("Base de datos no licenciada", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public void BehindTheLicenceUserLogsInAndReadsTheDatabase()
+    {
+        var options = Options.Create(_fixture.DbOptions);
+        Assert.Contains("Login failed for user 'ana'", Assert.Throws<Exception>(() => new User("ana", "mala", "AhoraInicio", "PC1", options)).Message);
+
+        var user = new User("ana", "Ana.1234", "AhoraInicio", "PC1", options);
+        user.Login();
+        Assert.Equal(1, user.IdEmpleado);
+        Assert.Equal("PC1", _fixture.Psql($"SELECT Equipo FROM Ahora_Sesion WHERE IdDoc = {user.IdDocSesion}"));
+        Assert.Equal("ana", new ApiEncryption().AESDecrypt(user.PasswordEncrypt, false) == "Ana.1234" ? user.UserName : null);
+
+        var comunicacion = new Comunicacion(user, options);
+        comunicacion.DbData();
+        Assert.Equal("AHORA", comunicacion.Dbname);
+        Assert.False(string.IsNullOrEmpty(comunicacion.Server));
+    }
+
+    [Fact]
+    public async Task ListGivesTheRowsOfTheObjectAsTheTokensUser()
+    {
+        var response = await _fixture.Client().PostAsJsonAsync("api/List/vAPI_Empleados", new { Select = "IdEmpleado, Nombre", Where = "IdDepartamento = 20" });
+        var rows = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!;
+        Assert.Equal(new[] { "Luis", "Marta" }, rows.Select(r => r["Nombre"]!.ToString()));
+    }
+
+    [Fact]
+    public async Task ListAnswersTheDatabaseMessageForAMissingObjectOrAWrongSession()
+    {
+        var missing = await (await _fixture.Client().PostAsJsonAsync("api/List/NoExiste", new { Select = "", Where = "" })).Content.ReadAsStringAsync();
+        Assert.Contains("El nombre de objeto 'NoExiste' no es válido.", missing);
+
+        var client = _fixture.Factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", _fixture.Token("ana", "Ana.1234", "AhoraInicio", "PC1", new Claim("IdDocSesion", "999999")));
+        var response = await client.PostAsJsonAsync("api/List/vAPI_Empleados", new { Select = "", Where = "" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Los datos de sesión son incorrectos", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task ObjectRunsTheProcedureOfEachActionWithItsOutputAndMessages()
+    {
+        var client = _fixture.Client();
+        async Task<JToken> Send(HttpMethod method, object body)
+        {
+            var response = await client.SendAsync(new HttpRequestMessage(method, "api/Object/Clientes") { Content = JsonContent.Create(body) });
+            return JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!;
+        }
+
+        var created = await Send(HttpMethod.Post, new { Nombre = "Nueva S.A.", CIF = "A00000001", IdCliente = "OUTPUT", Datos = new { Linea = new[] { "uno", "dos" } } });
+        var id = created["Data"]!["R"]!["IdCliente"]!.ToString();
+        Assert.Equal("Nueva S.A.", _fixture.Psql($"SELECT Nombre FROM Clientes WHERE IdCliente = {id}"));
+        Assert.Contains("<MessageGroup>", _fixture.Psql($"SELECT Datos::text FROM Clientes WHERE IdCliente = {id}"));
+
+        Assert.Contains("modificado", (await Send(HttpMethod.Put, new { IdCliente = id, Email = "x@nueva.example", Resultado = "OUTPUT" }))["Data"]!["R"]!["Resultado"]!.ToString());
+        Assert.Equal("x@nueva.example", _fixture.Psql($"SELECT Email FROM Clientes WHERE IdCliente = {id}"));
+        await Send(HttpMethod.Delete, new { IdCliente = id, Resultado = "OUTPUT" });
+        Assert.Equal("f", _fixture.Psql($"SELECT Activo FROM Clientes WHERE IdCliente = {id}"));
+    }
+
+    [Fact]
+    public async Task ProcessRunsAListedProcedureWithDerivedParameters()
+    {
+        var client = _fixture.Client();
+        var response = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Crear", new { IdCliente = "1", Referencia = "REF-9", Importe = "12.5", Urgente = "1", IdPedido = "OUTPUT" });
+        var id = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!["IdPedido"]!.ToString();
+        Assert.Equal("REF-9|12.50|t|ana", _fixture.Psql($"SELECT Referencia || '|' || Importe || '|' || Urgente || '|' || Usuario FROM Pedidos WHERE IdPedido = {id}"));
+
+        var refused = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Anular", new { });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("no está en la tabla de procesos activos", await refused.Content.ReadAsStringAsync());
+
+        var wrong = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Crear", new { IdCliente = "1", Referencia = "REF-0", Importe = "0", IdPedido = "OUTPUT" });
+        Assert.Contains("El importe del pedido debe ser mayor que cero.", await wrong.Content.ReadAsStringAsync());
     }
 }
