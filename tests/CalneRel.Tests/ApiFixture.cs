@@ -56,7 +56,7 @@ public class ApiFixture : IDisposable
         {
             new Claim("User", u.UserName), new Claim("ApplicationId", u.ApplicationID), new Claim("Equipo", u.Equipo),
             new Claim("IdEmpleado", u.IdEmpleado.ToString()), new Claim("IdDocSesion", u.IdDocSesion.ToString()),
-        }.Concat(extra);
+        }.Where(c => extra.All(e => e.Type != c.Type)).Concat(extra);
         var config = (IConfiguration)Factory.Services.GetService(typeof(IConfiguration))!;
         var jwt = new JwtSecurityToken(config["hosturl"], config["ApiAuth:Audience"], claims, DateTime.UtcNow, DateTime.UtcNow.AddHours(1),
             new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes("REPLACE_WITH_JWT_SIGNING_KEY_32B")), SecurityAlgorithms.HmacSha256));

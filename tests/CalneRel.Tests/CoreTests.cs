@@ -18,6 +18,9 @@ public class CoreTests
 
     public CoreTests(ApiFixture fixture) => _fixture = fixture;
 
+    /// <summary>A JSON body with the property names as written (the parameter names of the procedures).</summary>
+    private static StringContent Json(object body) => new(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+
     [Fact]
     public async Task SwaggerPublishesTheDatabasePaths()
     {
@@ -94,7 +97,7 @@ public class CoreTests
         var client = _fixture.Client();
         async Task<JToken> Send(HttpMethod method, object body)
         {
-            var response = await client.SendAsync(new HttpRequestMessage(method, "api/Object/Clientes") { Content = JsonContent.Create(body) });
+            var response = await client.SendAsync(new HttpRequestMessage(method, "api/Object/Clientes") { Content = Json(body) });
             return JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!;
         }
 
@@ -113,15 +116,15 @@ public class CoreTests
     public async Task ProcessRunsAListedProcedureWithDerivedParameters()
     {
         var client = _fixture.Client();
-        var response = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Crear", new { IdCliente = "1", Referencia = "REF-9", Importe = "12.5", Urgente = "1", IdPedido = "OUTPUT" });
+        var response = await client.PutAsync("api/Process/pAPI_Pedido_Crear", Json(new { IdCliente = "1", Referencia = "REF-9", Importe = "12.5", Urgente = "1", IdPedido = "OUTPUT" }));
         var id = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!["IdPedido"]!.ToString();
-        Assert.Equal("REF-9|12.50|t|ana", _fixture.Psql($"SELECT Referencia || '|' || Importe || '|' || Urgente || '|' || Usuario FROM Pedidos WHERE IdPedido = {id}"));
+        Assert.Equal("REF-9|12.50|true|ana", _fixture.Psql($"SELECT Referencia || '|' || Importe || '|' || Urgente || '|' || Usuario FROM Pedidos WHERE IdPedido = {id}"));
 
         var refused = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Anular", new { });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("no está en la tabla de procesos activos", await refused.Content.ReadAsStringAsync());
 
-        var wrong = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Crear", new { IdCliente = "1", Referencia = "REF-0", Importe = "0", IdPedido = "OUTPUT" });
+        var wrong = await client.PutAsync("api/Process/pAPI_Pedido_Crear", Json(new { IdCliente = "1", Referencia = "REF-0", Importe = "0", IdPedido = "OUTPUT" }));
         Assert.Contains("El importe del pedido debe ser mayor que cero.", await wrong.Content.ReadAsStringAsync());
     }
 }
