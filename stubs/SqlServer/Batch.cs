@@ -262,16 +262,18 @@ sealed partial class Session
     {
         var cols = new List<(string, SqlType)>(); var rows = new List<object[]>();
         if (rd.FieldCount == 0) return (cols, rows);
-        var schema = rd.GetColumnSchema();
         while (rd.Read()) { var r = new object[rd.FieldCount]; for (int i = 0; i < r.Length; i++) r[i] = rd.IsDBNull(i) ? null : rd.GetValue(i); rows.Add(r); }
-        for (int i = 0; i < schema.Count; i++)
-        {
-            var c = schema[i]; var t = FromPg(c.PostgresType?.InternalName ?? c.DataTypeName, c.ColumnSize ?? -1, c.NumericPrecision ?? 0, c.NumericScale ?? -1);
-            if (t.Name == "decimal" && c.NumericPrecision == null)   // numeric without typmod: scale of its values
+        for (int i = 0; i < rd.FieldCount; i++)
+        {   // "character varying(50)", "numeric(10, 2)", "integer"...
+            var m = Regex.Match(rd.GetDataTypeName(i), @"^([^(\[]+)(?:\((\d+)(?:,\s*(\d+))?\))?");
+            string pgType = rd.GetPostgresType(i).InternalName;
+            int a = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : -1;
+            var t = FromPg(pgType, a, pgType == "numeric" ? Math.Max(a, 0) : 0, m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : -1);
+            if (t.Name == "decimal" && a < 0)   // numeric without typmod: the scale of its values
                 t.Scale = (byte)Math.Min(18, rows.Select(r => r[i] is decimal d ? (decimal.GetBits(d)[3] >> 16) & 0xFF : 0).DefaultIfEmpty(0).Max());
-            if (c.PostgresType?.InternalName == "timestamptz") foreach (var r in rows) if (r[i] is DateTime d) r[i] = d.ToLocalTime();
+            if (pgType == "timestamptz") foreach (var r in rows) if (r[i] is DateTime d) r[i] = d.ToLocalTime();
             if (t.Name == "xml") foreach (var r in rows) r[i] = RestoreXml(r[i]);
-            cols.Add((Restore(c.ColumnName), t));
+            cols.Add((Restore(rd.GetName(i)), t));
         }
         return (cols, rows);
     }

@@ -158,12 +158,15 @@ sealed partial class Session
         if (Log) Console.Error.WriteLine($"[spid {spid}] {sql}");
         using var cmd = new NpgsqlCommand(sql, pg);
         cmd.Parameters.AddRange(ps.ToArray());
+        long t0 = System.Diagnostics.Stopwatch.GetTimestamp();
         try { using var rd = cmd.ExecuteReader(); var res = Read(rd); rd.Close(); lastAffected = Math.Max(0, rd.RecordsAffected); return res; }
-        finally { FlushNotices(); }
+        finally { if (Log) Console.Error.WriteLine($"[spid {spid}]   {System.Diagnostics.Stopwatch.GetElapsedTime(t0).TotalMilliseconds:F1} ms"); FlushNotices(); }
     }
 
+    readonly Dictionary<string, Proc> procs = new(StringComparer.OrdinalIgnoreCase);   // per session: a new session sees new definitions
     Proc FindProc(string name)
     {
+        if (procs.TryGetValue(name, out var known)) return known;
         var (_, rows) = Pg(@"SELECT n.nspname, p.proname, p.proretset, format_type(p.prorettype, NULL), coalesce(p.proargnames, '{}'),
               coalesce(p.proargmodes::text[], '{}'), array(SELECT format_type(t, NULL) FROM unnest(coalesce(p.proallargtypes, p.proargtypes::oid[])) WITH ORDINALITY u(t, o) ORDER BY o),
               p.pronargdefaults
@@ -174,7 +177,7 @@ sealed partial class Session
         var r = rows[0]; var names = (string[])r[4]; var modes = (string[])r[5]; var types = (string[])r[6];
         var p = new Proc { Schema = (string)r[0], Name = (string)r[1], RetSet = (bool)r[2], RetType = (string)r[3], Defaults = Convert.ToInt32(r[7]) };
         for (int i = 0; i < types.Length; i++) p.Args.Add((i < names.Length ? names[i] : "", modes.Length > i ? modes[i][0] : 'i', types[i]));
-        return p;
+        return procs[name] = p;
     }
 
     // SqlCommandBuilder.DeriveParameters: the parameters of the PostgreSQL function, from its catalogue.

@@ -65,6 +65,7 @@ sealed partial class Session
                     w = new W(); Emit(new SqlErr(50000, "Error interno del servidor de pruebas: " + e.Message)); w.Done(0xFD, W.Error, 0, 0);
                 }
                 io.Send(Packets.Reply, w.M.ToArray());
+                if (Log) Console.Error.WriteLine($"[spid {spid}] request {type} done");
             }
         }
         catch (IOException) { }
@@ -95,6 +96,7 @@ sealed partial class Session
         try
         {
             pg = new NpgsqlConnection(PgConn); pg.Open();
+            using (var fast = new NpgsqlCommand("SET synchronous_commit = off", pg)) fast.ExecuteNonQuery();   // a stand-in: no waiting on disk
             pg.Notice += (_, e) => notices.Add(e.Notice);
             using var cmd = new NpgsqlCommand("SELECT name FROM sql_logins WHERE lower(name) = lower($1) AND password = $2", pg);
             cmd.Parameters.Add(new() { Value = user }); cmd.Parameters.Add(new() { Value = password });
