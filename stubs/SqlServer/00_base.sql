@@ -3,8 +3,8 @@
 -- CONVENTIONS for every stubs/SqlServer/*.sql file (loaded in name order by setup-db.sh; add yours as 10_*.sql, 20_*.sql...)
 -- 1. Plain PostgreSQL. Identifiers unquoted, written in the code's spelling (CREATE TABLE Ahora_Sesion (IdDoc int ...)):
 --    PostgreSQL folds them to lower case, matching is case-insensitive as with the ERP's collation, and the stand-in gives
---    result column names back as the batch text or these .sql files spell them (also element names of xml values that
---    PostgreSQL wrote in lower case, e.g. through row_to_json).
+--    result column names back as the batch text or these .sql files spell them (setup-db.sh keeps the spellings of these
+--    files in table sql_spelling). A function writing names itself (xml) uses spelled(name) or xml_r(row_to_json(t)).
 --    Types: int/smallint/bigint, boolean for bit, varchar/text for nvarchar, xml, timestamp for datetime, numeric,
 --    bytea for varbinary. `Activo = 1` on a boolean works (operators below), so does inserting 0/1 into a boolean.
 -- 2. A T-SQL stored procedure P is a PostgreSQL FUNCTION P whose parameters are named like the T-SQL ones without '@'
@@ -84,3 +84,16 @@ CREATE FUNCTION object_id(name text, type text DEFAULT NULL) RETURNS int LANGUAG
   SELECT o.object_id FROM sys.objects o
   WHERE lower(o.name) = lower(regexp_replace(regexp_replace(object_id.name, '^.*\.', ''), '[][""]', '', 'g'))
     AND (object_id.type IS NULL OR o.type = upper(object_id.type)) LIMIT 1 $$;
+
+-- spellings of the names in these .sql files (filled by setup-db.sh), and helpers for functions that write names themselves
+CREATE TABLE sql_spelling (name varchar(128) PRIMARY KEY, spelling varchar(128) NOT NULL);
+CREATE FUNCTION spelled(name text, words text DEFAULT NULL) RETURNS text LANGUAGE sql STABLE AS $$
+  SELECT coalesce((SELECT w FROM regexp_split_to_table(coalesce(words, ''), '[^A-Za-z0-9_]+') w WHERE lower(w) = lower(spelled.name) LIMIT 1),
+                  (SELECT s.spelling FROM sql_spelling s WHERE s.name = lower(spelled.name)), spelled.name) $$;
+-- xml_r(row_to_json(t) [, words]): a row as FOR XML PATH('R') writes it: <R><Column>value</Column>...</R>, NULLs left out, bit as 1/0,
+-- column names spelled as in words or in these files (RETURN_VALUE and ROW_COUNT left out)
+CREATE FUNCTION xml_r(j json, words text DEFAULT NULL) RETURNS text LANGUAGE sql STABLE AS $$
+  SELECT '<R>' || coalesce(string_agg(format('<%1$s>%2$s</%1$s>', spelled(key, words),
+      CASE json_typeof(value) WHEN 'boolean' THEN CASE WHEN value::text = 'true' THEN '1' ELSE '0' END
+        ELSE replace(replace(replace(value #>> '{}', '&', '&amp;'), '<', '&lt;'), '>', '&gt;') END), '' ORDER BY ord), '') || '</R>'
+  FROM json_each(j) WITH ORDINALITY AS e(key, value, ord) WHERE json_typeof(value) <> 'null' AND lower(key) NOT IN ('return_value', 'row_count') $$;

@@ -163,12 +163,6 @@ END $$;
 --   P: the named procedure with the parameters
 -- Answer: <API><API-Response><Name/><Order/><Status>200</Status><Data><R>..one element per column..</R>..</Data></API-Response>..</API>,
 -- or per call <Estado>ERROR</Estado><Mensaje>the database's message</Mensaje>. Parameters a procedure does not have are ignored.
-CREATE FUNCTION xml_r(j json) RETURNS text LANGUAGE sql IMMUTABLE AS $$
-  SELECT '<R>' || coalesce(string_agg(format('<%s>%s</%s>', key,
-      CASE json_typeof(value) WHEN 'boolean' THEN CASE WHEN value::text = 'true' THEN '1' ELSE '0' END
-        ELSE replace(replace(replace(value #>> '{}', '&', '&amp;'), '<', '&lt;'), '>', '&gt;') END, key), '' ORDER BY ord), '') || '</R>'
-  FROM json_each(j) WITH ORDINALITY AS e(key, value, ord) WHERE json_typeof(value) <> 'null' AND lower(key) NOT IN ('return_value', 'row_count') $$;
-
 CREATE FUNCTION RenraviaAPI_Call(proc varchar, params xml) RETURNS text LANGUAGE plpgsql AS $$
 DECLARE p record; fn text; args text; res text;
 BEGIN
@@ -177,7 +171,7 @@ BEGIN
   SELECT string_agg(format('%I => %L', lower(x.name), CASE WHEN upper(x.type) = 'OUTPUT' THEN NULL ELSE nullif(x.value, '') END), ', ') INTO args
     FROM XMLTABLE('/Parameters/Parameter' PASSING params COLUMNS name text PATH '@Name', type text PATH '@Type', value text PATH '.') x
     WHERE lower(x.name) IN (SELECT lower(a) FROM pg_proc pr, unnest(pr.proargnames) a WHERE pr.proname = fn);
-  EXECUTE format('SELECT string_agg(xml_r(row_to_json(t)), '''') FROM (SELECT * FROM %I(%s)) t', fn, coalesce(args, '')) INTO res;
+  EXECUTE format('SELECT string_agg(xml_r(row_to_json(t), $1), '''') FROM (SELECT * FROM %I(%s)) t', fn, coalesce(args, '')) INTO res USING params::text;
   RETURN res;
 END $$;
 
@@ -193,8 +187,8 @@ BEGIN
         IF NOT EXISTS (SELECT 1 FROM API_Listas L WHERE lower(L.ObjectName) = lower(c.frm)) THEN
           RAISE EXCEPTION 'Ejecución no permitida. El objeto % no está publicado en el API.', c.frm;
         END IF;
-        EXECUTE format('SELECT string_agg(xml_r(row_to_json(t)), '''') FROM (SELECT %s FROM %s %s) t', coalesce(nullif(trim(c.sel), ''), '*'), c.frm,
-          CASE WHEN trim(coalesce(c.whr, '')) <> '' THEN 'WHERE ' || c.whr ELSE '' END) INTO data;
+        EXECUTE format('SELECT string_agg(xml_r(row_to_json(t), $1), '''') FROM (SELECT %s FROM %s %s) t', coalesce(nullif(trim(c.sel), ''), '*'), c.frm,
+          CASE WHEN trim(coalesce(c.whr, '')) <> '' THEN 'WHERE ' || c.whr ELSE '' END) INTO data USING c.sel;
       ELSIF upper(c.typ) = 'O' THEN
         SELECT O.Procedimiento INTO proc FROM API_Objetos O WHERE lower(O.Objeto) = lower(c.nam) AND upper(O.Accion) = upper(c.act);
         IF proc IS NULL THEN RAISE EXCEPTION 'Ejecución no permitida. El objeto % no tiene la acción %.', c.nam, c.act; END IF;

@@ -272,7 +272,6 @@ sealed partial class Session
             if (t.Name == "decimal" && a < 0)   // numeric without typmod: the scale of its values
                 t.Scale = (byte)Math.Min(18, rows.Select(r => r[i] is decimal d ? (decimal.GetBits(d)[3] >> 16) & 0xFF : 0).DefaultIfEmpty(0).Max());
             if (pgType == "timestamptz") foreach (var r in rows) if (r[i] is DateTime d) r[i] = d.ToLocalTime();
-            if (t.Name == "xml") foreach (var r in rows) r[i] = RestoreXml(r[i]);
             cols.Add((Restore(rd.GetName(i)), t));
         }
         return (cols, rows);

@@ -40,7 +40,7 @@ sealed partial class Session
         {
             w.ReturnStatus(status);
             for (int i = 0; i < args.Count; i++)
-                if (args[i].Output) w.ReturnValue(i, args[i].Name ?? "", args[i].Type, args[i].Type.Name == "xml" ? RestoreXml(args[i].Out) : args[i].Out);
+                if (args[i].Output) w.ReturnValue(i, args[i].Name ?? "", args[i].Type, args[i].Out);
         }
         w.Done(0xFE, failed ? W.Error : (ushort)0, 0, 0);
     }

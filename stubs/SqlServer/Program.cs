@@ -11,12 +11,14 @@ if (args.Length < 2 || !int.TryParse(args[0], out int port))
 }
 // one PostgreSQL connection per client session (SqlClient pools the sessions themselves)
 Session.PgConn = new Npgsql.NpgsqlConnectionStringBuilder(args[1]) { Pooling = false }.ConnectionString;
-try { using var c = new Npgsql.NpgsqlConnection(args[1]); c.Open(); }
-catch (Exception e) { Console.Error.WriteLine("No se puede abrir PostgreSQL: " + e.Message); return 1; }
-
-// spellings of names in the stand-in database's .sql files (PostgreSQL gives them back in lower case)
-var counts = new Dictionary<string, int>();
-foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*.sql").Order()) Session.AddWords(Session.Spelling, File.ReadAllText(f), counts);
+try
+{   // and the spellings of the names in stubs/SqlServer/*.sql, kept by setup-db.sh (PostgreSQL gives names back in lower case)
+    using var c = new Npgsql.NpgsqlConnection(args[1]); c.Open();
+    using var cmd = new Npgsql.NpgsqlCommand("SELECT name, spelling FROM sql_spelling", c);
+    using var r = cmd.ExecuteReader();
+    while (r.Read()) Session.Spelling[r.GetString(0)] = r.GetString(1);
+}
+catch (Exception e) { Console.Error.WriteLine("No se puede abrir la base de datos PostgreSQL: " + e.Message); return 1; }
 
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();

@@ -26,7 +26,7 @@ sealed class LoopJump : Exception { public bool Break; }
 sealed partial class Session
 {
     public static string PgConn, ServerName = Environment.MachineName.ToUpperInvariant();
-    public static Dictionary<string, string> Spelling = new();   // lower-case name -> spelling in stubs/SqlServer/*.sql
+    public static Dictionary<string, string> Spelling = new();   // lower-case name -> spelling in stubs/SqlServer/*.sql (table sql_spelling)
     static int nextSpid = 50;
 
     readonly Packets io; readonly Stream net;
@@ -190,16 +190,7 @@ sealed partial class Session
 
     // ---------- names ----------
     static readonly Regex WordRx = new(@"[A-Za-z_][A-Za-z0-9_]*");
-    public static void AddWords(Dictionary<string, string> d, string text, Dictionary<string, int> counts = null)
-    {
-        foreach (Match m in WordRx.Matches(text))
-        {
-            string s = m.Value, k = s.ToLowerInvariant();
-            if (counts == null) { d.TryAdd(k, s); continue; }
-            counts[s] = counts.GetValueOrDefault(s) + 1;
-            if (!d.TryGetValue(k, out var cur) || counts[s] > counts[cur]) d[k] = s;
-        }
-    }
+    static void AddWords(Dictionary<string, string> d, string text) { foreach (Match m in WordRx.Matches(text)) d.TryAdd(m.Value.ToLowerInvariant(), m.Value); }
     // PostgreSQL folds names to lower case: give them back as the batch or the stand-in's .sql files spell them.
     string Restore(string name)
     {
@@ -208,6 +199,4 @@ sealed partial class Session
         string k = name.ToLowerInvariant();
         return words.TryGetValue(k, out var s) || Spelling.TryGetValue(k, out s) ? s : name;
     }
-    static readonly Regex XmlNameRx = new(@"<(/?)([a-z_][a-z0-9_]*)(?=[\s/>])");
-    string RestoreXml(object v) => v is string s ? XmlNameRx.Replace(s, m => "<" + m.Groups[1].Value + Restore(m.Groups[2].Value)) : (string)v;
 }

@@ -23,4 +23,9 @@ asroot createdb -p "$port" -O calnerel -E UTF8 -T template0 "$db" >&2
 for f in "$dir"/*.sql; do
   PGPASSWORD=calnerel psql -q -h 127.0.0.1 -p "$port" -U calnerel -d "$db" -v ON_ERROR_STOP=1 -f "$f" >&2
 done
+# spellings of the names in the .sql files (of each name the most frequent one with capitals), for the stand-in and spelled()
+grep -ohE '[A-Za-z_][A-Za-z0-9_]*' "$dir"/*.sql | awk '{ c[$0] += ($0 == tolower($0) ? 1 : 1000000) } END { for (w in c) { k = tolower(w)
+    if (!(k in b) || c[w] > c[b[k]] || (c[w] == c[b[k]] && w < b[k])) b[k] = w }
+  for (k in b) if (length(k) <= 128) print k "\t" b[k] }' |
+  PGPASSWORD=calnerel psql -q -h 127.0.0.1 -p "$port" -U calnerel -d "$db" -v ON_ERROR_STOP=1 -c "\copy sql_spelling FROM STDIN" >&2
 echo "Host=127.0.0.1;Port=$port;Database=$db;Username=calnerel;Password=calnerel"
