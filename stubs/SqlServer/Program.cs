@@ -15,8 +15,8 @@ try
 {   // and the spellings of the names in stubs/SqlServer/*.sql, kept by setup-db.sh (PostgreSQL gives names back in lower case)
     using var c = new Npgsql.NpgsqlConnection(args[1]); c.Open();
     using var cmd = new Npgsql.NpgsqlCommand("SELECT name, spelling FROM sql_spelling", c);
-    using var r = cmd.ExecuteReader();
-    while (r.Read()) Session.Spelling[r.GetString(0)] = r.GetString(1);
+    try { using var r = cmd.ExecuteReader(); while (r.Read()) Session.Spelling[r.GetString(0)] = r.GetString(1); }
+    catch (Npgsql.PostgresException e) { Console.Error.WriteLine("Sin ortografía de nombres (sql_spelling): " + e.MessageText); }
 }
 catch (Exception e) { Console.Error.WriteLine("No se puede abrir la base de datos PostgreSQL: " + e.Message); return 1; }
 
