@@ -64,10 +64,12 @@ namespace ApiObjects
             _currentUser = currentUser;
             _iconfiguration = configuration;
         }
+#pragma warning disable SYSLIB0011
         public Certificado(BinaryFormatter cert, string dd)
         {
 
         }
+#pragma warning restore SYSLIB0011
         #endregion
 
         #region Funciones
@@ -402,7 +404,6 @@ namespace ApiObjects
                                 }
                             }
 
-                            reader.NextResult();
                         }
 
                         reader.Close();
