@@ -61,7 +61,7 @@ public class CertificadosTests
 
         // Without the setting the test CA is unknown: the chain is refused
         var cliente = fixture.Factory.CreateClient();
-        cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fixture.Token("admin", "admin", "AhoraInicio", "TBAI-C1"));
+        cliente.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fixture.Token("ana", "Ana.1234", "AhoraInicio", "TBAI-C1"));
         Assert.Contains("PartialChain", await Texto(await cliente.PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
 
         // The serial is only compared when funTblTBAI_NumSerieEquipo says it is required
@@ -158,7 +158,7 @@ public class CertificadosTests
     private HttpClient Cliente(string equipo)
     {
         var client = confiable!.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fixture.Token("admin", "admin", "AhoraInicio", equipo));
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fixture.Token("ana", "Ana.1234", "AhoraInicio", equipo));
         return client;
     }
 
