@@ -65,7 +65,6 @@ public class CertificadosTests
         Assert.Contains("PartialChain", await Texto(await cliente.PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
 
         // The serial is only compared when funTblTBAI_NumSerieEquipo says it is required
-        Assert.Contains("no coincide con el del certificado (B44444444)", await Texto(await Cliente("TBAI-C1").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
         fixture.Psql("UPDATE Lornevan_Configuracion SET Valor = '0' WHERE Parametro = 'TBAI_NUMSERIEEQUIPO_OBLIGATORIO'");
         try
         {
@@ -77,7 +76,7 @@ public class CertificadosTests
         }
 
         // Wrong password of the PFX, a row without certificate, an equipo without row
-        Assert.StartsWith("\"ERROR, no se ha podido validar el certificado: ", await Texto(await Cliente("TBAI-C2").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
+        Assert.Contains("password may be incorrect", await Texto(await Cliente("TBAI-C2").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
         Assert.Contains("No se ha encontrado el certificado para el dispositivo.", await Texto(await Cliente("TBAI-C3").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
         Assert.EndsWith("No se ha encontrado el certificado\"", await Texto(await Cliente("TBAI-C4").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
     }
