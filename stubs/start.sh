@@ -1,11 +1,14 @@
 #!/usr/bin/env bash
 # Starts the back end on this machine with its stand-ins: PostgreSQL with the stand-in ERP database,
-# the SQL Server stand-in on 127.0.0.1:14330 (appsettings.json Data:Server), then the API.
+# the SQL Server stand-in on 127.0.0.1:14330 (appsettings.json Data:Server), the ABH web API stand-in on 127.0.0.1:5080
+# (the ABH_Integraciones rows), then the API.
 set -e
 cd "$(dirname "$0")/.."
 bash stubs/setup.sh
 conn=$(bash stubs/SqlServer/setup-db.sh calnerel | tail -n 1)
 dotnet build stubs/SqlServer -v q -nologo >/dev/null
+dotnet build stubs/ABH -v q -nologo >/dev/null
 dotnet run --no-build --project stubs/SqlServer -- 14330 "$conn" &
+dotnet run --no-build --project stubs/ABH -- 5080 calnerel calnerel-secret &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 dotnet run --project 001_CalneRel/src -- "$@"
