@@ -15,7 +15,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CalneRel.DataAccess;
 using ApiUtilities;
 using Microsoft.Data.SqlClient;
 

@@ -368,4 +368,60 @@ namespace ApiObjects
                 yield return abhTicketFormaPago;
         }
     }
+
+    public class ABHTicketFormaPagoResult
+    {
+        public int id;
+        public string name;
+        public int? company_id;
+        public DateTime? created_at;
+        public DateTime? updated_at;
+        public DateTime? deleted_at;
+    }
+
+    public class ABHTicketCentrosCosteResult
+    {
+        public List<ABHTicketCentroCosteResult> data;
+
+        public IEnumerator<ABHTicketCentroCosteResult> GetEnumerator()
+        {
+            foreach (var abhTicketCentroCoste in this.data)
+                yield return abhTicketCentroCoste;
+        }
+    }
+
+    public class ABHTicketCentroCosteResult
+    {
+        public int id;
+        public string code;
+        public string name;
+        public int? company_id;
+        public bool active;
+        public bool global;
+        public DateTime? created_at;
+        public DateTime? updated_at;
+        public DateTime? deleted_at;
+    }
+
+    public class ABHTicketValoresResult
+    {
+        public List<ABHTicketValorResult> data;
+
+        public IEnumerator<ABHTicketValorResult> GetEnumerator()
+        {
+            foreach (var abhTicketValor in this.data)
+                yield return abhTicketValor;
+        }
+    }
+
+    public class ABHTicketValorResult
+    {
+        public int? id;
+        public int company_id;
+        public string field;
+        public string label;
+        public string value;
+        public bool active;
+        public bool global;
+    }
 }

@@ -22,6 +22,8 @@ public partial class Program
         builder.Services.AddScoped<DatabaseContext>();
         builder.Services.AddScoped<ApiFilters.Impersonar>();
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
+        builder.Services.AddSingleton<CalneRel.Services.ABHService>();
+        builder.Services.AddHostedService(sp => ActivatorUtilities.CreateInstance<CalneRel.Services.ABHTicketService>(sp, new DatabaseContext()));
 
         builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddRequestDecompression<brDecompressionProvider>();

@@ -1,11 +1,9 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO.Compression;
@@ -26,12 +24,8 @@ using System.Threading.Tasks;
 
 namespace ApiObjects
 {
-    public class ABHTicket
+    public partial class ABHTicket
     {
-        private readonly ILogger<ApiControllers.ABHTicketController> _logger;
-        private readonly ABHService _abhService;
-        private readonly String IdAplicacion;
-
         private ABHTicketUsuariosResult GetUsuarios()
         {
             try

@@ -14,7 +14,7 @@ namespace ApiObjects
         {
             try
             {
-                CalneRel.Services.ABHToken token = _abhService.GetToken(idAplicacion: IdAplicacion);
+                CalneRel.Services.ABHToken token = _abhService.GetToken(IdAplicacion: IdAplicacion);
                 if (token.error_description != null)
                     throw new Exception(string.Format("Error obteniendo Token ABH:{0}", token.error_description));
 
@@ -79,7 +79,7 @@ namespace ApiObjects
         {
             try
             {
-                CalneRel.Services.ABHToken token = _abhService.GetToken(idAplicacion: IdAplicacion);
+                CalneRel.Services.ABHToken token = _abhService.GetToken(IdAplicacion: IdAplicacion);
                 if (token.error_description != null)
                     throw new Exception(string.Format("Error obteniendo Token ABH:{0}", token.error_description));
 

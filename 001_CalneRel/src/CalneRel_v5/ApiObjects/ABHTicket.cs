@@ -2,8 +2,6 @@ using CalneRel.Services;
 using ApiControllers;
 using ApiObjects;
 using ApiUtilities;
-using FICHAHG.Excepciones;
-using FICHAHG.Gestion;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
