@@ -22,7 +22,7 @@ public partial class ABHTicket
 
                 if (dataSetQuery == null || dataSetQuery!.Tables.Count == 0 || dataSetQuery!.Tables[0].Rows.Count == 0)
                 {
-                    return;
+                    continue;
                 }         
 
                 DataRow[] dataRowsCrear = dataSetQuery.Tables[0].Select("Operacion = 1");
