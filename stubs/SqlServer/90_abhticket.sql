@@ -1,16 +1,15 @@
--- ABH Ticket (issue 9): the integration's settings, the tables the pABHTicket procedures record into, the ERP clients and
--- projects that the Clientes/Proyectos sync procedures compare with what was synchronised, and the procedures themselves.
+-- ABH Ticket (issue 9): the integration's settings, the tables the pABHTicket procedures record into, the ERP projects, and the
+-- procedures. The Clientes/Proyectos sync procedures compare the ERP's clients (Clientes, of 10_api.sql) and projects with
+-- what was synchronised to each ABH Ticket company; every client and project goes to every company.
 
 CREATE TABLE IF NOT EXISTS ABH_Integraciones (
     IdAplicacion varchar(50) PRIMARY KEY, ClientId varchar(255), ClientSecret varchar(255), Scope varchar(255), TenantId varchar(255),
     EndPointEntorno varchar(255), EndPointLogin varchar(255), UsuarioAPI varchar(50), PasswordAPI varchar(255));
 
--- PasswordAPI: 'admin' encrypted with ApiEncryption.AESEncrypt. Tests point the end points at the ABH stand-in's port.
+-- UsuarioAPI: the ERP user ana (licensed for ABHTicket); PasswordAPI: her password encrypted with ApiEncryption.AESEncrypt.
+-- Tests point the end points at the ABH stand-in's port.
 INSERT INTO ABH_Integraciones (IdAplicacion, ClientId, ClientSecret, Scope, TenantId, EndPointEntorno, EndPointLogin, UsuarioAPI, PasswordAPI)
-VALUES ('ABHTicket', 'calnerel-ticket', 'ticket-secret', 'ticket', 'calnerel', 'http://127.0.0.1:5980', 'http://127.0.0.1:5980', 'admin', 'pDUcpw1AgKButHM5OXGmqw==');
-
-INSERT INTO Lornevan_Configuracion (Parametro, Valor, IdDelegacion)
-SELECT 'PATHFICHEROS', '/tmp/calnerel/ficheros', -1 WHERE NOT EXISTS (SELECT 1 FROM Lornevan_Configuracion WHERE Parametro = 'PATHFICHEROS');
+VALUES ('ABHTicket', 'calnerel-ticket', 'ticket-secret', 'ticket', 'calnerel', 'http://127.0.0.1:5980', 'http://127.0.0.1:5980', 'ana', 'SUyj3bujBz0eqISqdjqodQ==');
 
 CREATE TABLE ABHTicket_Empresas (
     IdTicketEmpresa int PRIMARY KEY, Nombre varchar(255), CIF varchar(50), DireccionFiscal varchar(255), CodigoPostal varchar(20), Ciudad varchar(100),
@@ -32,13 +31,11 @@ CREATE TABLE ABHTicket_CentrosCoste (
     IdTicketCentroCoste int PRIMARY KEY, Codigo varchar(50), Nombre varchar(255), IdTicketEmpresa int, Activo boolean, Global boolean,
     FechaCreacion timestamp, FechaActualizacion timestamp, FechaBorrado timestamp);
 
--- ERP clients and projects, and which ABH Ticket company each one goes to.
-CREATE TABLE Clientes (IdCliente varchar(15) PRIMARY KEY, Cliente varchar(255), IdTicketEmpresa int, Activo boolean);
-CREATE TABLE Proyectos (IdProyecto varchar(15) PRIMARY KEY, Proyecto varchar(255), IdTicketEmpresa int, Activo boolean);
+CREATE TABLE Proyectos (IdProyecto varchar(15) PRIMARY KEY, Descrip varchar(255), Activo boolean NOT NULL DEFAULT true);
 
 -- What was synchronised: one row per ERP client/project and company, with the ABH value id once it exists there.
 CREATE TABLE ABHTicket_Clientes (
-    IdCliente varchar(15), IdTicketEmpresa int, Cliente varchar(255), IdTicketCliente int, Activo boolean, Global boolean,
+    IdCliente int, IdTicketEmpresa int, Cliente varchar(255), IdTicketCliente int, Activo boolean, Global boolean,
     FechaSincronizacion timestamp, Mensaje text, PRIMARY KEY (IdCliente, IdTicketEmpresa));
 CREATE TABLE ABHTicket_Proyectos (
     IdProyecto varchar(15), IdTicketEmpresa int, Proyecto varchar(255), IdTicketProyecto int, Activo boolean, Global boolean,
@@ -52,19 +49,24 @@ CREATE TABLE ABHTicket_Gastos (
     Mensaje text, IdTicketProyecto int, IdTicketCliente int, Facturable boolean);
 
 -- The ERP side of an expense: the expense itself, its document (the ticket's image) and, for invoices, the supplier invoice.
-CREATE TABLE ABHTicket_ERPGastos (IdGasto serial PRIMARY KEY, IdTicketGasto varchar(50) UNIQUE, Fecha timestamp, Importe numeric(18,4), Moneda varchar(10), Descrip varchar(255), IdCliente varchar(15), IdProyecto varchar(15));
+CREATE TABLE ABHTicket_ERPGastos (IdGasto serial PRIMARY KEY, IdTicketGasto varchar(50) UNIQUE, Fecha timestamp, Importe numeric(18,4), Moneda varchar(10), Descrip varchar(255), IdCliente int, IdProyecto varchar(15));
 CREATE TABLE ABHTicket_Documentos (IdTicketGasto varchar(50) PRIMARY KEY, PathFichero varchar(500), Documento varchar(255));
 CREATE TABLE ABHTicket_ERPFacturas (IdFactura serial PRIMARY KEY, IdTicketGasto varchar(50) UNIQUE, CIF varchar(50), Proveedor varchar(255), NumFactura varchar(100), Fecha timestamp, Importe numeric(18,4));
 
--- Example ERP rows: against the ABH stand-in's example values they call for every operation (1 create, 2 disable, 3 activate, 4 update, 5 delete).
-INSERT INTO Clientes VALUES ('C001', 'Talleres Ibarra S.L.', 10, true), ('C002', 'Frutas Olano', 10, false), ('C003', 'Construcciones Arana', 10, true), ('C004', 'Bodegas Lezama', 11, true);
+-- Example rows: against the ABH stand-in's example values they call for every operation (1 create, 2 disable, 3 activate,
+-- 4 update, 5 delete): company 10 has synchronised clients 9001-9003 and 9005, of which 9003 was renamed, 9001 made inactive
+-- and 9005 deleted since; company 11 has nothing yet, except project P002, inactive there.
+INSERT INTO Clientes (IdCliente, Nombre, CIF, Activo) VALUES (9001, 'Frutas Olano', 'B20000901', false), (9002, 'Bodegas Lezama', 'B01000902', true),
+    (9003, 'Talleres Uribe S.L.', 'B48000903', true);
 INSERT INTO ABHTicket_Clientes VALUES
-    ('C001', 10, 'Talleres Ibarra', 501, true, true, '2026-11-01', NULL),
-    ('C002', 10, 'Frutas Olano', 502, true, true, '2026-11-01', NULL),
-    ('C005', 11, 'Muebles Goñi', 503, true, true, '2026-11-01', NULL);
-INSERT INTO Proyectos VALUES ('P001', 'Nave Zorrotza', 10, true), ('P002', 'Reforma oficinas', 11, true), ('P003', 'Almacén Dos Hermanas', 11, true);
+    (9003, 10, 'Talleres Uribe', 501, true, true, '2026-11-01', NULL),
+    (9001, 10, 'Frutas Olano', 502, true, true, '2026-11-01', NULL),
+    (9002, 10, 'Bodegas Lezama', 504, true, true, '2026-11-01', NULL),
+    (9005, 10, 'Muebles Goñi', 503, true, true, '2026-11-01', NULL);
+INSERT INTO Proyectos VALUES ('P001', 'Nave Zorrotza', true), ('P002', 'Reforma oficinas', true);
 INSERT INTO ABHTicket_Proyectos VALUES
     ('P001', 10, 'Nave Zorrotza', 601, true, true, '2026-11-01', NULL),
+    ('P002', 10, 'Reforma oficinas', 603, true, true, '2026-11-01', NULL),
     ('P002', 11, 'Reforma oficinas', 602, false, true, '2026-11-01', NULL);
 
 CREATE FUNCTION pABHTicket_Empresa(IdTicketEmpresa int, Nombre varchar, CIF varchar, DireccionFiscal varchar, CodigoPostal varchar, Ciudad varchar,
@@ -110,41 +112,37 @@ $$ LANGUAGE sql;
 CREATE TYPE ABHTicket_ClientesSyncFila AS (Operacion int, IdTicketEmpresa int, IdTicketCliente int, Label varchar, Value varchar, Global boolean, Activo boolean);
 CREATE FUNCTION pABHTicket_ClientesSync(IdTicketEmpresa int) RETURNS SETOF ABHTicket_ClientesSyncFila AS $$
     SELECT CASE WHEN t.IdTicketCliente IS NULL THEN 1 WHEN NOT c.Activo AND t.Activo THEN 2 WHEN c.Activo AND NOT t.Activo THEN 3 ELSE 4 END,
-           c.IdTicketEmpresa, t.IdTicketCliente, c.Cliente, c.IdCliente, COALESCE(t.Global, true), c.Activo
-    FROM Clientes c LEFT JOIN ABHTicket_Clientes t ON t.IdCliente = c.IdCliente AND t.IdTicketEmpresa = c.IdTicketEmpresa
-    WHERE c.IdTicketEmpresa = $1
-      AND ((t.IdTicketCliente IS NULL AND c.Activo) OR (t.IdTicketCliente IS NOT NULL AND (c.Activo <> t.Activo OR c.Cliente <> t.Cliente)))
+           $1, t.IdTicketCliente, c.Nombre, c.IdCliente::varchar, COALESCE(t.Global, true), c.Activo
+    FROM Clientes c LEFT JOIN ABHTicket_Clientes t ON t.IdCliente = c.IdCliente AND t.IdTicketEmpresa = $1
+    WHERE (t.IdTicketCliente IS NULL AND c.Activo) OR (t.IdTicketCliente IS NOT NULL AND (c.Activo <> t.Activo OR c.Nombre <> t.Cliente))
     UNION ALL
-    SELECT 5, t.IdTicketEmpresa, t.IdTicketCliente, t.Cliente, t.IdCliente, t.Global, t.Activo
+    SELECT 5, t.IdTicketEmpresa, t.IdTicketCliente, t.Cliente, t.IdCliente::varchar, t.Global, t.Activo
     FROM ABHTicket_Clientes t
-    WHERE t.IdTicketEmpresa = $1 AND t.IdTicketCliente IS NOT NULL
-      AND NOT EXISTS (SELECT 1 FROM Clientes c WHERE c.IdCliente = t.IdCliente AND c.IdTicketEmpresa = t.IdTicketEmpresa);
+    WHERE t.IdTicketEmpresa = $1 AND t.IdTicketCliente IS NOT NULL AND NOT EXISTS (SELECT 1 FROM Clientes c WHERE c.IdCliente = t.IdCliente);
 $$ LANGUAGE sql;
 
 CREATE TYPE ABHTicket_ProyectosSyncFila AS (Operacion int, IdTicketEmpresa int, IdTicketProyecto int, Label varchar, Value varchar, Global boolean, Activo boolean);
 CREATE FUNCTION pABHTicket_ProyectosSync(IdTicketEmpresa int) RETURNS SETOF ABHTicket_ProyectosSyncFila AS $$
     SELECT CASE WHEN t.IdTicketProyecto IS NULL THEN 1 WHEN NOT p.Activo AND t.Activo THEN 2 WHEN p.Activo AND NOT t.Activo THEN 3 ELSE 4 END,
-           p.IdTicketEmpresa, t.IdTicketProyecto, p.Proyecto, p.IdProyecto, COALESCE(t.Global, true), p.Activo
-    FROM Proyectos p LEFT JOIN ABHTicket_Proyectos t ON t.IdProyecto = p.IdProyecto AND t.IdTicketEmpresa = p.IdTicketEmpresa
-    WHERE p.IdTicketEmpresa = $1
-      AND ((t.IdTicketProyecto IS NULL AND p.Activo) OR (t.IdTicketProyecto IS NOT NULL AND (p.Activo <> t.Activo OR p.Proyecto <> t.Proyecto)))
+           $1, t.IdTicketProyecto, p.Descrip, p.IdProyecto, COALESCE(t.Global, true), p.Activo
+    FROM Proyectos p LEFT JOIN ABHTicket_Proyectos t ON t.IdProyecto = p.IdProyecto AND t.IdTicketEmpresa = $1
+    WHERE (t.IdTicketProyecto IS NULL AND p.Activo) OR (t.IdTicketProyecto IS NOT NULL AND (p.Activo <> t.Activo OR p.Descrip <> t.Proyecto))
     UNION ALL
     SELECT 5, t.IdTicketEmpresa, t.IdTicketProyecto, t.Proyecto, t.IdProyecto, t.Global, t.Activo
     FROM ABHTicket_Proyectos t
-    WHERE t.IdTicketEmpresa = $1 AND t.IdTicketProyecto IS NOT NULL
-      AND NOT EXISTS (SELECT 1 FROM Proyectos p WHERE p.IdProyecto = t.IdProyecto AND p.IdTicketEmpresa = t.IdTicketEmpresa);
+    WHERE t.IdTicketEmpresa = $1 AND t.IdTicketProyecto IS NOT NULL AND NOT EXISTS (SELECT 1 FROM Proyectos p WHERE p.IdProyecto = t.IdProyecto);
 $$ LANGUAGE sql;
 
 -- Crear/Actualizar record the value as ABH answered it; when the call failed (Mensaje given) only the message is kept,
 -- so the next synchronisation calls for the operation again.
-CREATE FUNCTION pABHTicket_ClienteCrear(IdCliente varchar, IdTicketEmpresa int, Cliente varchar, IdTicketCliente int, Activo boolean, Global boolean,
+CREATE FUNCTION pABHTicket_ClienteCrear(IdCliente int, IdTicketEmpresa int, Cliente varchar, IdTicketCliente int, Activo boolean, Global boolean,
     FechaSincronizacion timestamp, Mensaje varchar)
 RETURNS void AS $$
     INSERT INTO ABHTicket_Clientes VALUES ($1, $2, $3, $4, $5, $6, $7, NULLIF($8, ''))
     ON CONFLICT (IdCliente, IdTicketEmpresa) DO UPDATE SET Cliente = $3, IdTicketCliente = $4, Activo = $5, Global = $6, FechaSincronizacion = $7, Mensaje = NULLIF($8, '');
 $$ LANGUAGE sql;
 
-CREATE FUNCTION pABHTicket_ClienteActualizar(IdCliente varchar, IdTicketEmpresa int, Cliente varchar, IdTicketCliente int, Activo boolean, Global boolean,
+CREATE FUNCTION pABHTicket_ClienteActualizar(IdCliente int, IdTicketEmpresa int, Cliente varchar, IdTicketCliente int, Activo boolean, Global boolean,
     FechaSincronizacion timestamp, Mensaje varchar)
 RETURNS void AS $$
     UPDATE ABHTicket_Clientes t SET Cliente = $3, Activo = $5, Global = $6, FechaSincronizacion = $7, Mensaje = NULL
