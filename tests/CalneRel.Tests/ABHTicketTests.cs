@@ -29,7 +29,7 @@ public class ABHTicketTests : IClassFixture<ABHTicketStub>
     {
         _fixture = fixture;
         _stub = stub;
-        _client = fixture.Client();
+        _client = fixture.Client("ana", "Ana.1234");
         fixture.Psql($"UPDATE ABH_Integraciones SET EndPointEntorno = 'http://127.0.0.1:{stub.Port}', EndPointLogin = 'http://127.0.0.1:{stub.Port}' WHERE IdAplicacion = 'ABHTicket'");
     }
 
@@ -236,24 +236,29 @@ public class ABHTicketTests : IClassFixture<ABHTicketStub>
     {
         _fixture.Psql("DELETE FROM ABHTicket_Empresas; DELETE FROM ABHTicket_ERPGastos; DELETE FROM ABHTicket_Gastos");
         Environment.SetEnvironmentVariable("ABHTicket__MinutesCheckTicket", "1");
-        using var app = _fixture.Factory.WithWebHostBuilder(_ => { });
+        // A second start of the app, with the service on: its first round starts at once.
+        var app = _fixture.Factory.WithWebHostBuilder(_ => { });
         try
         {
             app.CreateClient().Dispose();
+            Environment.SetEnvironmentVariable("ABHTicket__MinutesCheckTicket", null);
+
+            // One round: logs in as UsuarioAPI, synchronises (companies...), fetches the confirmed expenses of the last 30 days, logs out.
+            string seen = "";
+            for (var reloj = Stopwatch.StartNew(); reloj.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(500))
+            {
+                seen = _fixture.Psql("SELECT (SELECT count(*) FROM ABHTicket_Empresas) || '|' || coalesce((SELECT string_agg(IdTicketGasto, ',' ORDER BY IdTicketGasto) FROM ABHTicket_ERPGastos), '') || '|' || " +
+                    "(SELECT count(*) FROM Ahora_Sesion WHERE IdAplic = 'ABHTicket')");
+                if (seen == "2|exp-1001,exp-1002|0") break;
+            }
+            Assert.Equal("2|exp-1001,exp-1002|0", seen);
         }
         finally
         {
             Environment.SetEnvironmentVariable("ABHTicket__MinutesCheckTicket", null);
+            app.Dispose();
+            ApiObjects.RenraviaServiceLocator.Current = _fixture.Factory.Services;
         }
-
-        // One round: logs in as UsuarioAPI, synchronises (companies...), fetches the confirmed expenses of the last 30 days, logs out.
-        string seen = "";
-        for (var reloj = Stopwatch.StartNew(); reloj.Elapsed < TimeSpan.FromSeconds(60); await Task.Delay(500))
-        {
-            seen = _fixture.Psql("SELECT (SELECT count(*) FROM ABHTicket_Empresas) || '|' || coalesce((SELECT string_agg(IdTicketGasto, ',' ORDER BY IdTicketGasto) FROM ABHTicket_ERPGastos), '')");
-            if (seen == "2|exp-1001,exp-1002") break;
-        }
-        Assert.Equal("2|exp-1001,exp-1002", seen);
     }
 
     // Rules and error paths
