@@ -1,6 +1,7 @@
 // Stand-in for the ABH Ticket web API ({EndPointEntorno}/{TenantId}/api/v1/Ticket/...): expenses and their images,
 // users, companies per user, categories, payment methods, cost centres, and values per field (client, project),
 // on in-memory data loaded from ticket-data.json beside this file. Errors answer {title, errors}, as the callers read them.
+#nullable enable
 using System.Text.Json.Nodes;
 
 static class TicketApi

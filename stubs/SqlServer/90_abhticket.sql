@@ -2,10 +2,6 @@
 -- procedures. The Clientes/Proyectos sync procedures compare the ERP's clients (Clientes, of 10_api.sql) and projects with
 -- what was synchronised to each ABH Ticket company; every client and project goes to every company.
 
-CREATE TABLE IF NOT EXISTS ABH_Integraciones (
-    IdAplicacion varchar(50) PRIMARY KEY, ClientId varchar(255), ClientSecret varchar(255), Scope varchar(255), TenantId varchar(255),
-    EndPointEntorno varchar(255), EndPointLogin varchar(255), UsuarioAPI varchar(50), PasswordAPI varchar(255));
-
 -- UsuarioAPI: the ERP user ana (licensed for ABHTicket); PasswordAPI: her password encrypted with ApiEncryption.AESEncrypt.
 -- Tests point the end points at the ABH stand-in's port.
 INSERT INTO ABH_Integraciones (IdAplicacion, ClientId, ClientSecret, Scope, TenantId, EndPointEntorno, EndPointLogin, UsuarioAPI, PasswordAPI)

@@ -24,6 +24,7 @@ public partial class Program
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
         builder.Services.AddSingleton<CalneRel.Services.ABHService>();
         builder.Services.AddHostedService(sp => ActivatorUtilities.CreateInstance<CalneRel.Services.ABHTicketService>(sp, new DatabaseContext()));
+        builder.Services.AddHostedService<CalneRel.Services.ABHSignService>();
 
         builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddRequestDecompression<brDecompressionProvider>();
