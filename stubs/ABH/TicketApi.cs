@@ -25,7 +25,7 @@ static class TicketApi
                     (string.IsNullOrEmpty(status) || (int)e!["status_id"]! == int.Parse(status)) &&
                     (date_min == null || DateTime.Parse((string)e!["date"]!) >= date_min) &&
                     (date_max == null || DateTime.Parse((string)e!["date"]!) <= date_max));
-                return Results.Json(new JsonObject { ["data"] = new JsonArray(found.Select(e => e!.DeepClone()).ToArray()) });
+                return Data(found);
             }
         });
         api.MapGet("/GetExpense/{id}", (string id) => One(data, "expenses", e => (string)e["id"]! == id, "id", $"Expense {id} not found."));
@@ -43,7 +43,7 @@ static class TicketApi
             JsonArray? ids = data["user_companies"]![userId]?.AsArray();
             if (ids == null) return Error(404, $"User {userId} not found.", "userId", userId);
             var companies = data["companies"]!.AsArray().Where(c => ids.Any(i => (int)i! == (int)c!["id"]!));
-            return Results.Json(new JsonObject { ["data"] = new JsonArray(companies.Select(c => c!.DeepClone()).ToArray()) });
+            return Data(companies);
         });
         api.MapGet("/GetCategories", () => All(data, "categories"));
         api.MapGet("/GetPaymentMethods", () => All(data, "payment_methods"));
@@ -52,7 +52,7 @@ static class TicketApi
         api.MapGet("/GetValues/{fieldId}", (string fieldId) =>
         {
             if (!Field(data, fieldId)) return Error(404, $"Field {fieldId} not found.", "fieldId", fieldId);
-            lock (data) return Results.Json(new JsonObject { ["data"] = new JsonArray(values.Where(v => (string)v!["field"]! == fieldId).Select(v => v!.DeepClone()).ToArray()) });
+            lock (data) return Data(values.Where(v => (string)v!["field"]! == fieldId));
         });
         api.MapGet("/GetValue/{companyId}/{fieldId}/{id}", (string companyId, string fieldId, string id) =>
             WithValue(data, companyId, fieldId, id, v => v));
@@ -93,9 +93,12 @@ static class TicketApi
             WithValue(data, companyId, fieldId, id, v => { values.Remove(v); return null; }));
     }
 
+    static IResult Data(IEnumerable<JsonNode?> items) =>
+        Results.Json(new JsonObject { ["data"] = new JsonArray(items.Select(i => i!.DeepClone()).ToArray()) });
+
     static IResult All(JsonObject data, string list)
     {
-        lock (data) return Results.Json(new JsonObject { ["data"] = data[list]!.DeepClone() });
+        lock (data) return Data(data[list]!.AsArray());
     }
 
     static IResult One(JsonObject data, string list, Func<JsonNode, bool> match, string field, string notFound)
