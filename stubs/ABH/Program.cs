@@ -51,6 +51,7 @@ app.Use(async (context, next) =>
 });
 
 SignApi.Map(app);
+TicketApi.Map(app);
 
 app.Start();
 Console.WriteLine($"listening on {port}");
