@@ -1,4 +1,3 @@
-using APIEntidades;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -363,7 +362,7 @@ namespace ApiObjects
                                     "FROM ServicioEnvioImpresion S INNER JOIN ServicioEnvioEstado E ON E.IdEstado = S.IdEstado " +
                                     "WHERE S.IdImpresion = {0}", p.IdImpresion.ToString());
 
-                oEstado = p.conn.GetDataSet(sqlConsultaEstado, CommandType.Text);
+                oEstado = p.conn.GetDataSet(sqlConsultaEstado, CommandType.Text, null, null);
                 dtEstado = oEstado.Tables[0];
 
                 foreach (DataRow drEstado in dtEstado.Rows)
@@ -401,7 +400,7 @@ namespace ApiObjects
                 if (string.IsNullOrWhiteSpace(pParms.Informe))
                 {
                     //El listado no se ha enviado. Buscamos el que tiene el Listado por defecto
-                    if (string.IsNullOrWhiteSpace(this.Objeto))
+                    if (string.IsNullOrWhiteSpace(pParms.Objeto))
                     {
                         throw new Exception("No se ha establecido el tipo de documento a imprimir.");
                     }
@@ -409,7 +408,7 @@ namespace ApiObjects
                     //Buscamos listado en el Lornevan_Listados
                     oConn = new Connection("API", _dbOptions);
                     object oResult = oConn.GetValue(
-                          string.Format("SELECT TOP 1 Listado FROM LORNEVAN_Listados WHERE Objeto = '{0}' AND Activo = 1 ORDER BY Orden", this.Objeto.Replace("'", "''")));
+                          string.Format("SELECT TOP 1 Listado FROM LORNEVAN_Listados WHERE Objeto = '{0}' AND Activo = 1 ORDER BY Orden", pParms.Objeto.Replace("'", "''")));
 
                     return oResult == null ? "" : oResult.ToString();
                 }
@@ -542,6 +541,16 @@ namespace ApiObjects
         public JSONCrystalReportAction Accion { get; set; }
 
         public JSONCrystalReportDocument ReportDocument { get; set; }
+    }
+
+    /// <summary>
+    /// Acción que se pide al servicio de impresión (viaja como número)
+    /// </summary>
+    public enum JSONCrystalReportAction
+    {
+        CRImprimir,
+        CRExportar,
+        CRObtenerDatos
     }
 
     public class JSONCrystalReportDocument

@@ -23,7 +23,7 @@ public partial class Program
         builder.Services.AddScoped<ApiFilters.Impersonar>();
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
 
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson();
         builder.Services.AddRequestDecompression<brDecompressionProvider>();
 
         builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
