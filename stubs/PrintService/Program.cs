@@ -27,14 +27,19 @@ _ = WorkQueue();
 Console.WriteLine($"listening on pipes '{printPipe}' and '{EFacturaPipe}'");
 await Task.Delay(Timeout.Infinite);
 
+// One client at a time, in the order they came; the next instance is open before the current one closes, so that the
+// pipe keeps taking connections meanwhile.
 async Task Serve(string name, Action<Stream> handle)
 {
+    var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
     while (true)
     {
-        using var pipe = new NamedPipeServerStream(name);
         await pipe.WaitForConnectionAsync();
+        var next = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
         try { handle(pipe); }
         catch (Exception e) { Console.Error.WriteLine($"{name}: {e.Message}"); }
+        pipe.Dispose();
+        pipe = next;
     }
 }
 

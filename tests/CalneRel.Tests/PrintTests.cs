@@ -21,7 +21,11 @@ public class PrintService : IDisposable
         api.Psql($"UPDATE Lornevan_Configuracion SET Valor = '{Folder}' WHERE Parametro = 'PATHFICHEROS'");
     }
 
-    public void Dispose() => _process?.Kill(true);
+    public void Dispose()
+    {
+        _process?.Kill(true);
+        Directory.Delete(Folder, true);
+    }
 }
 
 /// <summary>Printing and e-invoicing, through the print service stand-in and the SQL Server stand-in.</summary>
