@@ -101,6 +101,8 @@ public class ApiFixture : IDisposable
     {
         Factory.Dispose();
         _sqlServer.Kill(true);
+        _sqlServer.WaitForExit();
+        Run("runuser", $"-u postgres -- dropdb --if-exists --force {Database}");
     }
 
     private static string FindRoot()
