@@ -92,7 +92,13 @@ sealed partial class Session
                         contextInfo = v is byte[] b ? b.Take(4).Aggregate(0, (a, x) => (a << 8) | x) : Convert.ToInt32(v, CultureInfo.InvariantCulture); SyncPg();
                     }
                     else if (c is GeneralSetCommand { CommandType: GeneralSetCommandType.Language } lg)
-                        Emit(new SqlErr(5703, $"Se cambió la configuración de idioma a {SqlType.Text(Eval(lg.Parameter).V)}.", 0, 1, "", line));
+                    {   // Spanish (as the ERP's server speaks) reads dates day first
+                        string lang = SqlType.Text(Eval(lg.Parameter).V) ?? "";
+                        DateOrder(lang.StartsWith("espa", StringComparison.OrdinalIgnoreCase) || lang.StartsWith("spanish", StringComparison.OrdinalIgnoreCase) ? "DMY" : "MDY");
+                        Emit(new SqlErr(5703, $"Se cambió la configuración de idioma a {lang}.", 0, 1, "", line));
+                    }
+                    else if (c is GeneralSetCommand { CommandType: GeneralSetCommandType.DateFormat } df)
+                        DateOrder((SqlType.Text(Eval(df.Parameter).V) ?? "mdy").ToUpperInvariant() switch { "DMY" or "DYM" => "DMY", "YMD" or "YDM" => "YMD", _ => "MDY" });
                 break;
             case PredicateSetStatement ps: if ((ps.Options & SetOptions.NoCount) != 0) noCount = ps.IsOn; break;
             case SetTransactionIsolationLevelStatement or SetOnOffStatement or SetRowCountStatement or SetStatisticsStatement or SetErrorLevelStatement: break;
@@ -107,6 +113,8 @@ sealed partial class Session
             default: throw new NotSupportedException($"Instrucción no admitida por el servidor de pruebas: {st.GetType().Name}.");
         }
     }
+
+    void DateOrder(string order) => Pg($"SET datestyle = 'ISO, {order}'", new());
 
     void TryCatch(TryCatchStatement t)
     {
@@ -175,6 +183,7 @@ sealed partial class Session
             case null: case NullLiteral: return (null, null);
             case IntegerLiteral i: return long.TryParse(i.Value, out var l) && l is >= int.MinValue and <= int.MaxValue ? ((int)l, SqlType.Int) : (decimal.Parse(i.Value, CultureInfo.InvariantCulture), new SqlType("decimal", 0, 38, 0));
             case StringLiteral s: return (s.Value, SqlType.NVarMax);
+            case IdentifierLiteral il: return (il.Value, SqlType.NVarMax);
             case NumericLiteral n: return (decimal.Parse(n.Value, CultureInfo.InvariantCulture), new SqlType("decimal", 0, 38, 10));
             case VariableReference v: { var x = GetVar(v.Name); return (x.Value, x.Type); }
             case ParenthesisExpression p: return Eval(p.Expression);
@@ -200,6 +209,7 @@ sealed partial class Session
         "@@ERROR" => (lastError, SqlType.Int), "@@TRANCOUNT" => (tx != null ? 1 : 0, SqlType.Int), "@@NESTLEVEL" => (depth, SqlType.Int),
         "@@VERSION" => ("Microsoft SQL Server 2022 (servidor de pruebas sobre PostgreSQL)", SqlType.NVarMax), "@@LANGUAGE" => ("Español", SqlType.NVarMax),
         "@@DATEFIRST" => (1, SqlType.Int), "@@FETCH_STATUS" => (-1, SqlType.Int),
+        "@@IDENTITY" => (Pg("SELECT scope_identity()", new()).Rows[0][0], new SqlType("decimal", 0, 38, 0)),
         "ERROR_MESSAGE" => (caught?.Message, SqlType.NVarMax), "ERROR_NUMBER" => (caught?.Number, SqlType.Int), "ERROR_STATE" => (caught?.State, SqlType.Int),
         "ERROR_SEVERITY" => (caught?.Class, SqlType.Int), "ERROR_LINE" => (caught?.Line, SqlType.Int), "ERROR_PROCEDURE" => (caught?.Proc, SqlType.NVarMax),
         _ => throw new SqlErr(137, $"Debe declarar la variable escalar \"{name}\".", 15, 2, "", line)
@@ -252,16 +262,17 @@ sealed partial class Session
     {
         var cols = new List<(string, SqlType)>(); var rows = new List<object[]>();
         if (rd.FieldCount == 0) return (cols, rows);
-        var schema = rd.GetColumnSchema();
         while (rd.Read()) { var r = new object[rd.FieldCount]; for (int i = 0; i < r.Length; i++) r[i] = rd.IsDBNull(i) ? null : rd.GetValue(i); rows.Add(r); }
-        for (int i = 0; i < schema.Count; i++)
-        {
-            var c = schema[i]; var t = FromPg(c.PostgresType?.InternalName ?? c.DataTypeName, c.ColumnSize ?? -1, c.NumericPrecision ?? 0, c.NumericScale ?? -1);
-            if (t.Name == "decimal" && c.NumericPrecision == null)   // numeric without typmod: scale of its values
+        for (int i = 0; i < rd.FieldCount; i++)
+        {   // "character varying(50)", "numeric(10, 2)", "integer"...
+            var m = Regex.Match(rd.GetDataTypeName(i), @"^([^(\[]+)(?:\((\d+)(?:,\s*(\d+))?\))?");
+            string pgType = rd.GetPostgresType(i).InternalName;
+            int a = m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : -1;
+            var t = FromPg(pgType, a, pgType == "numeric" ? Math.Max(a, 0) : 0, m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : -1);
+            if (t.Name == "decimal" && a < 0)   // numeric without typmod: the scale of its values
                 t.Scale = (byte)Math.Min(18, rows.Select(r => r[i] is decimal d ? (decimal.GetBits(d)[3] >> 16) & 0xFF : 0).DefaultIfEmpty(0).Max());
-            if (c.PostgresType?.InternalName == "timestamptz") foreach (var r in rows) if (r[i] is DateTime d) r[i] = d.ToLocalTime();
-            if (t.Name == "xml") foreach (var r in rows) r[i] = RestoreXml(r[i]);
-            cols.Add((Restore(c.ColumnName), t));
+            if (pgType == "timestamptz") foreach (var r in rows) if (r[i] is DateTime d) r[i] = d.ToLocalTime();
+            cols.Add((Restore(rd.GetName(i)), t));
         }
         return (cols, rows);
     }
@@ -305,6 +316,9 @@ sealed partial class Session
         }
         var fx = (s.QueryExpression as QuerySpecification)?.ForClause as XmlForClause;
         var (cols, data) = Query(s, "", fx != null);
+        if (s.QueryExpression is QuerySpecification qs && qs.SelectElements.Count == cols.Count)   // an expression without alias has no name
+            for (int i = 0; i < cols.Count; i++)
+                if (qs.SelectElements[i] is SelectScalarExpression { ColumnName: null } e && e.Expression is not ColumnReferenceExpression) cols[i] = ("", cols[i].Type);
         if (fx != null) (cols, data) = ForXml(fx, cols, data);
         SendRows(cols, data);
     }

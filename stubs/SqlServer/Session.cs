@@ -26,7 +26,7 @@ sealed class LoopJump : Exception { public bool Break; }
 sealed partial class Session
 {
     public static string PgConn, ServerName = Environment.MachineName.ToUpperInvariant();
-    public static Dictionary<string, string> Spelling = new();   // lower-case name -> spelling in stubs/SqlServer/*.sql
+    public static Dictionary<string, string> Spelling = new();   // lower-case name -> spelling in stubs/SqlServer/*.sql (table sql_spelling)
     static int nextSpid = 50;
 
     readonly Packets io; readonly Stream net;
@@ -65,6 +65,7 @@ sealed partial class Session
                     w = new W(); Emit(new SqlErr(50000, "Error interno del servidor de pruebas: " + e.Message)); w.Done(0xFD, W.Error, 0, 0);
                 }
                 io.Send(Packets.Reply, w.M.ToArray());
+                if (Log) Console.Error.WriteLine($"[spid {spid}] request {type} done");
             }
         }
         catch (IOException) { }
@@ -95,12 +96,18 @@ sealed partial class Session
         try
         {
             pg = new NpgsqlConnection(PgConn); pg.Open();
+            using (var fast = new NpgsqlCommand("SET synchronous_commit = off", pg)) fast.ExecuteNonQuery();   // a stand-in: no waiting on disk
             pg.Notice += (_, e) => notices.Add(e.Notice);
             using var cmd = new NpgsqlCommand("SELECT name FROM sql_logins WHERE lower(name) = lower($1) AND password = $2", pg);
             cmd.Parameters.Add(new() { Value = user }); cmd.Parameters.Add(new() { Value = password });
             login = cmd.ExecuteScalar() as string;
         }
-        catch (Exception e) { Console.Error.WriteLine(e.Message); login = null; }
+        catch (Exception e)
+        {   // the stand-in's own database is out of reach
+            Console.Error.WriteLine(e.Message);
+            w.Message(true, 4060, 1, 11, $"No se puede abrir la base de datos \"{db}\" solicitada por el inicio de sesión (PostgreSQL: {e.Message}).", ServerName, "", 1);
+            w.Done(0xFD, W.Error, 0, 0); io.Send(Packets.Reply, w.M.ToArray()); return false;
+        }
         if (login == null)
         {
             w.Message(true, 18456, 1, 14, $"Login failed for user '{user}'.", ServerName, "", 1); w.Done(0xFD, W.Error, 0, 0);
@@ -120,7 +127,7 @@ sealed partial class Session
     {   // the pooled connection is handed on: forget EXECUTE AS, CONTEXT_INFO and SET options
         execAs.Clear(); contextInfo = null; noCount = false;
         if (tx != null) { tx.Rollback(); tx = null; }
-        SyncPg();
+        SyncPg(); DateOrder("MDY");
     }
 
     void SyncPg()
@@ -183,17 +190,7 @@ sealed partial class Session
 
     // ---------- names ----------
     static readonly Regex WordRx = new(@"[A-Za-z_][A-Za-z0-9_]*");
-    public static void AddWords(Dictionary<string, string> d, string text, Dictionary<string, int> counts = null)
-    {
-        foreach (Match m in WordRx.Matches(text))
-        {
-            string s = m.Value, k = s.ToLowerInvariant();
-            if (s == k) continue;
-            if (counts == null) { d.TryAdd(k, s); continue; }
-            counts[s] = counts.GetValueOrDefault(s) + 1;
-            if (!d.TryGetValue(k, out var cur) || counts[s] > counts[cur]) d[k] = s;
-        }
-    }
+    static void AddWords(Dictionary<string, string> d, string text) { foreach (Match m in WordRx.Matches(text)) d.TryAdd(m.Value.ToLowerInvariant(), m.Value); }
     // PostgreSQL folds names to lower case: give them back as the batch or the stand-in's .sql files spell them.
     string Restore(string name)
     {
@@ -202,6 +199,4 @@ sealed partial class Session
         string k = name.ToLowerInvariant();
         return words.TryGetValue(k, out var s) || Spelling.TryGetValue(k, out s) ? s : name;
     }
-    static readonly Regex XmlNameRx = new(@"<(/?)([a-z_][a-z0-9_]*)(?=[\s/>])");
-    string RestoreXml(object v) => v is string s ? XmlNameRx.Replace(s, m => "<" + m.Groups[1].Value + Restore(m.Groups[2].Value)) : (string)v;
 }

@@ -43,7 +43,7 @@ public class ApiFixture : IDisposable
     }
 
     /// <summary>A client whose requests carry a token minted as the controllers mint theirs, for a session opened by User.Login.</summary>
-    public HttpClient Client(string user = "admin", string password = "admin", string app = "AhoraInicio", string equipo = "TEST")
+    public HttpClient Client(string user = "ana", string password = "Ana.1234", string app = "AhoraInicio", string equipo = "TEST")
     {
         var client = Factory.CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(user, password, app, equipo));
@@ -58,7 +58,7 @@ public class ApiFixture : IDisposable
         {
             new Claim("User", u.UserName), new Claim("ApplicationId", u.ApplicationID), new Claim("Equipo", u.Equipo),
             new Claim("IdEmpleado", u.IdEmpleado.ToString()), new Claim("IdDocSesion", u.IdDocSesion.ToString()),
-        }.Concat(extra);
+        }.Where(c => extra.All(e => e.Type != c.Type)).Concat(extra);
         var config = (IConfiguration)Factory.Services.GetService(typeof(IConfiguration))!;
         var jwt = new JwtSecurityToken(config["hosturl"], config["ApiAuth:Audience"], claims, DateTime.UtcNow, DateTime.UtcNow.AddHours(1),
             new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes("REPLACE_WITH_JWT_SIGNING_KEY_32B")), SecurityAlgorithms.HmacSha256));
@@ -103,6 +103,8 @@ public class ApiFixture : IDisposable
     {
         Factory.Dispose();
         _sqlServer.Kill(true);
+        _sqlServer.WaitForExit();
+        Run("runuser", $"-u postgres -- dropdb --if-exists --force {Database}");
     }
 
     private static string FindRoot()

@@ -21,7 +21,11 @@ public partial class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddScoped<DatabaseContext>();
         builder.Services.AddScoped<ApiFilters.Impersonar>();
+        builder.Services.AddScoped<ApiFilters.ValidaSesionPrincipal>();
         builder.Services.AddSingleton<ILicenseStatus, LicenseStatus>();
+        builder.Services.AddSingleton<CalneRel.Services.ABHService>();
+        builder.Services.AddHostedService(sp => ActivatorUtilities.CreateInstance<CalneRel.Services.ABHTicketService>(sp, new DatabaseContext()));
+        builder.Services.AddHostedService<CalneRel.Services.ABHSignService>();
         builder.Services.AddSingleton<CalneRel.Services.ActualizadorService>();
         builder.Services.AddHostedService<CalneRel.Services.CheckVersionsService>();
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
