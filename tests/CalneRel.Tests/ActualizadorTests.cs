@@ -142,7 +142,7 @@ public class ActualizadorTests
     [Fact]
     public async Task UpdateV2_StartsTheUpdateTask_WhichEndsWhereSmoRefusesTheStandIn()
     {
-        string checksum = _fixture.Psql("SELECT bit_xor(hashtext(concat_ws('|', name, object_id, type, create_date, modify_date))) FROM sys.objects");
+        string checksum = new ApiObjects.Connection(_fixture.DbOptions).GetValue("SELECT CHECKSUM_AGG(CHECKSUM(name,object_id,type,create_date,modify_date)) FROM SYS.OBJECTS").ToString()!;
         int id = Record("3.0.0.0", 2, "PRINT 'Paso 1'", checksum);
 
         var (status, body) = await Post("UpdateV2", new { IdActualizacion = id, Backup = false, SingleUser = false });
@@ -153,6 +153,7 @@ public class ActualizadorTests
         string mensaje = Mensaje(id);
         Assert.Contains("Iniciando ejecución de script de actualización", mensaje);
         Assert.Contains("Error ejecutando actualización:", mensaje);
+        Assert.Contains("Microsoft.SqlServer.Management.Common.ConnectionFailureException", mensaje);
         Assert.DoesNotContain("Se encontraron modificaciones de estructura", mensaje);
         Assert.Equal(_instalada, _fixture.Psql("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = 'PRODUCTO_VERSION'"));
     }
