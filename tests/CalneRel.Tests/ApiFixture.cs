@@ -105,6 +105,7 @@ public class ApiFixture : IDisposable
         _sqlServer.Kill(true);
         _sqlServer.WaitForExit();
         Run("runuser", $"-u postgres -- dropdb --if-exists --force {Database}");
+        if (Directory.Exists(Environment.GetEnvironmentVariable("Actualizador__NugetRepository"))) Directory.Delete(Environment.GetEnvironmentVariable("Actualizador__NugetRepository")!, true);
     }
 
     private static string FindRoot()
