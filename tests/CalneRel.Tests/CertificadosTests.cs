@@ -101,7 +101,7 @@ public class CertificadosTests
             Assert.Contains(firma, Campo(idDoc, "Firmado"));
         }
         string id = Campo(7102, "IdentificativoTBAI");
-        Assert.Matches($"^https://batuz.eus/QRTBAI/\\?id={id}&s=TF&nf=2&i=30.25&cr=[0-9]{{3}}$", Campo(7102, "urlQR"));
+        Assert.Matches($"^https://batuz.eus/QRTBAI/\\?id={System.Text.RegularExpressions.Regex.Escape(id)}&s=TF&nf=2&i=30.25&cr=[0-9]{{3}}$", Campo(7102, "urlQR"));
         Assert.Equal("89504e470d0a1a0a", Campo(7102, "encode(substring(QR from 1 for 8), 'hex')"));
         Assert.Equal("TF|1|10-12-2026|" + Firmado(7101, cert).GetElementsByTagName("ds:SignatureValue")[0]!.InnerText[..100],
             Campo(7102, "SerieFacturaAnterior || '|' || NumFacturaAnterior || '|' || FechaExpedicionFacturaAnterior || '|' || SignatureValueFirmaFacturaAnterior"));
