@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using ApiObjects;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,6 +36,18 @@ public class UtilsTests : IClassFixture<WebApplicationFactory<Program>>
         File.WriteAllText(file, $"{{\"Data\":{{\"user\":\"{got}\"}}}}");
         var config = new ConfigurationBuilder().AddEncryptedAESProvider(file).Build();
         Assert.Equal("secreto", config["Data:user"]);
+    }
+
+    [Fact]
+    public void DataProtectionSettingsProviderDecryptsWithTheMachinesKeys()
+    {
+        var protector = new ServiceCollection().AddDataProtection().Services.BuildServiceProvider()
+            .GetRequiredService<IDataProtectionProvider>().CreateProtector("CalneRel.ApiEncryption");
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, $"{{\"Data\":{{\"user\":\"{protector.Protect("sa")}\",\"password\":\"{protector.Protect("calnerel")}\"}}}}");
+        var config = new ConfigurationBuilder().AddEncryptedDataprotectionProvider(file).Build();
+        Assert.Equal("sa", config["Data:user"]);
+        Assert.Equal("calnerel", config["Data:password"]);
     }
 
     [Fact]
