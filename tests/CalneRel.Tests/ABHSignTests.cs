@@ -157,15 +157,24 @@ public class ABHSignTests : IClassFixture<ABHStandIn>
         _fixture.Psql("INSERT INTO ABHsign (IdSign, IdSignEstado, IdSignObjetoDocumento, Objeto, IdDocObjeto, FechaFirma) VALUES ('desconocido-403', 0, 'CONTRATO', 'Clientes', 403, now())");
 
         // the app with the refresh on: its timer refreshes at start, then every minute
-        using var app = _fixture.Factory.WithWebHostBuilder(b => b.UseSetting("ABHSign:MinutesCheckSignStatus", "1"));
-        var appClient = app.CreateClient();
-        for (int i = 0; i < 60 && _fixture.Psql("SELECT COUNT(*) FROM ABHsign WHERE IdDocObjeto IN (401, 402, 403) AND IdSignEstado <> 0") != "3"; i++) await Task.Delay(500);
+        var app = _fixture.Factory.WithWebHostBuilder(b => b.UseSetting("ABHSign:MinutesCheckSignStatus", "1"));
+        try
+        {
+            var appClient = app.CreateClient();
+            for (int i = 0; i < 60 && _fixture.Psql("SELECT COUNT(*) FROM ABHsign WHERE IdDocObjeto IN (401, 402, 403) AND IdSignEstado <> 0") != "3"; i++) await Task.Delay(500);
 
-        AssertFirmado(firmado, 401, "contrato-401.pdf");
-        Assert.Equal("2", _fixture.Psql($"SELECT IdSignEstado FROM ABHsign WHERE IdSign='{rechazado}'"));
-        Assert.Equal("3", _fixture.Psql("SELECT IdSignEstado FROM ABHsign WHERE IdSign='desconocido-403'"));
-        await Task.Delay(1000);
-        Assert.Equal(HttpStatusCode.OK, (await appClient.GetAsync("api/utils/alive")).StatusCode);
+            AssertFirmado(firmado, 401, "contrato-401.pdf");
+            Assert.Equal("2", _fixture.Psql($"SELECT IdSignEstado FROM ABHsign WHERE IdSign='{rechazado}'"));
+            Assert.Equal("3", _fixture.Psql("SELECT IdSignEstado FROM ABHsign WHERE IdSign='desconocido-403'"));
+            await Task.Delay(1000);
+            Assert.Equal(HttpStatusCode.OK, (await appClient.GetAsync("api/utils/alive")).StatusCode);
+        }
+        finally
+        {
+            // Program.Main of the second app took the service locator: hand it back to the fixture's app
+            app.Dispose();
+            ApiObjects.RenraviaServiceLocator.Current = _fixture.Factory.Services;
+        }
     }
 
     [Fact]

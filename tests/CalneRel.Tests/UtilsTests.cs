@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using ApiObjects;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,12 +9,13 @@ using Xunit;
 
 namespace CalneRel.Tests;
 
-/// <summary>The jobs that need no database: utils, the token check, the settings provider.</summary>
-public class UtilsTests : IClassFixture<WebApplicationFactory<Program>>
+/// <summary>Utils, the token check, the settings providers.</summary>
+[Collection("Api")]
+public class UtilsTests
 {
     private readonly HttpClient _client;
 
-    public UtilsTests(WebApplicationFactory<Program> factory) => _client = factory.CreateClient();
+    public UtilsTests(ApiFixture fixture) => _client = fixture.Factory.CreateClient();
 
     [Fact]
     public async Task AliveAndVivo()
