@@ -7,6 +7,7 @@ set -e
 cd "$(dirname "$0")/.."
 bash stubs/setup.sh
 conn=$(bash stubs/SqlServer/setup-db.sh calnerel | tail -n 1)
+mkdir -p /tmp/calnerel/feed  # the updater's local feed (appsettings.json Actualizador:NugetRepository)
 dotnet build stubs/SqlServer -v q -nologo >/dev/null
 dotnet build stubs/ABH -v q -nologo >/dev/null
 dotnet build stubs/PrintService -v q -nologo >/dev/null

@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # SQL Server stand-in for tests and tries (a replacement for the ERP's SQL Server): makes its PostgreSQL database.
 # Usage: stubs/SqlServer/setup-db.sh <dbname>  (as root; idempotent). Installs and starts Debian's PostgreSQL if needed,
-# creates role calnerel/calnerel, drops and recreates <dbname>, loads stubs/SqlServer/*.sql in name order, and prints
-# the Npgsql connection string for the stand-in.
+# creates role calnerel/calnerel, drops and recreates <dbname>, loads stubs/SqlServer/*.sql in name order, makes the
+# folders of its PATH parameters, and prints the Npgsql connection string for the stand-in.
 set -euo pipefail
 db="${1:?uso: setup-db.sh <basededatos>}"
 dir="$(cd "$(dirname "$0")" && pwd)"
@@ -28,4 +28,7 @@ grep -ohE '[A-Za-z_][A-Za-z0-9_]*' "$dir"/*.sql | awk '{ c[$0] += ($0 == tolower
     if (!(k in b) || c[w] > c[b[k]] || (c[w] == c[b[k]] && w < b[k])) b[k] = w }
   for (k in b) if (length(k) <= 128) print k "\t" b[k] }' |
   PGPASSWORD=calnerel psql -q -h 127.0.0.1 -p "$port" -U calnerel -d "$db" -v ON_ERROR_STOP=1 -c "\copy sql_spelling FROM STDIN" >&2
+# the folders that the parameter rows name (PATHIMAGENES, PATHFICHEROS...), in place as a real installation has them
+PGPASSWORD=calnerel psql -tA -h 127.0.0.1 -p "$port" -U calnerel -d "$db" -c "SELECT DISTINCT Valor FROM Lornevan_Configuracion WHERE Parametro LIKE 'PATH%'" |
+  while read -r d; do mkdir -p "$d"; done
 echo "Host=127.0.0.1;Port=$port;Database=$db;Username=calnerel;Password=calnerel"
