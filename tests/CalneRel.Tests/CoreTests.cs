@@ -79,6 +79,14 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task ListWithNoBodyGivesEveryRowLikeAnEmptyFilter()
+    {
+        var response = await _fixture.Client().PostAsync("api/List/Delegaciones", null);
+        var rows = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!;
+        Assert.Equal(new[] { "Central Madrid", "Delegación Bilbao" }, rows.Select(r => r["Descrip"]!.ToString()));
+    }
+
+    [Fact]
     public async Task ListAnswersTheDatabaseMessageForAMissingObjectOrAWrongSession()
     {
         var missing = await (await _fixture.Client().PostAsJsonAsync("api/List/NoExiste", new { Select = "", Where = "" })).Content.ReadAsStringAsync();

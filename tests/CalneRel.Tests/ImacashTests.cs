@@ -92,6 +92,20 @@ public class ImacashTests
     }
 
     [Fact]
+    public void TpvProcessRunsAsTheTokensUserAndSession()
+    {
+        var token = _fixture.Token("ana", "Ana.1234", "IMACASH", "TPV2");
+        var (controller, _) = Controller(token);
+        var pedido = JObject.FromObject(new { IdCliente = "1", Referencia = "REF-TPV", Importe = "3", IdPedido = "OUTPUT" });
+        var id = Xml(controller.Put("pAPI_Pedido_Crear", pedido)).SelectSingleNode("//IdPedido")!.InnerText;
+        Assert.Equal("ana", _fixture.Psql($"SELECT Usuario FROM Pedidos WHERE IdPedido = {id}"));
+
+        _fixture.Psql($"DELETE FROM Ahora_Sesion WHERE IdDoc = {new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.First(c => c.Type == "IdDocSesion").Value}");
+        var refused = Assert.IsAssignableFrom<ObjectResult>(controller.Put("pAPI_Pedido_Crear", pedido));
+        Assert.Contains("Los datos de sesión son incorrectos", JObject.FromObject(refused.Value!).ToString());
+    }
+
+    [Fact]
     public void TpvProcessChecksThePrincipalSessionThenHandsOnToGestionDocumental()
     {
         var principal = _fixture.Token("ana", "Ana.1234", "AhoraInicio", "TPV1");

@@ -266,7 +266,7 @@ namespace ApiControllers
             try
             {
                 ApiProcess _process = new ApiProcess(_dbOptions, _iconfiguration);
-                XmlDocument XmlResult = _process.ExecProcess(ProcessName, ProcessParams, new Connection(_dbOptions, _dbContext));
+                XmlDocument XmlResult = _process.ExecProcess(ProcessName, ProcessParams, new Connection(_dbContext.UsuarioContexto, _dbContext.IdAplicacion, _dbContext.IdDocSesion, _dbOptions));
                 return Ok(XmlResult);
             }
             catch (ProcException e)
