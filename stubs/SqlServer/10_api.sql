@@ -82,6 +82,10 @@ BEGIN
   RETURN_VALUE := 0;
 END $$;
 
+-- pAPI_Pedido_Consultar: reads an order back through two OUTPUT parameters
+CREATE FUNCTION pAPI_Pedido_Consultar(IdPedido int, Referencia INOUT varchar DEFAULT NULL, Importe INOUT numeric DEFAULT NULL) LANGUAGE sql AS $$
+  SELECT P.Referencia, P.Importe FROM Pedidos P WHERE P.IdPedido = pAPI_Pedido_Consultar.IdPedido $$;
+
 -- pAPI_GestionDocumental_Documentos: hands on to ApiObjects.GestionDocumental.Documentos (ApiProcess.ExecInvoke)
 CREATE FUNCTION pAPI_GestionDocumental_Documentos(oXML INOUT xml DEFAULT NULL) LANGUAGE sql AS $$
   SELECT '<APIExec><Class>GestionDocumental</Class><Proc>Documentos</Proc></APIExec>'::xml $$;
@@ -89,6 +93,7 @@ CREATE FUNCTION pAPI_GestionDocumental_Documentos(oXML INOUT xml DEFAULT NULL) L
 INSERT INTO API_EXEC VALUES
   ('pAPI_Pedido_Crear', true, 'Crea un pedido del cliente y devuelve su número.', 'Crear pedido', 'Pedidos'),
   ('pAPI_GestionDocumental_Documentos', true, 'Escribe en su carpeta los documentos pendientes de la gestión documental.', 'Exportar documentos', 'Documentos'),
+  ('pAPI_Pedido_Consultar', true, 'Devuelve la referencia y el importe de un pedido.', 'Consultar pedido', 'Pedidos'),
   ('pAPI_Pedido_Anular', false, 'Anula un pedido (desactivado).', 'Anular pedido', 'Pedidos');
 INSERT INTO API_EXEC_Parametros VALUES
   ('pAPI_Pedido_Crear', 1, 'IdCliente', 'integer', 'Cliente del pedido', '1'), ('pAPI_Pedido_Crear', 2, 'Referencia', 'string', 'Referencia del cliente', 'REF-001'),

@@ -37,6 +37,8 @@ public class ApiFixture : IDisposable
         Environment.SetEnvironmentVariable("Data__User", DbOptions.User);
         Environment.SetEnvironmentVariable("Data__Password", DbOptions.Password);
         Environment.SetEnvironmentVariable("Actualizador__APIDebug", "true");
+        Environment.SetEnvironmentVariable("ApiAuth__SigningKey", "clave-de-firma-de-las-pruebas-" + Environment.ProcessId);
+        Environment.SetEnvironmentVariable("ApiAuth__SigningKeyCertificados", "clave-de-certificados-de-las-pruebas-" + Environment.ProcessId);
         Environment.SetEnvironmentVariable("Actualizador__NugetRepository", Path.Combine(Path.GetTempPath(), "calnerel_feed_" + Environment.ProcessId));
         Factory = new WebApplicationFactory<Program>();
         Factory.CreateClient().Dispose();
@@ -61,7 +63,7 @@ public class ApiFixture : IDisposable
         }.Where(c => extra.All(e => e.Type != c.Type)).Concat(extra);
         var config = (IConfiguration)Factory.Services.GetService(typeof(IConfiguration))!;
         var jwt = new JwtSecurityToken(config["hosturl"], config["ApiAuth:Audience"], claims, DateTime.UtcNow, DateTime.UtcNow.AddHours(1),
-            new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes("REPLACE_WITH_JWT_SIGNING_KEY_32B")), SecurityAlgorithms.HmacSha256));
+            new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(config["ApiAuth:SigningKey"]!)), SecurityAlgorithms.HmacSha256));
         return new JwtSecurityTokenHandler().WriteToken(jwt);
     }
 

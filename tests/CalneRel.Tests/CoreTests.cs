@@ -5,6 +5,7 @@ using ApiObjects;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Microsoft.OpenApi.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -28,6 +29,12 @@ public class CoreTests
         var paths = ((JObject)doc["paths"]!).Properties().Select(p => p.Name).ToList();
         Assert.Contains("/api/Process/pAPI_Pedido_Crear", paths);
         Assert.Contains(paths, p => p.StartsWith("/api/List/"));
+
+        var objetos = new OpenApiDocument { Paths = new OpenApiPaths() };
+        new ApiSwagger(Options.Create(_fixture.DbOptions)).AddObjectProcess(ref objetos);
+        var objeto = objetos.Paths["/api/Object/Clientes"];
+        Assert.Equal(new[] { OperationType.Put, OperationType.Post, OperationType.Delete }, objeto.Operations.Keys.Order());
+        Assert.All(objeto.Operations.Values, o => Assert.Contains("CodigoExterno", o.RequestBody.Content["application/json"].Schema.Properties.Keys));
     }
 
     [Fact]
@@ -57,6 +64,8 @@ public class CoreTests
     {
         var options = Options.Create(_fixture.DbOptions);
         Assert.Contains("Login failed for user 'ana'", Assert.Throws<Exception>(() => new User("ana", "mala", "AhoraInicio", "PC1", options)).Message);
+        _fixture.Psql("INSERT INTO sql_logins VALUES ('eva', 'Eva;1234=') ON CONFLICT DO NOTHING");
+        Assert.Equal("eva", new User("eva", "Eva;1234=", "AhoraInicio", "PC1", options).UserName);
 
         var user = new User("ana", "Ana.1234", "AhoraInicio", "PC1", options);
         user.Login();
@@ -76,6 +85,10 @@ public class CoreTests
         var response = await _fixture.Client().PostAsJsonAsync("api/List/vAPI_Empleados", new { Select = "IdEmpleado, Nombre", Where = "IdDepartamento = 20" });
         var rows = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!;
         Assert.Equal(new[] { "Luis", "Marta" }, rows.Select(r => r["Nombre"]!.ToString()));
+
+        response = await _fixture.Client().PostAsJsonAsync("api/List/vAPI_Empleados", new { Select = "Nombre, 'sí' AS Marca", Where = "Nombre = 'Luis'" });
+        var row = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!;
+        Assert.Equal("Luis sí", $"{row["Nombre"]} {row["Marca"]}");
     }
 
     [Fact]
@@ -113,6 +126,8 @@ public class CoreTests
         var id = created["Data"]!["R"]!["IdCliente"]!.ToString();
         Assert.Equal("Nueva S.A.", _fixture.Psql($"SELECT Nombre FROM Clientes WHERE IdCliente = {id}"));
         Assert.Contains("<MessageGroup>", _fixture.Psql($"SELECT Datos::text FROM Clientes WHERE IdCliente = {id}"));
+        var quoted = (await Send(HttpMethod.Post, new { Nombre = "L'Aurora S.L.", IdCliente = "OUTPUT" }))["Data"]!["R"]!["IdCliente"]!.ToString();
+        Assert.Equal("L'Aurora S.L.", _fixture.Psql($"SELECT Nombre FROM Clientes WHERE IdCliente = {quoted}"));
 
         Assert.Contains("modificado", (await Send(HttpMethod.Put, new { IdCliente = id, Email = "x@nueva.example", Resultado = "OUTPUT" }))["Data"]!["R"]!["Resultado"]!.ToString());
         Assert.Equal("x@nueva.example", _fixture.Psql($"SELECT Email FROM Clientes WHERE IdCliente = {id}"));
@@ -127,6 +142,11 @@ public class CoreTests
         var response = await client.PutAsync("api/Process/pAPI_Pedido_Crear", Json(new { IdCliente = "1", Referencia = "REF-9", Importe = "12.5", Urgente = "1", IdPedido = "OUTPUT" }));
         var id = JObject.Parse(await response.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!["IdPedido"]!.ToString();
         Assert.Equal("REF-9|12.50|true|ana", _fixture.Psql($"SELECT Referencia || '|' || Importe || '|' || Urgente || '|' || Usuario FROM Pedidos WHERE IdPedido = {id}"));
+        _fixture.Psql($"UPDATE Pedidos SET Referencia = 'R&D <9>' WHERE IdPedido = {id}");
+        var read = await client.PutAsync("api/Process/pAPI_Pedido_Consultar", Json(new { IdPedido = id, Referencia = "OUTPUT", Importe = "OUTPUT" }));
+        var outputs = JObject.Parse(await read.Content.ReadAsStringAsync())["API"]!["API-Response"]!["Data"]!["R"]!["oXML"]!;
+        Assert.Equal("R&D <9>", outputs["Referencia"]!.ToString());
+        Assert.Equal(12.5m, decimal.Parse(outputs["Importe"]!.ToString(), System.Globalization.CultureInfo.InvariantCulture));
 
         var refused = await client.PutAsJsonAsync("api/Process/pAPI_Pedido_Anular", new { });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);

@@ -1,9 +1,13 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Claims;
+using System.Text;
 using ApiObjects;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -13,9 +17,10 @@ namespace CalneRel.Tests;
 [Collection("Api")]
 public class UtilsTests
 {
+    private readonly ApiFixture _fixture;
     private readonly HttpClient _client;
 
-    public UtilsTests(ApiFixture fixture) => _client = fixture.Factory.CreateClient();
+    public UtilsTests(ApiFixture fixture) => _client = (_fixture = fixture).Factory.CreateClient();
 
     [Fact]
     public async Task AliveAndVivo()
@@ -54,5 +59,19 @@ public class UtilsTests
     public async Task ListWithoutTokenIsUnauthorized()
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await _client.PostAsJsonAsync("api/List/Articulos", new { })).StatusCode);
+    }
+
+    [Fact]
+    public async Task TokensAreSignedAndCheckedWithTheKeysOfTheSettings()
+    {
+        var config = _fixture.Factory.Services.GetRequiredService<IConfiguration>();
+        foreach (var key in new[] { "REPLACE_WITH_JWT_SIGNING_KEY_32B", "JWT_SIGNING_KEY_PLACEHOLDER_32_CHARS" })
+        {
+            var jwt = new JwtSecurityToken(config["hosturl"], config["ApiAuth:Audience"], new[] { new Claim("User", "ana") }, DateTime.UtcNow, DateTime.UtcNow.AddHours(1),
+                new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256));
+            _client.DefaultRequestHeaders.Authorization = new("Bearer", new JwtSecurityTokenHandler().WriteToken(jwt));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _client.PostAsJsonAsync("api/List/Delegaciones", new { })).StatusCode);
+        }
+        Assert.Equal(HttpStatusCode.OK, (await _fixture.Client().PostAsJsonAsync("api/List/Delegaciones", new { })).StatusCode);
     }
 }

@@ -87,7 +87,7 @@ namespace ApiControllers
                 expires: DateTime.UtcNow.AddDays(60),
                 notBefore: DateTime.UtcNow,
                 signingCredentials: new SigningCredentials
-                    (new SymmetricSecurityKey(Encoding.UTF8.GetBytes("REPLACE_WITH_JWT_SIGNING_KEY_32B")), SecurityAlgorithms.HmacSha256)
+                    (new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_iconfiguration["ApiAuth:SigningKey"])), SecurityAlgorithms.HmacSha256)
                 );
 
                 return Ok(new

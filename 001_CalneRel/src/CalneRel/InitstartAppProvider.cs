@@ -55,11 +55,11 @@ public static class InitstartAppProvider
                     }
                     Configuration["pathImagenesPublica"] = pathImagenes;
                 }
-            });
+            }).GetAwaiter().GetResult();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            Console.Error.WriteLine("Error estableciendo la ruta pública de imágenes: " + ex.Message);
         }
     }
 }

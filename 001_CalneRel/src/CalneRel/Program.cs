@@ -45,8 +45,8 @@ public partial class Program
                 ValidAudience = builder.Configuration["ApiAuth:Audience"],
                 IssuerSigningKeys = new[]
                 {
-                    new SymmetricSecurityKey(Encoding.UTF8.GetBytes("REPLACE_WITH_JWT_SIGNING_KEY_32B")),
-                    new SymmetricSecurityKey(Encoding.UTF8.GetBytes("JWT_SIGNING_KEY_PLACEHOLDER_32_CHARS")),
+                    new SymmetricSecurityKey(Encoding.UTF8.GetBytes(builder.Configuration["ApiAuth:SigningKey"])),
+                    new SymmetricSecurityKey(Encoding.UTF8.GetBytes(builder.Configuration["ApiAuth:SigningKeyCertificados"])),
                 }
             };
         });

@@ -22,7 +22,7 @@ public class EncryptDataProtectionConfigProvider : JsonConfigurationProvider
         base.Load(stream);
         var services = new ServiceCollection();
         Microsoft.Extensions.DependencyInjection.DataProtectionServiceCollectionExtensions.AddDataProtection(services);
-        var serviceProvider = services.BuildServiceProvider();
+        using var serviceProvider = services.BuildServiceProvider();
         var _protectorProvider = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<ApiObjects.ApiEncryption>(serviceProvider);
         if (Data.ContainsKey("Data:user"))
         {

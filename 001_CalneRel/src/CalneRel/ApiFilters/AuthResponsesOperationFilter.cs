@@ -30,7 +30,7 @@ namespace ApiFilters
 
                 operation.Security = new List<OpenApiSecurityRequirement> { requirements };
 
-                operation.Responses.Add("401", new OpenApiResponse { Description = "Unauthorized" });
+                operation.Responses.TryAdd("401", new OpenApiResponse { Description = "Unauthorized" });
             }
         }
     }

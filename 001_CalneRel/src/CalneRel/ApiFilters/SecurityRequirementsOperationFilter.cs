@@ -31,7 +31,7 @@ namespace ApiFilters
 
                 operation.Security = new List<OpenApiSecurityRequirement> { requirements };
 
-                operation.Responses.Add("403", new OpenApiResponse { Description = "Forbidden" });
+                operation.Responses.TryAdd("403", new OpenApiResponse { Description = "Forbidden" });
             }
         }
     }

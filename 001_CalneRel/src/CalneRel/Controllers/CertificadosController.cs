@@ -79,7 +79,7 @@ namespace ApiControllers
                             claims,
                             expires: DateTime.UtcNow.AddDays(60),
                             notBefore: DateTime.UtcNow,
-                            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes("JWT_SIGNING_KEY_PLACEHOLDER_32_CHARS")), "HS256"));
+                            signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_iconfiguration["ApiAuth:SigningKeyCertificados"])), "HS256"));
                         return Ok(new
                         {
                             Token = new JwtSecurityTokenHandler().WriteToken(token),

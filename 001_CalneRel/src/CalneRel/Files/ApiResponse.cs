@@ -22,7 +22,7 @@ namespace ApiObjects
         {
             if (!disposedValue)
             {
-                if (disposing)
+                if (disposing && RenraviaAPI != null)
                 {
                     foreach (APIResponseElement api in RenraviaAPI)
                     {

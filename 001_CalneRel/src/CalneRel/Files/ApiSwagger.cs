@@ -328,7 +328,7 @@ namespace ApiObjects
                                         pathItem.AddOperation(OperationType.Delete, operation);
                                         break;
                                 }
-                                swgDoc.Paths["/api/List/" + sObject] = pathItem;
+                                swgDoc.Paths["/api/Object/" + sObject] = pathItem;
 
                                 OpenApiSchema oas = new OpenApiSchema()
                                 {
@@ -353,6 +353,19 @@ namespace ApiObjects
                                     Type = "integer",
                                     Description = "Tipo de mensaje.",
                                     Example = new OpenApiString(idTipo.ToString())
+                                });
+
+                                operation.RequestBody = new();
+                                operation.RequestBody.Content.Add("application/json", new OpenApiMediaType
+                                {
+                                    Encoding = new Dictionary<string, OpenApiEncoding>
+                                    {
+                                        {"application/json", new OpenApiEncoding {
+                                            ContentType = "application/json"
+                                        } }
+
+                                    },
+                                    Schema = oas
                                 });
                             }
                         }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Xml;
 using System.Threading;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
@@ -54,13 +55,14 @@ namespace ApiObjects
             Database = dbOptions.Value.Database;
             UserName = dbOptions.Value.User;
             Password = dbOptions.Value.Password;
-            ConnectionString = string.IsNullOrEmpty(dbOptions.Value.ConnectionString) ? String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};Application Name={4};", Server, Database, UserName, Password, ApplicationId + "-" + contextUser) : dbOptions.Value.ConnectionString;
+            ConnectionString = string.IsNullOrEmpty(dbOptions.Value.ConnectionString) ? new SqlConnectionStringBuilder { DataSource = Server, InitialCatalog = Database, UserID = UserName, Password = Password, ApplicationName = ApplicationId + "-" + contextUser }.ConnectionString : dbOptions.Value.ConnectionString;
         }
 
         public Connection(string applicationID, IOptions<DatabaseOptions> dbOptions)
         {
             _dbOptions = dbOptions;
             _logger = RenraviaServiceLocator.Current.GetService<ILogger<Connection>>();
+            ApplicationId = applicationID;
             Server = dbOptions.Value.Server;
             Database = dbOptions.Value.Database;
             UserName = dbOptions.Value.User;
@@ -78,7 +80,7 @@ namespace ApiObjects
             Database = dbOptions.Value.Database;
             UserName = dbOptions.Value.User;
             Password = dbOptions.Value.Password;
-            ConnectionString = string.IsNullOrEmpty(dbOptions.Value.ConnectionString) ? String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};Application Name={4};", Server, Database, UserName, Password, ApplicationId + "-" + contextUser) : dbOptions.Value.ConnectionString;
+            ConnectionString = string.IsNullOrEmpty(dbOptions.Value.ConnectionString) ? new SqlConnectionStringBuilder { DataSource = Server, InitialCatalog = Database, UserID = UserName, Password = Password, ApplicationName = ApplicationId + "-" + contextUser }.ConnectionString : dbOptions.Value.ConnectionString;
         }
 
         public Connection(IOptions<DatabaseOptions> dbOptions)
@@ -94,6 +96,7 @@ namespace ApiObjects
 
         public Connection(DatabaseOptions dbOptions)
         {
+            _logger = RenraviaServiceLocator.Current?.GetService<ILogger<Connection>>() ?? NullLogger<Connection>.Instance;
             Server = dbOptions.Server;
             Database = dbOptions.Database;
             UserName = dbOptions.User;
@@ -154,7 +157,7 @@ namespace ApiObjects
                 Conn = null;
             }
 
-            string cs =String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};Application Name={4};", Server, Database, userName, password, ApplicationId + "-" + userName);
+            string cs = new SqlConnectionStringBuilder { DataSource = Server, InitialCatalog = Database, UserID = userName, Password = password, ApplicationName = ApplicationId + "-" + userName }.ConnectionString;
 
             Conn = new SqlConnection(cs);
             Conn.InfoMessage += Connection_InfoMessage;
@@ -219,7 +222,11 @@ namespace ApiObjects
                                 {
                                     da.Fill(ds, tableName);
                                 }
-                                
+
+                                if (sqlState > 1 && !String.IsNullOrEmpty(sqlInfoMessage))
+                                {
+                                    throw new Exception(sqlInfoMessage);
+                                }
                             }
 
                             numeroReintentos = -1;
@@ -278,6 +285,10 @@ namespace ApiObjects
                     {
                         cmd.CommandTimeout = 0;
                         object result = cmd.ExecuteScalar();
+                        if (sqlState > 1 && !String.IsNullOrEmpty(sqlInfoMessage))
+                        {
+                            throw new Exception(sqlInfoMessage);
+                        }
                         return result;
                     }
                 }

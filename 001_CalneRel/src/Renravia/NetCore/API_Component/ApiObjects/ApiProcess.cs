@@ -11,6 +11,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -112,7 +113,7 @@ namespace ApiObjects
                                         cmd.CommandTimeout = 0;
                                         cmd.CommandType = CommandType.Text;
                                         cmd.CommandText = $"SELECT {strPaginationSize} ROW_NUMBER() OVER({strOrderBy}) p_rownumber, {strSelectColumns} FROM {strTable} {strWhere} {strOrderBy} FOR XML PATH('R'), root ('Data')";
-                                        XmlReader responseReader = cmd.ExecuteXmlReader();
+                                        using XmlReader responseReader = cmd.ExecuteXmlReader();
                                         if (connection.sqlState > 1 && !string.IsNullOrEmpty(connection.sqlInfoMessage))
                                         {
                                             throw new Exception(connection.sqlInfoMessage);
@@ -382,17 +383,19 @@ namespace ApiObjects
                                             }
                                         }
                                         string strOutput = "";
+                                        int numOutput = 0;
                                         foreach (SqlParameter parameter in cmd.Parameters)
                                         {
                                             if ((parameter.Direction == ParameterDirection.Output || parameter.Direction == ParameterDirection.InputOutput) && parameter.Value != null)
                                             {
-                                                strOutput = $"{strOutput}<{parameter.ParameterName.Replace("@", "")}>{parameter.Value.ToString()}</{parameter.ParameterName.Replace("@", "")}>";
+                                                strOutput = $"{strOutput}<{parameter.ParameterName.Replace("@", "")}>{(parameter.DbType == DbType.Xml ? parameter.Value.ToString() : SecurityElement.Escape(parameter.Value.ToString()))}</{parameter.ParameterName.Replace("@", "")}>";
+                                                numOutput++;
                                             }
                                         }
                                         XmlDocument responseXML = new XmlDocument();
                                         if (!string.IsNullOrEmpty(strOutput))
                                         {
-                                            responseXML.LoadXml(strOutput);
+                                            responseXML.LoadXml(numOutput > 1 ? $"<oXML>{strOutput}</oXML>" : strOutput);
                                         }
                                         using (ApiResponse oApiResponseRetorno = new ApiResponse()
                                         {
@@ -483,7 +486,7 @@ namespace ApiObjects
             {
                 conn = connection.GetConnection();
                 conn.Open();
-                string strQuery = connection.SetSQLString("DECLARE @oXML XML; EXEC RenraviaAPI '" + apiXML.OuterXml + "' , @oXML OUTPUT; select @oXML;", true, true, !sysProcess, true);
+                string strQuery = connection.SetSQLString("DECLARE @oXML XML; EXEC RenraviaAPI @iXML , @oXML OUTPUT; select @oXML;", true, true, !sysProcess, true);
                 while (retrys >= 0)
                 {
                     try
@@ -491,6 +494,7 @@ namespace ApiObjects
                         using (SqlCommand cmd = new SqlCommand(strQuery, conn))
                         {
                             cmd.CommandTimeout = 0;
+                            cmd.Parameters.AddWithValue("@iXML", apiXML.OuterXml.Replace("''", "'")); //Comillas duplicadas por los llamantes, como en ExecDirect
                             var result = cmd.ExecuteScalar();
                             if (result != null)
                             {
