@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -84,6 +85,26 @@ public class PrintTests : IClassFixture<PrintService>
 
         await AssertRefused(Post("Print/ServicioImpresionExportar", new { Fichero = report, Accion = 2 }), "Parámetro de accion del servicio incorrecto.");
         await AssertRefused(Post("Print/ServicioImpresionExportar", new { Fichero = report + ".no", Accion = 1 }), "No se encuentra el informe");
+    }
+
+    [Fact]
+    public async Task PipeStringAndPdfAreReadWholeWhenTheyArriveInPieces()
+    {
+        using var server = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle);
+        string mensaje = string.Concat(Enumerable.Repeat("Error en la fórmula de selección. ", 20));
+        byte[] pdf = Enumerable.Range(0, 3000).Select(i => (byte)('A' + i % 26)).ToArray();
+        var framed = new MemoryStream();
+        new StreamString(framed).WriteString(mensaje);
+        new StreamByteArray(framed).WriteByteArray(pdf);
+        var sending = Task.Run(async () =>
+        {
+            foreach (byte[] piece in framed.ToArray().Chunk(1000)) { server.Write(piece); await Task.Delay(100); }
+        });
+
+        Assert.Equal(mensaje, new StreamString(client).ReadString());
+        Assert.Equal(pdf, new StreamByteArray(client).ReadByteArray());
+        await sending;
     }
 
     [Fact]

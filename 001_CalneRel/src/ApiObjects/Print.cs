@@ -54,7 +54,7 @@ namespace ApiObjects
             {
                 string nombrePipe = "Ahora Servicio " + _dbOptions.Value.Database.ToUpper();
 
-                NamedPipeClientStream pipeStream = new NamedPipeClientStream(".", nombrePipe, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.None);
+                using NamedPipeClientStream pipeStream = new NamedPipeClientStream(".", nombrePipe, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.None);
 
                 //Conectamos con el servidor manager de crystal
 
@@ -165,6 +165,7 @@ namespace ApiObjects
                 XmlDocument XMLResultado = new XmlDocument();
 
                 string lsReportFile = GetReportFile(pParms);
+                pParms.Informe = lsReportFile;
 
                 if (pParms.SegundosEspera == 0) { pParms.SegundosEspera = 20; }
 
@@ -280,6 +281,7 @@ namespace ApiObjects
             }
             finally
             {
+                cnn?.Close();
                 cnn = null;
                 oConn = null;
             }

@@ -25,7 +25,7 @@ public class StreamString
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            ioStream.ReadExactly(inBuffer, 0, len);
 
             return streamEncoding.GetString(inBuffer);
         }
@@ -82,7 +82,7 @@ public class StreamByteArray
             len += ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            ioStream.ReadExactly(inBuffer, 0, len);
 
             return inBuffer;
         }

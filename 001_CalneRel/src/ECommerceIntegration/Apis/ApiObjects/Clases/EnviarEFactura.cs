@@ -117,6 +117,7 @@ namespace ApiObjects
                 using (ManagementObject wmiService = new ManagementObject(new ManagementPath("Win32_Service.Name='" + serviceName + "'")))
                 {
                     string exePath = wmiService["PathName"] as string;
+                    if (exePath != null && exePath.StartsWith("\"")) exePath = exePath.Split('"')[1];
                     if (!string.IsNullOrEmpty(exePath))
                     {
                         string directory = Path.GetDirectoryName(exePath);
@@ -234,7 +235,7 @@ namespace ApiObjects
             string nombrePipe = eFacturaParams.ServidorServicioNombre;
             try
             {
-                NamedPipeClientStream pipeCliente = new NamedPipeClientStream(eFacturaParams.ServidorServicio, nombrePipe, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.None);
+                using NamedPipeClientStream pipeCliente = new NamedPipeClientStream(eFacturaParams.ServidorServicio, nombrePipe, PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.None);
                 try
                 {
                     pipeCliente.Connect(2000);
