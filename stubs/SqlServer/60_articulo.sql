@@ -27,7 +27,7 @@ DECLARE
   vNombreFichero varchar;
   vPathImagenes varchar;
 BEGIN
-  vIdArticulo := (xpath('/Articulo/IdArticulo/text()', iXML))[1]::text;
+  SELECT X.IdArticulo INTO vIdArticulo FROM XMLTABLE('/Articulo' PASSING iXML COLUMNS IdArticulo varchar PATH 'IdArticulo') AS X;
 
   SELECT I.NombreFichero INTO vNombreFichero FROM vImagenes_Articulos I WHERE I.IdArticulo = vIdArticulo AND I.Principal = 1;
   IF vNombreFichero IS NULL THEN

@@ -78,11 +78,13 @@ public class InformesArticuloTests
     {
         Dibuja("art001.png", 40, 30, ImageFormat.Png);
         Dibuja("art002.jpg", 64, 48, ImageFormat.Jpeg);
+        Dibuja("art-amp.png", 24, 16, ImageFormat.Png);
+        _fixture.Psql("DELETE FROM Articulos_Imagenes WHERE IdArticulo = 'A&B<1>'; INSERT INTO Articulos_Imagenes (IdArticulo, NombreFichero, Principal) VALUES ('A&B<1>', 'art-amp.png', true)");
         var client = _fixture.Client("ana", "Ana.1234");
 
-        foreach (var (articulo, ancho, alto) in new[] { ("ART001", 40, 30), ("ART002", 64, 48) })
+        foreach (var (articulo, ancho, alto) in new[] { ("ART001", 40, 30), ("ART002", 64, 48), ("A&B<1>", 24, 16) })
         {
-            string dataUri = await client.GetStringAsync($"api/Articulo/Imagen?articulo={articulo}");
+            string dataUri = await client.GetStringAsync($"api/Articulo/Imagen?articulo={Uri.EscapeDataString(articulo)}");
             Assert.StartsWith("data:image/png;base64,", dataUri);
             byte[] png = Convert.FromBase64String(dataUri.Substring("data:image/png;base64,".Length));
             using var imagen = Image.FromStream(new MemoryStream(png));

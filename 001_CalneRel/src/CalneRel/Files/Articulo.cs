@@ -41,7 +41,7 @@ namespace ApiObjects
             {
                 //Recuperar Artículo e información de la imagen.
                 XmlDocument xmlArticulo = new XmlDocument();
-                xmlArticulo.LoadXml(string.Format("<Articulo><IdArticulo>{0}</IdArticulo></Articulo>", articulo is not null ? articulo : DBNull.Value));
+                xmlArticulo.LoadXml(string.Format("<Articulo><IdArticulo>{0}</IdArticulo></Articulo>", articulo is not null ? System.Security.SecurityElement.Escape(articulo) : DBNull.Value));
                 Connection _Connection = new Connection("API", _dbOptions);
                 XmlDocument xmlImagen = _Connection.ExecProc("pB2B_Articulo_Imagen", xmlArticulo);
 
@@ -66,6 +66,7 @@ namespace ApiObjects
 
                 //Obtener imagen en un Thread
                 await Task.Run(()=> lImage = (Bitmap?)Image.FromFile(pathImagen, true));
+                using (lImage)
                 using (Bitmap? bmImagen = new Bitmap(lImage.Width, lImage.Height))
                 {
                     using (Graphics grImagen = Graphics.FromImage(bmImagen))
