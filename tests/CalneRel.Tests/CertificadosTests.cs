@@ -45,9 +45,12 @@ public class CertificadosTests
         Guardar("TBAI-V1", CrearCertificado("B11111111"), "B11111111");
         Guardar("TBAI-V2", CrearCertificado("B22222222"), "B22222222");
         Guardar("TBAI-V3", CrearCertificado("B33333333"), "B99999999");
+        // A PFX that also carries the CA, after the equipo's certificate
+        Guardar("TBAI-V4", CrearCertificado("B44444441"), "B44444441", ca: X509CertificateLoader.LoadCertificate(CA.RawData));
 
         Assert.Equal("\"\"", await Texto(await Cliente("TBAI-V1").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.OK));
         Assert.Equal("\"\"", await Texto(await Cliente("TBAI-V2").PutAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.OK));
+        Assert.Equal("\"\"", await Texto(await Cliente("TBAI-V4").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.OK));
         Assert.Equal("\"ERROR, no se ha podido validar el certificado: El nº de serie del equipo (B99999999) no coincide con el del certificado (B33333333).\"",
             await Texto(await Cliente("TBAI-V3").PostAsJsonAsync("api/Certificados/ValidarCertificado", new { }), HttpStatusCode.BadRequest));
     }
@@ -131,19 +134,23 @@ public class CertificadosTests
         Assert.Contains("El identificativo TBAI calculado no es correcto.", await Texto(await Cliente("TBAI-E1").PostAsJsonAsync("api/Certificados/TBAIFirmarXML", new { }), HttpStatusCode.BadRequest));
         Assert.Equal("", Campo(7301, "coalesce(IdentificativoTBAI, '') || coalesce(XMLFirmado::text, '')"));
 
-        // Without the policy of the Hacienda Foral nothing is stored
+        // Without the policy of the Hacienda Foral nothing is stored, an invoice or a cancellation
         Guardar("TBAI-E2", CrearCertificado("B20000002"), "B20000002");
         Documento(7302, "TBAI-E2", Factura("B20000002", "TE", "2", "2.00"));
+        Guardar("TBAI-E4", CrearCertificado("B40000004"), "B40000004");
+        Documento(7304, "TBAI-E4", Anulacion("B40000004", "TE", "4"), true);
         fixture.Psql("UPDATE Lornevan_Configuracion SET Parametro = 'X' || Parametro WHERE Parametro = 'TBAI_URL_POLITICA_FIRMA_BIZKAIA_HASH'");
         try
         {
             Assert.Contains("No se ha encontrado el valor del parámetro TBAI_URL_POLITICA_FIRMA_BIZKAIA_HASH", await Texto(await Cliente("TBAI-E2").PostAsJsonAsync("api/Certificados/TBAIFirmarXML", new { }), HttpStatusCode.BadRequest));
+            Assert.Contains("No se ha encontrado el valor del parámetro TBAI_URL_POLITICA_FIRMA_BIZKAIA_HASH", await Texto(await Cliente("TBAI-E4").PostAsJsonAsync("api/Certificados/TBAIFirmarXML", new { }), HttpStatusCode.BadRequest));
         }
         finally
         {
             fixture.Psql("UPDATE Lornevan_Configuracion SET Parametro = substr(Parametro, 2) WHERE Parametro = 'XTBAI_URL_POLITICA_FIRMA_BIZKAIA_HASH'");
         }
         Assert.Equal("", Campo(7302, "coalesce(IdentificativoTBAI, '') || coalesce(XMLFirmado::text, '')"));
+        Assert.Equal("", Campo(7304, "coalesce(IdentificativoTBAI, '') || coalesce(XMLFirmado::text, '')"));
 
         // A certificate that does not validate signs nothing
         Guardar("TBAI-E3", CrearCertificado("B30000003"), "OTRO");
@@ -168,9 +175,9 @@ public class CertificadosTests
         return texto;
     }
 
-    private void Guardar(string equipo, X509Certificate2 cert, string numSerie, string clave = "clave TBAI")
+    private void Guardar(string equipo, X509Certificate2 cert, string numSerie, string clave = "clave TBAI", X509Certificate2? ca = null)
     {
-        string pfx = Convert.ToHexString(cert.Export(X509ContentType.Pfx, "clave TBAI"));
+        string pfx = Convert.ToHexString(ca == null ? cert.Export(X509ContentType.Pfx, "clave TBAI") : new X509Certificate2Collection { cert, ca }.Export(X509ContentType.Pfx, "clave TBAI")!);
         fixture.Psql($"DELETE FROM TBAI_Certificados WHERE NombreEquipo = '{equipo}'; INSERT INTO TBAI_Certificados (NombreEquipo, Certificado, NumSerieEquipo, ClaveCertificado) " +
             $"VALUES ('{equipo}', decode('{pfx}', 'hex'), '{numSerie}', '{new ApiEncryption().AESEncrypt(clave, false)}')");
     }

@@ -252,7 +252,8 @@ namespace ApiObjects
                         foreach (X509Certificate2 cer in certificados)
                         {
                             ValidarCertificado(cer, ref resultadoValidacion);
-                            cert = new X509Certificate2(cer);
+                            if (cer.HasPrivateKey || cert.Handle == IntPtr.Zero)
+                                cert = new X509Certificate2(cer);
                         }
 
                         if (!reader.IsDBNull(1))
@@ -340,7 +341,7 @@ namespace ApiObjects
 
                     try
                     {
-                        if (reader.RecordsAffected == 0)
+                        if (!reader.HasRows)
                         {
                             aErrores = "No se ha encontrado nada que firmar.";
                             return false;
@@ -465,12 +466,12 @@ namespace ApiObjects
                     if (UrlPolicy.Length == 0)
                     {
                         aErrores = aErrores + "No se ha encontrado el valor del parámetro TBAI_URL_POLITICA_FIRMA" + NombreProvincia;
-                        return parametrosFirma;
+                        return null;
                     }
                     if (HashPolicy.Length == 0)
                     {
                         aErrores = aErrores + "No se ha encontrado el valor del parámetro TBAI_URL_POLITICA_FIRMA" + NombreProvincia + "_HASH";
-                        return parametrosFirma;
+                        return null;
                     }
 
                     parametrosFirma.SignaturePolicyInfo = new SignaturePolicyInfo();
@@ -726,7 +727,7 @@ namespace ApiObjects
         {
             // Convert Base64 String to byte[]
             byte[] imageBytes = Convert.FromBase64String(base64String);
-            using (var ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
+            var ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
             {
 
                 // Convert byte[] to Image
