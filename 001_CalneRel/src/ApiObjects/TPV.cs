@@ -55,7 +55,7 @@ namespace ApiObjects
                     throw new Exception("El fichero solicitado no es una imagen.");
                 }
 
-                if (!File.Exists(imageParams.Path))
+                if (!EnCarpeta(imageParams.Path, "PATHIMAGENES") || !File.Exists(imageParams.Path))
                 {
                     throw new Exception(string.Format("No se puede acceder al fichero {0}", imageParams.Path));
                 }
@@ -65,9 +65,15 @@ namespace ApiObjects
                 lnAlto = lImage.Height;
                 lnAncho = lImage.Width;
 
+                // Ajustamos la imagen al marco sin deformarla
+                double lnEscala = Math.Min(1, Math.Min((double)lnMaxAncho / lnAncho, (double)lnMaxAlto / lnAlto));
+                lnAncho = Math.Max(1, (int)(lnAncho * lnEscala));
+                lnAlto = Math.Max(1, (int)(lnAlto * lnEscala));
+
+                using (lImage)
                 using (Bitmap bmpAux = new Bitmap(lnAncho, lnAlto))
                 {
-                    Graphics newG = Graphics.FromImage(bmpAux);
+                    using Graphics newG = Graphics.FromImage(bmpAux);
 
                     newG.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     newG.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
@@ -177,7 +183,7 @@ namespace ApiObjects
             try
             {
                 oConn = new Connection("TPV", _dbOptions);
-                string usarImacash = oConn.GetValue("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro='TPV_USAR_IMACASH' AND IdDelegacion=-1").ToString();
+                string usarImacash = oConn.GetValue("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro='TPV_USAR_IMACASH' AND IdDelegacion=-1")?.ToString();
 
                 if (!String.IsNullOrEmpty(usarImacash))
                 {
@@ -214,6 +220,11 @@ namespace ApiObjects
          if (System.IO.Path.GetExtension(PDFParams.Path) != ".pdf")
          {
             throw new Exception("El fichero solicitado no es un fichero pdf.");
+         }
+
+         if (!EnCarpeta(PDFParams.Path, "PATHFICHEROS"))
+         {
+            throw new Exception(string.Format("No se puede acceder al fichero {0}", PDFParams.Path));
          }
 
          // Si tiene tiempo de espera y el fichero no existe 
@@ -326,6 +337,20 @@ namespace ApiObjects
             }          
         }
 
+        private bool EnCarpeta(string path, string parametro)
+        {
+            // El fichero debe estar dentro de la carpeta del parámetro
+            string carpeta = new Connection("TPV", _dbOptions).GetValue($"SELECT Valor FROM Lornevan_Configuracion WHERE Parametro='{parametro}' AND IdDelegacion=-1")?.ToString();
+
+            if (string.IsNullOrEmpty(carpeta))
+            {
+                return false;
+            }
+
+            string relativa = Path.GetRelativePath(Path.GetFullPath(carpeta), Path.GetFullPath(path));
+            return !Path.IsPathRooted(relativa) && relativa != ".." && !relativa.StartsWith(".." + Path.DirectorySeparatorChar);
+        }
+
         private string GetDBVersion()
         {
             Connection oConn = null;
@@ -366,7 +391,7 @@ namespace ApiObjects
             {
                 // Cogemos la ruta del fichero donde tengo configurado las actualizaciones
                 string path = GetTPVFileName();
-                string update = Path.Combine(Path.GetDirectoryName(path), "AhoraTPV.exe");
+                string update = Path.Combine(Path.GetDirectoryName(path), $"AhoraTPV_{Guid.NewGuid():N}.exe");
                 // Eliminamos fichero si existe
                 if (System.IO.File.Exists(update))
                 {
@@ -434,7 +459,7 @@ namespace ApiObjects
             try
             {
                 oConn = new Connection("TPV", _dbOptions);
-                string tpvUpdatePath = oConn.GetValue("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro='PATHACTUALIZACION' AND IdDelegacion=-1").ToString();
+                string tpvUpdatePath = oConn.GetValue("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro='PATHACTUALIZACION' AND IdDelegacion=-1")?.ToString();
 
                 if (string.IsNullOrEmpty(tpvUpdatePath))
                 {
