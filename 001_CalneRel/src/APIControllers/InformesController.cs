@@ -24,17 +24,17 @@ namespace ApiControllers
         [HttpPost]
         [Route("api/informes/convertirPDF")]
         [ApiExplorerSettings(IgnoreApi = true)]
-        public async Task<byte[]> convertirPDF(DataReport data)
+        public async Task<IActionResult> convertirPDF(DataReport data)
         {
             try {
                 string htmlReport = data.html;
                 string orientation = data.orientation;
                 string format = data.format;
                 string header = data.header;
-                return await (new Informe { _html = htmlReport, _orientation = orientation, _format = format, _header = header}).convertPDF();
+                return Ok(await (new Informe { _html = htmlReport, _orientation = orientation, _format = format, _header = header}).convertPDF());
             }
             catch(Exception e) {
-                return System.Text.Encoding.ASCII.GetBytes(e.Message);
+                return BadRequest(e.Message);
             }
 
         }

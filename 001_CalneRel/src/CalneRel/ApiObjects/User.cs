@@ -58,7 +58,7 @@ namespace ApiObjects
 
                 ApiEncryption rj = new ApiEncryption();
                 UserNameEncrypt = rj.AESEncrypt(UserName, false);
-                PasswordEncrypt = (string.IsNullOrEmpty(Password) ? Password.ToString() : rj.AESEncrypt(Password, false));
+                PasswordEncrypt = (string.IsNullOrEmpty(Password) ? "" : rj.AESEncrypt(Password, false));
 
                 ApplicationID = applicationId;
                 Equipo = equipo;
@@ -82,7 +82,7 @@ namespace ApiObjects
 
                 ApiEncryption rj = new ApiEncryption();
                 UserNameEncrypt = rj.AESEncrypt(UserName, false);
-                PasswordEncrypt = (string.IsNullOrEmpty(Password) ? Password.ToString() : rj.AESEncrypt(Password, false));
+                PasswordEncrypt = (string.IsNullOrEmpty(Password) ? "" : rj.AESEncrypt(Password, false));
 
                 ApplicationID = applicationId;
                 Equipo = equipo;
@@ -524,7 +524,7 @@ namespace ApiObjects
                 if (rc == -1)
                     throw new Exception("Error creando sesión");
 
-                object idEmpresa = baseDatos.GetValue($"SELECT IdDoc FROM Ahora_Sesion WHERE IdEmpleado = {IdEmpleado} AND IdAplic = '{aplicacion}'");
+                object idEmpresa = baseDatos.GetValue($"SELECT IdDoc FROM Ahora_Sesion WHERE IdEmpleado = {IdEmpleado} AND IdAplic = '{aplicacion}' AND Equipo = '{equipo}'");
 
                 if (idEmpresa == null)
                     throw new Exception("Error recuperando sesión");
