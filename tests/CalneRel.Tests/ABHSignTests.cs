@@ -99,6 +99,13 @@ public class ABHSignTests : IClassFixture<ABHStandIn>
     }
 
     [Fact]
+    public async Task Firmar_SendsANameWithQuotesAsItIs()
+    {
+        string idSign = await Firmar(_fixture.Client(), "contrato \"Olano\" 801.pdf", 801);
+        Assert.Equal("contrato \"Olano\" 801.pdf", (await _abh.Call(HttpMethod.Get, $"Sign/Documents/{idSign}"))["nombreDocumento"]!.ToString());
+    }
+
+    [Fact]
     public async Task Consultar_WritesSignedDocumentsAndMarksRejectedOnes()
     {
         var client = _fixture.Client();

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -85,6 +86,20 @@ public class ABHTicketTests : IClassFixture<ABHTicketStub>
         Assert.Equal("0|190.0000|1", _fixture.Psql("SELECT StatusId, Distance, count(*) OVER () FROM ABHTicket_Gastos WHERE IdTicketGasto = 'exp-1003'"));
         Assert.Equal("38.0000", _fixture.Psql("SELECT Importe FROM ABHTicket_ERPGastos WHERE IdTicketGasto = 'exp-1003'"));
         Assert.Equal("0", _fixture.Psql("SELECT count(*) FROM ABHTicket_Documentos WHERE IdTicketGasto = 'exp-1003'"));
+    }
+
+    [Fact]
+    public async Task GastoInvoiceWithoutImageBecomesAnErpInvoice()
+    {
+        try
+        {
+            await Ok(HttpMethod.Get, "Gasto?id=exp-1005");
+            Assert.Equal("exp-1005|B48777888|F-2026-064", _fixture.Psql("SELECT IdTicketGasto, CIF, NumFactura FROM ABHTicket_ERPFacturas WHERE IdTicketGasto = 'exp-1005'"));
+        }
+        finally
+        {
+            _fixture.Psql("DELETE FROM ABHTicket_ERPFacturas WHERE IdTicketGasto = 'exp-1005'");
+        }
     }
 
     [Fact]
@@ -179,6 +194,14 @@ public class ABHTicketTests : IClassFixture<ABHTicketStub>
     }
 
     [Fact]
+    public async Task ActualizarValorKeepsQuotesAndBackslashes()
+    {
+        int id = await NuevoValor("Barnices Egia", "9015");
+        var valor = await Ok(HttpMethod.Put, $"ActualizarValor?companyId=11&fieldId=client&id={id}", new { companyId = "11", label = "Barnices \"Egia\" C\\B", value = "9015" });
+        Assert.Equal("Barnices \"Egia\" C\\B", (string)valor["label"]!);
+    }
+
+    [Fact]
     public async Task DesactivarValorAndActivarValor()
     {
         int id = await NuevoValor("Transportes Ochoa", "9013");
@@ -258,6 +281,26 @@ public class ABHTicketTests : IClassFixture<ABHTicketStub>
             Environment.SetEnvironmentVariable("ABHTicket__MinutesCheckTicket", null);
             app.Dispose();
             ApiObjects.RenraviaServiceLocator.Current = _fixture.Factory.Services;
+        }
+    }
+
+    [Fact]
+    public async Task ServiceGoesOnWhenItsUserIsNoEmployee()
+    {
+        _fixture.Psql($"UPDATE ABH_Integraciones SET UsuarioAPI = 'sa', PasswordAPI = '{new ApiObjects.ApiEncryption().AESEncrypt("calnerel", false)}' WHERE IdAplicacion = 'ABHTicket'");
+        var app = _fixture.Factory.WithWebHostBuilder(b => b.UseSetting("ABHTicket:MinutesCheckTicket", "1"));
+        try
+        {
+            // Its first round starts at once: the login is refused, and the round ends there.
+            var appClient = app.CreateClient();
+            await Task.Delay(5000);
+            Assert.Equal(HttpStatusCode.OK, (await appClient.GetAsync("api/utils/alive")).StatusCode);
+        }
+        finally
+        {
+            app.Dispose();
+            ApiObjects.RenraviaServiceLocator.Current = _fixture.Factory.Services;
+            _fixture.Psql("UPDATE ABH_Integraciones SET UsuarioAPI = 'ana', PasswordAPI = 'SUyj3bujBz0eqISqdjqodQ==' WHERE IdAplicacion = 'ABHTicket'");
         }
     }
 

@@ -72,14 +72,14 @@ namespace ApiObjects
                             string errMsg = result.Result.Content.ReadAsStringAsync().Result;
                             if (Util.IsJson(errMsg))
                             {
-                                string strError = string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"].ToString());
+                                string strError = string.Format("{0}", (string)JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"]?.ToString());
                                 _logger.LogError(strError);
                                 throw new Exception(string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString()));
                             }
                             else
                             {
                                 int pos = errMsg.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                if (pos != -1)
+                                if (pos > 0)
                                     errMsg = errMsg.Substring(0, pos);
 
                                 _logger.LogError(errMsg);
@@ -142,14 +142,14 @@ namespace ApiObjects
                             string errMsg = result.Result.Content.ReadAsStringAsync().Result;
                             if (Util.IsJson(errMsg))
                             {
-                                string strError = string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"].ToString());
+                                string strError = string.Format("{0}", (string)JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"]?.ToString());
                                 _logger.LogError(strError);
                                 throw new Exception(string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString()));
                             }
                             else
                             {
                                 int pos = errMsg.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                if (pos != -1)
+                                if (pos > 0)
                                     errMsg = errMsg.Substring(0, pos);
 
                                 _logger.LogError(errMsg);

@@ -22,7 +22,7 @@ namespace ApiObjects
         {
             Ticket = 0,
             Factura = 1,
-            Kilometraje = 1
+            Kilometraje = 2
         }
 
         private void ABHTicketGastoActualizar(Connection cn, ABHTicketGastoResult abhTicketGastosResult, string mensaje)

@@ -69,14 +69,14 @@ namespace ApiObjects
                                 if (Util.IsJson(content))
                                 {
                                     var errors = JsonConvert.DeserializeObject<dynamic>(content)["errors"];
-                                    string s = errors.ToString();
+                                    string s = errors?.ToString();
                                     _logger.LogError(s);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(content)["title"].ToString());
                                 }
                                 else
                                 {
                                     int index = content.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (index != -1)
+                                    if (index > 0)
                                     {
                                         content = content.Substring(0, index);
                                     }
@@ -156,7 +156,7 @@ namespace ApiObjects
                                 else
                                 {
                                     int index = content.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (index != -1)
+                                    if (index > 0)
                                     {
                                         content = content.Substring(0, index);
                                     }

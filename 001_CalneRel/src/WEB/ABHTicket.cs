@@ -52,7 +52,7 @@ namespace ApiObjects
                     if (ApiUtilities.Util.IsJson(result))
                     {
                         var errorResponse = JsonConvert.DeserializeObject<dynamic>(result);
-                        string error = errorResponse["errors"].ToString();
+                        string error = errorResponse["errors"]?.ToString();
                         _logger.LogError(error);
                         throw new Exception(errorResponse["title"].ToString());
                     }
@@ -60,7 +60,7 @@ namespace ApiObjects
                     {
                         // Puede devolver código HTML
                         int pos = result.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                        if (pos != -1) { result = result.Substring(0, pos); }
+                        if (pos > 0) { result = result.Substring(0, pos); }
                         _logger.LogError(result);
                         throw new Exception(result);
                     }
@@ -114,7 +114,7 @@ namespace ApiObjects
                     if (ApiUtilities.Util.IsJson(result))
                     {
                         var errorResponse = JsonConvert.DeserializeObject<dynamic>(result);
-                        string error = errorResponse["errors"].ToString();
+                        string error = errorResponse["errors"]?.ToString();
                         _logger.LogError(error);
                         throw new Exception(errorResponse["title"].ToString());
                     }
@@ -122,7 +122,7 @@ namespace ApiObjects
                     {
                         // Puede devolver código HTML
                         int pos = result.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                        if (pos != -1) { result = result.Substring(0, pos); }
+                        if (pos > 0) { result = result.Substring(0, pos); }
                         _logger.LogError(result);
                         throw new Exception(result);
                     }

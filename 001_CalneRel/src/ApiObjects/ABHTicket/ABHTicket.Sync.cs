@@ -254,12 +254,10 @@ public partial class ABHTicket
 
                 try
                 {
-                    if (String.IsNullOrEmpty(abhTicketGastosResultX.remote_uri))
+                    if (!String.IsNullOrEmpty(abhTicketGastosResultX.remote_uri))
                     {
-                        continue;
+                        ABHTicketDocumentoERPCrear(cn, abhTicketGastosResultX, GetGastoImagen(abhTicketGastosResultX.remote_uri));
                     }
-
-                    ABHTicketDocumentoERPCrear(cn, abhTicketGastosResultX, GetGastoImagen(abhTicketGastosResultX.remote_uri));
                 }
                 catch (Exception ex)
                 {

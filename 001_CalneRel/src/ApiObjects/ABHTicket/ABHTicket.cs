@@ -83,14 +83,14 @@ namespace ApiObjects
                                 string err = task.Result.Content.ReadAsStringAsync().Result;
                                 if (Util.IsJson(err))
                                 {
-                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"].ToString();
+                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
                                     _logger.LogError(tmp);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(err)["title"].ToString());
                                 }
                                 else
                                 {
                                     int posicion = err.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (posicion != -1)
+                                    if (posicion > 0)
                                     {
 
                                         err = err.Substring(0, posicion);
@@ -168,14 +168,14 @@ namespace ApiObjects
                                 string err = task.Result.Content.ReadAsStringAsync().Result;
                                 if (Util.IsJson(err))
                                 {
-                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"].ToString();
+                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
                                     _logger.LogError(tmp);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(err)["title"].ToString());
                                 }
                                 else
                                 {
                                     int posicion = err.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (posicion != -1)
+                                    if (posicion > 0)
                                     {
 
                                         err = err.Substring(0, posicion);

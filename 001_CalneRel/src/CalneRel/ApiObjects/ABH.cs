@@ -291,15 +291,15 @@ namespace ApiObjects
 
                         httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", abhToken.access_token);
 
-                        string strJson = "{\"nombreDocumento\": \"" + abhSignParams.NombreDocumento + "\"," +
-                                            "\"contenidoDocumento\": \"" + abhSignParams.ContenidoDocumento + "\"," +
-                                            "\"empresa\": \"" + abhSignParams.Empresa + "\"," +
-                                            "\"emailAsunto\": \"" + abhSignParams.EmailAsunto + "\"," +
-                                            "\"emailBody\": \"" + abhSignParams.EmailCuerpo + "\"," +
-                                            "\"firmantes\": [{\"nombreFirmante\": \"" + abhSignParams.Firmantes[0].NombreFirmante + "\"," +
-                                                            "\"numeroTelefono\": \"" + abhSignParams.Firmantes[0].NumeroTelefono + "\"," +
-                                                            "\"email\": \"" + abhSignParams.Firmantes[0].Email + "\"," +
-                                                            "\"page\": \"" + abhSignParams.Firmantes[0].Pagina + "\"," +
+                        string strJson = "{\"nombreDocumento\": " + JsonConvert.ToString(abhSignParams.NombreDocumento) + "," +
+                                            "\"contenidoDocumento\": " + JsonConvert.ToString(abhSignParams.ContenidoDocumento) + "," +
+                                            "\"empresa\": " + JsonConvert.ToString(abhSignParams.Empresa) + "," +
+                                            "\"emailAsunto\": " + JsonConvert.ToString(abhSignParams.EmailAsunto) + "," +
+                                            "\"emailBody\": " + JsonConvert.ToString(abhSignParams.EmailCuerpo) + "," +
+                                            "\"firmantes\": [{\"nombreFirmante\": " + JsonConvert.ToString(abhSignParams.Firmantes[0].NombreFirmante) + "," +
+                                                            "\"numeroTelefono\": " + JsonConvert.ToString(abhSignParams.Firmantes[0].NumeroTelefono) + "," +
+                                                            "\"email\": " + JsonConvert.ToString(abhSignParams.Firmantes[0].Email) + "," +
+                                                            "\"page\": " + JsonConvert.ToString(abhSignParams.Firmantes[0].Pagina) + "," +
                                                             "\"posX\": " + abhSignParams.Firmantes[0].PosicionX.ToString() + "," +
                                                             "\"posY\": " + abhSignParams.Firmantes[0].PosicionY.ToString() + "," +
                                                             "\"sizeX\": " + abhSignParams.Firmantes[0].SizeX.ToString() + "," +
@@ -341,7 +341,7 @@ namespace ApiObjects
 
                                 if (Util.IsJson(strResultContent))
                                 {
-                                    string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"].ToString();
+                                    string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"]?.ToString();
                                     _logger.LogError(ErrorInfo);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(strResultContent)["title"].ToString());
                                 }
@@ -434,7 +434,7 @@ namespace ApiObjects
 
                                 if (Util.IsJson(strResultContent))
                                 {
-                                    string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"].ToString();
+                                    string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"]?.ToString();
                                     _logger.LogError(ErrorInfo);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(strResultContent)["title"].ToString());
                                 }
@@ -522,7 +522,7 @@ namespace ApiObjects
                             {
 
                                 string strResultContent = responseTask.Result.Content.ReadAsStringAsync().Result;
-                                string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"].ToString();
+                                string ErrorInfo = JsonConvert.DeserializeObject<dynamic>(strResultContent)["errors"]?.ToString();
                                 _logger.LogError(ErrorInfo);
                                 throw new Exception(JsonConvert.DeserializeObject<dynamic>(strResultContent)["title"].ToString());
 
@@ -609,10 +609,10 @@ namespace ApiObjects
                 try
                 {
 
-                    Mensaje = "[" + DateTime.Now.ToString() + "]:" + Mensaje + "\r\n";
-                    Mensaje = "'" + Mensaje.Replace("'", "''") + "'";
+                    string MensajeLog = "[" + DateTime.Now.ToString() + "]:" + Mensaje + "\r\n";
+                    MensajeLog = "'" + MensajeLog.Replace("'", "''") + "'";
 
-                    string sql = $"UPDATE ABHsign SET Mensaje = ISNULL(Mensaje,'') + {Mensaje} WHERE IdSign = '{IdSign?.Replace("'", "''")}'";
+                    string sql = $"UPDATE ABHsign SET Mensaje = ISNULL(Mensaje,'') + {MensajeLog} WHERE IdSign = '{IdSign?.Replace("'", "''")}'";
 
                     cnn.ExecuteSql(sql);
 

@@ -83,7 +83,7 @@ namespace ApiObjects
 
                                 if (Util.IsJson(error))
                                 {
-                                    errorResult = JsonConvert.DeserializeObject<dynamic>(error)["errors"].ToString();
+                                    errorResult = JsonConvert.DeserializeObject<dynamic>(error)["errors"]?.ToString();
                                     _logger.LogError(errorResult);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(error)["title"].ToString());
                                 }
@@ -91,7 +91,7 @@ namespace ApiObjects
                                 {
                                     //Si no es un Json, vamos a quitar el código HTML para que lo que muestre le sirva al usuario      
                                     int index = error.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (index != -1)
+                                    if (index > 0)
                                     {
                                         error = error.Substring(0, index);
                                     }
@@ -178,7 +178,7 @@ namespace ApiObjects
 
                                 if (Util.IsJson(error))
                                 {
-                                    errorResult = JsonConvert.DeserializeObject<dynamic>(error)["errors"].ToString();
+                                    errorResult = JsonConvert.DeserializeObject<dynamic>(error)["errors"]?.ToString();
                                     _logger.LogError(errorResult);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(error)["title"].ToString());
                                 }
@@ -186,7 +186,7 @@ namespace ApiObjects
                                 {
                                     //Si no es un Json, vamos a quitar el código HTML para que lo que muestre le sirva al usuario      
                                     int index = error.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (index != -1)
+                                    if (index > 0)
                                     {
                                         error = error.Substring(0, index);
                                     }

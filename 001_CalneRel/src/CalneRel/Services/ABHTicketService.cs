@@ -89,13 +89,19 @@ namespace CalneRel.Services
 			catch (Exception ex)
 			{
 				_logger.LogError("ABHTicketService.Sincronizar:" + ex.ToString());
-				throw ex;
 			}
 			finally
 			{
 				if(_user != null)
 				{
-					_user.Logout(_user.IdEmpleado, _user.ApplicationID, _user.Equipo);
+					try
+					{
+						_user.Logout(_user.IdEmpleado, _user.ApplicationID, _user.Equipo);
+					}
+					catch (Exception ex)
+					{
+						_logger.LogError("ABHTicketService.Sincronizar:" + ex.ToString());
+					}
 				}
 			}
 		}

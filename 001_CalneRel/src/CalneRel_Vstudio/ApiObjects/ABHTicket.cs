@@ -52,14 +52,14 @@ namespace ApiObjects
                         string mensaje = task.Result.Content.ReadAsStringAsync().Result;
                         if (ApiUtilities.Util.IsJson(mensaje))
                         {
-                            string errores = JsonConvert.DeserializeObject<dynamic>(mensaje)!["errors"].ToString();
+                            string errores = JsonConvert.DeserializeObject<dynamic>(mensaje)!["errors"]?.ToString();
                             _logger.LogError(errores);
                             throw new Exception(JsonConvert.DeserializeObject<dynamic>(mensaje)!["title"].ToString());
                         }
                         else
                         {
                             int tipoResultado = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                            if (tipoResultado != -1)
+                            if (tipoResultado > 0)
                                 mensaje = mensaje[..tipoResultado];
 
                             _logger.LogError(mensaje);
@@ -116,14 +116,14 @@ namespace ApiObjects
                         string mensaje = task.Result.Content.ReadAsStringAsync().Result;
                         if (ApiUtilities.Util.IsJson(mensaje))
                         {
-                            string errores = JsonConvert.DeserializeObject<dynamic>(mensaje)!["errors"].ToString();
+                            string errores = JsonConvert.DeserializeObject<dynamic>(mensaje)!["errors"]?.ToString();
                             _logger.LogError(errores);
                             throw new Exception(JsonConvert.DeserializeObject<dynamic>(mensaje)!["title"].ToString());
                         }
                         else
                         {
                             int tipoResultado = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                            if (tipoResultado != -1)
+                            if (tipoResultado > 0)
                                 mensaje = mensaje[..tipoResultado];
 
                             _logger.LogError(mensaje);

@@ -73,8 +73,9 @@ namespace ApiObjects
                 _dbContext.IdDocSesion = currentUser.IdDocSesion;
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogError("ABHTicket.Configurado:" + ex.ToString());
                 return false;
             }
         }
@@ -264,14 +265,14 @@ namespace ApiObjects
 
                                 if (Util.IsJson(responseMessage))
                                 {
-                                    string errorMessageAPI = $"{JsonConvert.DeserializeObject<dynamic>(responseMessage)["errors"].ToString()}";
+                                    string errorMessageAPI = $"{JsonConvert.DeserializeObject<dynamic>(responseMessage)["errors"]?.ToString()}";
                                     _logger.LogError(errorMessageAPI);
                                     throw new Exception($"{JsonConvert.DeserializeObject<dynamic>(responseMessage)["title"].ToString()}");
                                 }
                                 else
                                 {
                                     int indexOfHTML = responseMessage.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (indexOfHTML != -1)
+                                    if (indexOfHTML > 0)
                                     {
                                         responseMessage = responseMessage.Substring(0, indexOfHTML);
                                     }

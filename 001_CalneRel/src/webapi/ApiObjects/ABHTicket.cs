@@ -75,14 +75,14 @@ namespace ApiObjects
                                     string error;
                                     if (ApiUtilities.Util.IsJson(response))
                                     {
-                                        error = JsonConvert.DeserializeObject<dynamic>(response)["errors"].ToString();
+                                        error = JsonConvert.DeserializeObject<dynamic>(response)["errors"]?.ToString();
                                         _logger.LogError(error);
                                         throw new Exception(JsonConvert.DeserializeObject<dynamic>(response)["title"].ToString());
                                     }
                                     else
                                     {
                                         int position = response.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                        if (position != -1)
+                                        if (position > 0)
                                         {
                                             response = response.Substring(0, position);
                                         }
@@ -165,14 +165,14 @@ namespace ApiObjects
                                     string error;
                                     if (ApiUtilities.Util.IsJson(response))
                                     {
-                                        error = JsonConvert.DeserializeObject<dynamic>(response)["errors"].ToString();
+                                        error = JsonConvert.DeserializeObject<dynamic>(response)["errors"]?.ToString();
                                         _logger.LogError(error);
                                         throw new Exception(JsonConvert.DeserializeObject<dynamic>(response)["title"].ToString());
                                     }
                                     else
                                     {
                                         int position = response.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                        if (position != -1)
+                                        if (position > 0)
                                         {
                                             response = response.Substring(0, position);
                                         }

@@ -30,7 +30,7 @@ namespace ApiObjects
                     using (var client = new HttpClient(clientHandler))
                     {
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", aBHToken.access_token);
-                        String strBody= "{\"label\": \""+ abhTicketValorParams.label+ "\",\"value\": \"" + abhTicketValorParams.value + "\",\"companyId\": \"" + abhTicketValorParams.companyId + "\"}";
+                        String strBody= "{\"label\": "+ JsonConvert.ToString($"{abhTicketValorParams.label}")+ ",\"value\": " + JsonConvert.ToString($"{abhTicketValorParams.value}") + ",\"companyId\": " + JsonConvert.ToString($"{abhTicketValorParams.companyId}") + "}";
                             
                         StringContent stringContent = new StringContent(strBody, System.Text.Encoding.UTF8, "application/json");
 
@@ -60,11 +60,11 @@ namespace ApiObjects
                                 string resultado = result.Result.Content.ReadAsStringAsync().Result;
                                 string strMessage;
                                 if (Util.IsJson(resultado))
-                                    strMessage = JsonConvert.DeserializeObject<dynamic>(resultado)["errors"].ToString();
+                                    strMessage = JsonConvert.DeserializeObject<dynamic>(resultado)["errors"]?.ToString();
                                 else
                                 { 
                                     int pos = resultado.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (pos != -1)
+                                    if (pos > 0)
                                         resultado = resultado.Substring(0, pos);
 
                                     _logger.LogError(resultado);
@@ -131,11 +131,11 @@ namespace ApiObjects
                                 string resultado = result.Result.Content.ReadAsStringAsync().Result;
                                 string strMessage;
                                 if (Util.IsJson(resultado))
-                                    strMessage = JsonConvert.DeserializeObject<dynamic>(resultado)["errors"].ToString();
+                                    strMessage = JsonConvert.DeserializeObject<dynamic>(resultado)["errors"]?.ToString();
                                 else
                                 {
                                     int pos = resultado.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                                    if (pos != -1)
+                                    if (pos > 0)
                                         resultado = resultado.Substring(0, pos);
 
                                     _logger.LogError(resultado);
