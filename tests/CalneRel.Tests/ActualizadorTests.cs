@@ -11,6 +11,8 @@ using Newtonsoft.Json.Linq;
 using NuGet.Frameworks;
 using NuGet.Packaging;
 using NuGet.Common;
+using NuGet.Configuration;
+using NuGet.Packaging.Signing;
 using NuGet.Packaging.Core;
 using NuGet.Protocol.Core.Types;
 using NuGet.Versioning;
@@ -20,8 +22,8 @@ namespace CalneRel.Tests;
 
 /// <summary>
 /// The updater (api/Actualizador): a local folder feed made here with the product package (PRODUCTO_NOMBRE) in two versions
-/// newer than the installed one (PRODUCTO_VERSION) and its database package. Prepare and update run in process
-/// (Actualizador:APIDebug) and end where DacFx or SMO refuse the stand-in.
+/// newer than the installed one (PRODUCTO_VERSION), in the installed one and in an older one, and its database packages.
+/// Prepare and update run in process (Actualizador:APIDebug); those that reach DacFx or SMO end where these refuse the stand-in.
 /// </summary>
 [Collection("Api")]
 public class ActualizadorTests
@@ -30,7 +32,7 @@ public class ActualizadorTests
     private readonly HttpClient _client;
     private readonly string _feed;
     private readonly string _cache = ActualizadorHelper.GetLocalPackageRepo().PackageSource.Source;
-    private readonly string _producto, _instalada, _nueva, _intermedia;
+    private readonly string _producto, _instalada, _nueva, _intermedia, _anterior;
 
     public ActualizadorTests(ApiFixture fixture)
     {
@@ -42,6 +44,7 @@ public class ActualizadorTests
         var instalada = NuGetVersion.Parse(_instalada);
         _nueva = new NuGetVersion(instalada.Major + 1, 0, 0).ToString();
         _intermedia = new NuGetVersion(instalada.Major, instalada.Minor + 1, 0).ToString();
+        _anterior = new NuGetVersion(instalada.Major - 1, 0, 0).ToString();
         foreach (var dir in new[] { "PATHACTUALIZACION/TPV", "PATHACTUALIZACION/ERP5", "PATHLISTADOS", "PATHIMPORTACION" })
             Directory.CreateDirectory(Parametro(dir.Split('/')[0]) + dir.Substring(dir.Split('/')[0].Length));
         lock (typeof(ActualizadorTests))
@@ -53,6 +56,9 @@ public class ActualizadorTests
                 Package("RenraviaERP.DB", _nueva, null, ("content/db/ERPRenraviaSoluciones.dacpac", Dacpac()),
                     ($"content/db/hotfix-{_nueva}.0.v5.sql", Encoding.UTF8.GetBytes("PRINT 'Hotfix'\r\n--[@MARCADORSCRIPTESTRUCTURA@]\r\n")));
                 Package(_producto, _nueva, "RenraviaERP.DB");
+                Package("RenraviaERP.DB", _instalada, null);
+                Package(_producto, _instalada, "RenraviaERP.DB");
+                Package(_producto, _anterior, "RenraviaERP.DB/" + _instalada);
             }
         }
     }
@@ -137,6 +143,29 @@ public class ActualizadorTests
         Assert.True(status == HttpStatusCode.OK, body);
         Assert.Equal(-3, Estado(id));
         Assert.Contains("Trabajo de preparación cancelado por el usuario", Mensaje(id));
+
+        // the cancelled task stops at its next comparison, and a later preparation starts
+        await WaitFor(() => Mensaje(id).Contains("Error calculando script diferencial"), 600);
+        await Task.Delay(1000);
+        Assert.Equal(-3, Estado(id));
+        Cache(_producto, _intermedia);
+        int otra = Record(_intermedia + ".0", 0);
+        (status, body) = await Post("BeginPrepare", otra);
+        Assert.True(status == HttpStatusCode.OK, body);
+        await WaitFor(() => Estado(otra) == 2);
+    }
+
+    [Fact]
+    public async Task BeginPrepare_OfAVersionWithNoDatabasePackage_EndsReadyToUpdate()
+    {
+        Cache(_producto, _intermedia);
+        int id = Record(_intermedia + ".0", 0);
+
+        var (status, body) = await Post("BeginPrepare", id);
+
+        Assert.True(status == HttpStatusCode.OK, body);
+        await WaitFor(() => Estado(id) != 0 && Estado(id) != 1);
+        Assert.True(Estado(id) == 2, Mensaje(id));
     }
 
     [Fact]
@@ -156,6 +185,68 @@ public class ActualizadorTests
         Assert.Contains("Microsoft.SqlServer.Management.Common.ConnectionFailureException", mensaje);
         Assert.DoesNotContain("Se encontraron modificaciones de estructura", mensaje);
         Assert.Equal(_instalada, _fixture.Psql("SELECT Valor FROM Lornevan_Configuracion WHERE Parametro = 'PRODUCTO_VERSION'"));
+    }
+
+    [Fact]
+    public async Task UpdateV2_OfAVersionWithNoInstallerReportsTemplatesOrTpvPackage_EndsUpdated()
+    {
+        // a record left executing, with no update task in this process yet (as after a restart), is still executing
+        var estado = await Post("UpdateStatus", Record("9.0.0.3", 3));
+        Assert.True(estado.Status == HttpStatusCode.OK, estado.Body);
+        Assert.False((bool)JObject.Parse(estado.Body)["finished"]!);
+
+        Cache("RenraviaERP.DB", _instalada);
+        Cache(_producto, _instalada);
+        int id = Record(_instalada, 2, "PRINT 'Paso 1'");
+
+        var (status, body) = await Post("UpdateV2", new { IdActualizacion = id, Backup = false, SingleUser = false });
+
+        Assert.True(status == HttpStatusCode.OK, body);
+        await WaitFor(() => Estado(id) != 2 && Estado(id) != 3);
+        Assert.True(Estado(id) == 4, Mensaje(id));
+        Assert.Contains("Actualización finalizada con éxito", Mensaje(id));
+    }
+
+    [Fact]
+    public async Task Downloads_PassOverARepositoryWithoutThePackage()
+    {
+        string vacio = Directory.CreateDirectory(_feed + "_vacio").FullName, dacpac = Path.Combine(_cache, "renraviaerp.db", _nueva, "content", "db", "ERPRenraviaSoluciones.dacpac");
+        var config = (IConfiguration)_fixture.Factory.Services.GetService(typeof(IConfiguration))!;
+        try
+        {
+            DeleteFromCache();
+            await Post("CheckVersion", new { PackageName = _producto, RepositoryUrls = new[] { vacio } });
+            await WaitFor(() => File.Exists(dacpac));
+
+            DeleteFromCache();
+            config["Actualizador:NugetRepository"] = vacio;
+            config["Actualizador:NugetRepositories:0"] = _feed;
+            await RestartCheckVersionsService();
+            await WaitFor(() => File.Exists(dacpac));
+        }
+        finally
+        {
+            config["Actualizador:NugetRepository"] = _feed;
+            Directory.Delete(vacio);
+        }
+    }
+
+    [Fact]
+    public async Task CleanOldVersions_KeepsADependencyTheInstalledVersionShares()
+    {
+        string anterior = Path.Combine(_cache, _producto.ToLowerInvariant(), _anterior), db = Path.Combine(_cache, "renraviaerp.db", NuGetVersion.Parse(_instalada).ToNormalizedString());
+        Cache("RenraviaERP.DB", _instalada);
+        Cache(_producto, _instalada);
+        Cache(_producto, _anterior);
+
+        await Post("CheckVersion", new { PackageName = _producto, RepositoryUrls = new[] { _feed } });
+        await WaitFor(() => !Directory.Exists(anterior));
+        Assert.True(Directory.Exists(db));
+
+        Cache(_producto, _anterior);
+        await RestartCheckVersionsService();
+        await WaitFor(() => !Directory.Exists(anterior));
+        Assert.True(Directory.Exists(db));
     }
 
     [Fact]
@@ -217,6 +308,22 @@ public class ActualizadorTests
         }
     }
 
+    /// <summary>A package of the feed put into the local cache, as a download leaves it.</summary>
+    private void Cache(string id, string version)
+    {
+        var identity = new PackageIdentity(id, NuGetVersion.Parse(version));
+        var downloader = new LocalPackageArchiveDownloader(_feed, Path.Combine(_feed, $"{id}.{version}.nupkg"), identity, NullLogger.Instance);
+        PackageExtractor.InstallFromSourceAsync(identity, downloader, new VersionFolderPathResolver(_cache), new PackageExtractionContext(PackageSaveMode.Defaultv3,
+            XmlDocFileSaveMode.Skip, ClientPolicyContext.GetClientPolicy(NullSettings.Instance, NullLogger.Instance), NullLogger.Instance), CancellationToken.None).Wait();
+    }
+
+    private async Task RestartCheckVersionsService()
+    {
+        var service = _fixture.Factory.Services.GetServices<IHostedService>().OfType<CheckVersionsService>().Single();
+        await service.StopAsync(CancellationToken.None);
+        await service.StartAsync(CancellationToken.None);
+    }
+
     private void DeleteFromCache()
     {
         foreach (var id in new[] { _producto.ToLowerInvariant(), "renraviaerp.db" })
@@ -228,7 +335,7 @@ public class ActualizadorTests
         var builder = new PackageBuilder { Id = id, Version = NuGetVersion.Parse(version), Description = id };
         builder.Authors.Add("CalneRel");
         if (dependency != null)
-            builder.DependencyGroups.Add(new PackageDependencyGroup(NuGetFramework.AnyFramework, new[] { new PackageDependency(dependency, VersionRange.Parse(version)) }));
+            builder.DependencyGroups.Add(new PackageDependencyGroup(NuGetFramework.AnyFramework, new[] { new PackageDependency(dependency.Split('/')[0], VersionRange.Parse(dependency.Split('/').Length > 1 ? dependency.Split('/')[1] : version)) }));
         foreach (var (path, content) in files.Length == 0 ? new[] { ("content/readme.txt", Encoding.UTF8.GetBytes(id)) } : files)
             builder.Files.Add(new PhysicalPackageFile(new MemoryStream(content)) { TargetPath = path });
         using var stream = File.Create(Path.Combine(_feed, $"{id}.{version}.nupkg"));

@@ -373,7 +373,7 @@ namespace CalneRel.Services
                         throw new Exception("Error ejecutando script de actualización:" + eDB.ToString());
                     }
                 }
-                if (updateMSI)
+                if (updateMSI && instalador != null)
                 {
                     try
                     {
@@ -390,7 +390,7 @@ namespace CalneRel.Services
                         throw new Exception("Error copiando instalador cliente ERP:" + eMSI.ToString());
                     }
                 }
-                if (updateReports)
+                if (updateReports && dirReports != null)
                 {
                     try
                     {
@@ -401,24 +401,28 @@ namespace CalneRel.Services
                         {
                             int intentos = 5;
                             string destinoArchivo = "";
-                            try
+                            while (intentos > 0)
                             {
-                                destinoArchivo = file.FullName.Substring(dirReports.Length);
-                                destinoArchivo = System.IO.Path.Combine(ListingDirectory, destinoArchivo);
-                                string directorio = new DirectoryInfo(destinoArchivo).Parent.FullName;
-                                if (!Directory.Exists(directorio))
+                                try
                                 {
-                                    Directory.CreateDirectory(directorio);
+                                    destinoArchivo = file.FullName.Substring(dirReports.Length);
+                                    destinoArchivo = System.IO.Path.Combine(ListingDirectory, destinoArchivo);
+                                    string directorio = new DirectoryInfo(destinoArchivo).Parent.FullName;
+                                    if (!Directory.Exists(directorio))
+                                    {
+                                        Directory.CreateDirectory(directorio);
+                                    }
+                                    file.CopyTo(destinoArchivo, true);
+                                    break;
                                 }
-                                file.CopyTo(destinoArchivo, true);
-                            }
-                            catch (Exception ec)
-                            {
-                                intentos -= 1;
-                                Thread.Sleep(200);
-                                if (intentos < 0)
+                                catch (Exception ec)
                                 {
-                                    UpdateLog($"ERROR copiando {file} a {destinoArchivo}. {ec.Message}", idActualizacion);
+                                    intentos -= 1;
+                                    Thread.Sleep(200);
+                                    if (intentos == 0)
+                                    {
+                                        UpdateLog($"ERROR copiando {file} a {destinoArchivo}. {ec.Message}", idActualizacion);
+                                    }
                                 }
                             }
                         }
@@ -429,7 +433,7 @@ namespace CalneRel.Services
                         throw new Exception("Error copiando informes:" + eReports.ToString());
                     }
                 }
-                if (updateTemplates)
+                if (updateTemplates && plantillas != null)
                 {
                     try
                     {
@@ -442,7 +446,7 @@ namespace CalneRel.Services
                         throw new Exception("Error copiando plantillas:" + eTemplates.ToString());
                     }
                 }
-                if (updateTPV)
+                if (updateTPV && TPV != null)
                 {
                     try
                     {

@@ -54,6 +54,8 @@ namespace CalneRel.Services
                 var availableVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
                 NuGetVersion localVersion = availableVersions.OrderByDescending(v => v.Version).FirstOrDefault();
                 int DaysToMaintainPackageCache = Convert.ToInt32(_iconfiguration["Actualizador:DaysToMaintainPackageCache"]);
+                HashSet<SourcePackageDependencyInfo> currentDependencies = new HashSet<SourcePackageDependencyInfo>(PackageIdentityComparer.Default);
+                ActualizadorHelper.GetPackageDependencies(new PackageIdentity(packageName, version), NuGetFramework.AnyFramework, cache, NullLogger.Instance, repo, currentDependencies);
 
                 foreach (var v in availableVersions)
                 {
@@ -66,6 +68,10 @@ namespace CalneRel.Services
                         foreach (var dependency in dependencies.First().Dependencies)
                         {
                             PackageIdentity id = new PackageIdentity(dependency.Id, dependency.VersionRange.MinVersion);
+                            if (currentDependencies.Contains(id))
+                            {
+                                continue;
+                            }
                             var packageUpdateResource = repo.GetResource<PackageUpdateResource>();
                             packageUpdateResource.Delete(id.Id, id.Version.ToString(), s => null, s => true, false, NullLogger.Instance);
                         }
@@ -73,7 +79,7 @@ namespace CalneRel.Services
                         var packageUpdateResourceVersion = repo.GetResource<PackageUpdateResource>();
                         packageUpdateResourceVersion.Delete(identity.Id, identity.Version.ToString(), s => null, s => true, false, NullLogger.Instance);
                     }
-                    else if (v > version && !version.Equals(localVersion) && DaysToMaintainPackageCache != 0)
+                    else if (v > version && !v.Equals(localVersion) && DaysToMaintainPackageCache != 0)
                     {
                         var metadataResource = repo.GetResource<PackageMetadataResource>();
                         var metadata = metadataResource.GetMetadataAsync(identity, cache, NullLogger.Instance, CancellationToken.None).Result;
@@ -119,9 +125,9 @@ namespace CalneRel.Services
 
                     DownloadResource downloadResource = provider.GetResourceAsync<DownloadResource>(CancellationToken.None).Result;
                     _logger.LogInformation($"DownloadPackage.Start Download.{identity}");
-                    var downloadResult = downloadResource.GetDownloadResourceResultAsync(identity, new PackageDownloadContext(cacheContext), repo.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
+                    using var downloadResult = downloadResource.GetDownloadResourceResultAsync(identity, new PackageDownloadContext(cacheContext), repo.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
                     _logger.LogInformation($"DownloadPackage.Finish Download.{identity}.Status:{downloadResult.Status}");
-                    if (downloadResult.Status != DownloadResourceResultStatus.Cancelled)
+                    if (downloadResult.Status == DownloadResourceResultStatus.Available)
                     {
 
                         resource = repo.GetResource<FindPackageByIdResource>();
@@ -309,6 +315,11 @@ namespace CalneRel.Services
                         var localVersion = GetLocalNuGetVersion(checkParams.PackageName, version);
                         ProcessUpdate(localVersion, IdDocSesion, IdAplicacion, Operacion);
                     }
+                    if (downloadTaskCancellationTokenSource.IsCancellationRequested)
+                    {
+                        downloadTaskCancellationTokenSource = new CancellationTokenSource();
+                        downloadTaskCancellationToken = downloadTaskCancellationTokenSource.Token;
+                    }
                     downloadTask = new ActualizadorTask(() =>
                     {
                         _logger.LogInformation("ActualizadorService.BeginDownloadPackage.DownloadTask.Start");
@@ -363,6 +374,11 @@ namespace CalneRel.Services
                         return;
                     }
 
+                    if (prepareTaskCancellationTokenSource.IsCancellationRequested)
+                    {
+                        prepareTaskCancellationTokenSource = new CancellationTokenSource();
+                        prepareTaskCancellationToken = prepareTaskCancellationTokenSource.Token;
+                    }
                     prepareTask = new ActualizadorTask(() =>
                     {
                         if (IsAPIActualizador() || IsAPIDebug())
@@ -417,6 +433,11 @@ namespace CalneRel.Services
                             updateTaskCancellationTokenSource.Cancel();
                         }
                         return;
+                    }
+                    if (updateTaskCancellationTokenSource.IsCancellationRequested)
+                    {
+                        updateTaskCancellationTokenSource = new CancellationTokenSource();
+                        updateTaskCancellationToken = updateTaskCancellationTokenSource.Token;
                     }
                     updateTask = new ActualizadorUpdateTask(pasos, () =>
                     {

@@ -118,6 +118,8 @@ namespace CalneRel.Services
                 var allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
                 var latestVersion = allVersions.OrderByDescending(v => v.Version).FirstOrDefault();
                 int days = Convert.ToInt32(_configuration["Actualizador:DaysToMaintainPackageCache"]);
+                HashSet<SourcePackageDependencyInfo> currentPackages = new HashSet<SourcePackageDependencyInfo>(PackageIdentityComparer.Default);
+                ActualizadorHelper.GetPackageDependencies(new PackageIdentity(packageName, version), NuGet.Frameworks.NuGetFramework.AnyFramework, cache, NullLogger.Instance, localRepository, currentPackages);
                 foreach (var publishedVersion in allVersions)
                 {
                     var publishedPackageIdentity = new PackageIdentity(packageName, publishedVersion);
@@ -129,13 +131,17 @@ namespace CalneRel.Services
                         foreach (var pack in availablePackages.First().Dependencies)
                         {
                             PackageIdentity dependencyPackage = new PackageIdentity(pack.Id, pack.VersionRange.MinVersion);
+                            if (currentPackages.Contains(dependencyPackage))
+                            {
+                                continue;
+                            }
                             var packageMetadata2 = localRepository.GetResource<PackageUpdateResource>();
                             packageMetadata2.Delete(dependencyPackage.Id, dependencyPackage.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
                         }
                         var packageMetadata = localRepository.GetResource<PackageUpdateResource>();
                         packageMetadata.Delete(publishedPackageIdentity.Id, publishedPackageIdentity.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
                     }
-                    else if (publishedVersion > version && !version.Equals(latestVersion) && days != 0)
+                    else if (publishedVersion > version && !publishedVersion.Equals(latestVersion) && days != 0)
                     {
                         //borramos atendiendo a la fecha.
                         var dMResource = localRepository.GetResource<PackageMetadataResource>();
@@ -179,8 +185,8 @@ namespace CalneRel.Services
                     FindPackageByIdResource resource2 = repository.GetResource<FindPackageByIdResource>();
                     NuGet.Packaging.Core.PackageIdentity packageIdentity = new(packageName, version);
                     DownloadResource resource3 = repository.GetResourceAsync<DownloadResource>(CancellationToken.None).Result;
-                    DownloadResourceResult resourceResult = resource3.GetDownloadResourceResultAsync(packageIdentity, new PackageDownloadContext(cache2), localRepository.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
-                    if (resourceResult.Status != DownloadResourceResultStatus.Cancelled)
+                    using DownloadResourceResult resourceResult = resource3.GetDownloadResourceResultAsync(packageIdentity, new PackageDownloadContext(cache2), localRepository.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
+                    if (resourceResult.Status == DownloadResourceResultStatus.Available)
                     {
                         resource = localRepository.GetResource<FindPackageByIdResource>();
                         allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;

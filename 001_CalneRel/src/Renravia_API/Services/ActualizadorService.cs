@@ -233,10 +233,10 @@ namespace CalneRel.Services
                         }
                         if (externalDacPacPath == null)
                         {
-                            throw new Exception("No se encontró el fichero " + dbName + " DacPac en " + dacpacPath);
+                            throw new Exception("No se encontró el fichero " + dbName + " DacPac en " + localDir);
                         }
 
-                        string[] infFiles = Directory.GetFiles(dacpacPath.Substring(0, dacpacPath.LastIndexOf('\\')), "*.dacpac");
+                        string[] infFiles = dacpacPath == null ? Array.Empty<string>() : Directory.GetFiles(dacpacPath.Substring(0, dacpacPath.LastIndexOf('\\')), "*.dacpac");
                         foreach (var f in infFiles)
                         {
                             string newFile = localDir + f.Substring(f.LastIndexOf("\\") + 1);
@@ -257,7 +257,7 @@ namespace CalneRel.Services
                 var dbPackage = versionPackages.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                 var currentDbPackage = currentPackages.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                 var externalDatabaseVersion = versionPackages.Where(p => p.Id.EndsWith(".DB", StringComparison.OrdinalIgnoreCase) && !p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                bool prepareDatabase = dbPackage == null || currentDbPackage == null || !dbPackage.Id.Equals(currentDbPackage.Id) || dbPackage.Version > currentDbPackage.Version;
+                bool prepareDatabase = dbPackage != null && (currentDbPackage == null || !dbPackage.Id.Equals(currentDbPackage.Id) || dbPackage.Version > currentDbPackage.Version);
 
                 if (!prepareDatabase && externalDatabaseVersion == null)
                 {
@@ -330,7 +330,7 @@ namespace CalneRel.Services
                                 {
                                     try
                                     {
-
+                                        prepareTaskCancellationToken.ThrowIfCancellationRequested();
                                         // Source = dacpac
                                         SchemaCompareDacpacEndpoint source = new SchemaCompareDacpacEndpoint(dacpacPath);
                                         // Target = Database
@@ -470,6 +470,7 @@ namespace CalneRel.Services
                                 {
                                     try
                                     {
+                                        prepareTaskCancellationToken.ThrowIfCancellationRequested();
                                         // Source = dacpac
                                         SchemaCompareDacpacEndpoint source = new SchemaCompareDacpacEndpoint(externalDacPacPath);
                                         // Target = Database
@@ -585,7 +586,7 @@ namespace CalneRel.Services
                     {
                         cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ScriptPreparado).ToString() + ", FechaFinPreparacion=GETDATE() WHERE IdActualizacion = " + idActualizacion.ToString());
                     }
-                    else
+                    else if (!prepareTaskCancellationToken.IsCancellationRequested)
                     {
                         cn.ExecuteSql("UPDATE Ahora_Actualizaciones SET IdEstado = " + ((int)ApiObjects.UpdateRecordState.ErrorPreparandoActualizacion).ToString() + " WHERE IdActualizacion = " + idActualizacion.ToString());
                     }

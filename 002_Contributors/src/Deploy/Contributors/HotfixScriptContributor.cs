@@ -570,11 +570,11 @@ namespace JaltaBex
                 if (possibleLossTables.Contains(tablaOrigen))
                     return null;
                 possibleLossTables.Add(tablaOrigen);
-                string tablaDestino = "zRenravia_Actualizaciones_" + DateTime.Now.ToString("yyyyMMddhhmmss") + "_" + tablaOrigen;
+                string tablaDestino = "zRenravia_Actualizaciones_" + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + tablaOrigen;
                 string tablaOrigenSql = $"[{EscapeIdentifier(tablaOrigen)}]";
                 string tablaDestinoSql = $"[{EscapeIdentifier(tablaDestino)}]";
                 TSqlObject tableSource = SchemaDifferences.Where(d => d.SourceObject != null && d.SourceObject.Name != null && d.SourceObject.Name.Parts.Last().Equals(tablaOrigen))
-                    .First().SourceObject;
+                    .FirstOrDefault()?.SourceObject;
                 if (IsConfigurable(tableSource))
                 {
                     return null;

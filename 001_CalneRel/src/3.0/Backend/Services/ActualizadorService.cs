@@ -33,12 +33,12 @@ public partial class ActualizadorService
     private static ActualizadorTask downloadTask;
     private static ActualizadorTask prepareTask;
     private static ActualizadorUpdateTask updateTask;
-    private readonly CancellationTokenSource downloadTaskCancellationTokenSource;
-    private readonly CancellationToken downloadTaskCancellationToken;
-    private readonly CancellationTokenSource prepareTaskCancellationTokenSource;
-    private readonly CancellationToken prepareTaskCancellationToken;
-    private readonly CancellationTokenSource updateTaskCancellationTokenSource;
-    private readonly CancellationToken updateTaskCancellationToken;
+    private CancellationTokenSource downloadTaskCancellationTokenSource;
+    private CancellationToken downloadTaskCancellationToken;
+    private CancellationTokenSource prepareTaskCancellationTokenSource;
+    private CancellationToken prepareTaskCancellationToken;
+    private CancellationTokenSource updateTaskCancellationTokenSource;
+    private CancellationToken updateTaskCancellationToken;
     private Process apiProcess;
     private string apiURL { get; set; }
     private string ApiToken { get; set; }
@@ -535,7 +535,7 @@ public partial class ActualizadorService
 
             response.Finished = false;
             int porcentaje = 0;
-            if (updateTask.PasosTotal > 0)
+            if (updateTask != null && updateTask.PasosTotal > 0)
             {
                 porcentaje = Convert.ToInt32(Convert.ToDecimal(updateTask.PasosEjecutados) / Convert.ToDecimal(updateTask.PasosTotal) * Convert.ToDecimal(100.0));
             }
@@ -544,7 +544,7 @@ public partial class ActualizadorService
                 porcentaje = 99;
             }
             response.Porcentaje = porcentaje;
-            response.LastMessage = updateTask.LastMessage;
+            response.LastMessage = updateTask?.LastMessage;
             if (updateTask != null && updateTask.Status == TaskStatus.Running && updateTask.WarningMessage != null)
             {
                 if (response.WarningMessage == null && !string.IsNullOrEmpty(updateTask.WarningMessage))

@@ -131,7 +131,7 @@ namespace CalneRel.Services
                     apiProcess.StartInfo.FileName = "sc.exe";
                     apiProcess.StartInfo.ArgumentList.Add(command);
                     apiProcess.StartInfo.ArgumentList.Add(serviceName);
-                    if (command != "stop")
+                    if (command == "create")
                     {
                         apiProcess.StartInfo.ArgumentList.Add("binPath=");
                         apiProcess.StartInfo.ArgumentList.Add(servicePath);
@@ -189,7 +189,7 @@ namespace CalneRel.Services
                 {
                     apiProcess?.Dispose();
                 }
-            });
+            }).GetAwaiter().GetResult();
             
         }
 
@@ -308,6 +308,7 @@ namespace CalneRel.Services
             Connection db = new Connection(_dbOptions);
             DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIAcualizadorRuta).FullName);
             string eFacturaName = $"AHORA eFactura {parentInfo.Name}";
+            bool servicioParado = false;
 
             try
             {
@@ -344,6 +345,7 @@ namespace CalneRel.Services
                 {
                     UpdateLog($"Parando {eFacturaName} en {Dns.GetHostName()}", idActualizacion);
                     Util.ServiceStop(eFacturaName, "Ahora_Impresion");
+                    servicioParado = true;
                     //Bloquear hasta que termine el proceso
                     bool pExist = true;
                     while (pExist)
@@ -433,6 +435,18 @@ namespace CalneRel.Services
             }
             finally
             {
+                //Rearrancar el servicio si se paró y no llegó a arrancarse
+                if (servicioParado)
+                {
+                    try
+                    {
+                        Util.ServiceStart(eFacturaName);
+                    }
+                    catch (Exception ex)
+                    {
+                        UpdateLog($"Error arrancando eFactura {eFacturaName}: {ex.Message}", idActualizacion);
+                    }
+                }
                 //Eliminar eFactura$Version
                 Util.DeleteFolder(eFacturaRuta);
             }
@@ -444,6 +458,7 @@ namespace CalneRel.Services
             Connection db = new Connection(_dbOptions);
             DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIAcualizadorRuta).FullName);
             string ServicioName = $"AHORA Servicio {parentInfo.Name}";
+            bool servicioParado = false;
 
             try
             {
@@ -473,6 +488,7 @@ namespace CalneRel.Services
                 {
                     UpdateLog($"Parando {ServicioName} en {Dns.GetHostName()}", idActualizacion);
                     Util.ServiceStop(ServicioName, "AhoraServicio");
+                    servicioParado = true;
                     //Bloquear hasta que termine el proceso
                     bool pExist = true;
                     while (pExist)
@@ -562,6 +578,18 @@ namespace CalneRel.Services
             }
             finally
             {
+                //Rearrancar el servicio si se paró y no llegó a arrancarse
+                if (servicioParado)
+                {
+                    try
+                    {
+                        Util.ServiceStart(ServicioName);
+                    }
+                    catch (Exception ex)
+                    {
+                        UpdateLog($"Error arrancando {ServicioName}: {ex.Message}", idActualizacion);
+                    }
+                }
                 //Eliminar Servicio$Version
                 Util.DeleteFolder(ServicioRuta);
             }

@@ -42,8 +42,11 @@ namespace CalneRel.Services
 
                 while (true)
                 {
+                    bool apiFinalizada = apiProcess == null || apiProcess.HasExited;
                     state = (UpdateRecordState)(int)cnn.GetValue($"SELECT IdEstado FROM Ahora_Actualizaciones WHERE IdActualizacion = {IdActualizacion}");
                     if (state != UpdateRecordState.NoInstalado && state != UpdateRecordState.PreparandoActualizacion) break;
+                    if (prepareTaskCancellationToken.IsCancellationRequested) break;
+                    if (apiFinalizada) throw new Exception("La API Actualizador finalizó sin terminar la preparación");
                     Thread.Sleep(5000);
                 }
 
@@ -65,7 +68,7 @@ namespace CalneRel.Services
                 UpdateLog("Error preparando actualización :" + ex.ToString(), IdActualizacion);
 
                 cnn.ExecuteSql($"UPDATE Ahora_Actualizaciones SET IdEstado = {(int)UpdateRecordState.ErrorPreparandoActualizacion} WHERE IdActualizacion = {IdActualizacion}");
-                throw ex;
+                throw;
             }
             finally
             {

@@ -61,6 +61,7 @@ namespace CalneRel.Services
                 APICall(this.apiURL, idActualizacion, eOperacionesControlador.Update, IdDocSesion, IdAplicacion, data);
                 while (true)
                 {
+                    bool apiFinalizada = this.apiProcess == null || this.apiProcess.HasExited;
                     if (data.SingleUser)
                     {
                         try
@@ -84,6 +85,8 @@ namespace CalneRel.Services
                     
                     if (state!=UpdateRecordState.ListoParaActualizar && state != UpdateRecordState.EjecutandoActualizacion)
                         break;
+                    if (apiFinalizada)
+                        throw new Exception("La API Actualizador finalizó sin terminar la actualización");
                     
                     
                     System.Threading.Thread.Sleep(5000);
