@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 using Swashbuckle.AspNetCore.Annotations;
 using ApiObjects;
 
-namespace APIControllers
+namespace ApiControllers
 {
     [ApiController]
     public class EFacturaController : ControllerBase

@@ -7,7 +7,7 @@ using System;
 using System.Threading.Tasks;
 
 
-namespace APIControllers
+namespace ApiControllers
 {
 
     [ApiController]
