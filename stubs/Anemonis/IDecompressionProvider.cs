@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.RequestDecompression;
 
 namespace Anemonis.AspNetCore.RequestDecompression
 {
-    public interface IRequestDecompressionProvider
+    public interface IDecompressionProvider
     {
         Stream CreateStream(Stream outputStream);
 
@@ -13,17 +13,17 @@ namespace Anemonis.AspNetCore.RequestDecompression
 
     public static class RequestDecompressionExtensions
     {
-        public static IServiceCollection AddRequestDecompression<T>(this IServiceCollection services) where T : IRequestDecompressionProvider, new()
+        public static IServiceCollection AddRequestDecompression<T>(this IServiceCollection services) where T : IDecompressionProvider, new()
         {
             var provider = new T();
             return services.AddRequestDecompression(o => o.DecompressionProviders[provider.EncodingName] = new DecompressionProvider(provider));
         }
 
-        private class DecompressionProvider : IDecompressionProvider
+        private class DecompressionProvider : Microsoft.AspNetCore.RequestDecompression.IDecompressionProvider
         {
-            private readonly IRequestDecompressionProvider _provider;
+            private readonly IDecompressionProvider _provider;
 
-            public DecompressionProvider(IRequestDecompressionProvider provider) => _provider = provider;
+            public DecompressionProvider(IDecompressionProvider provider) => _provider = provider;
 
             public Stream GetDecompressionStream(Stream stream) => _provider.CreateStream(stream);
         }

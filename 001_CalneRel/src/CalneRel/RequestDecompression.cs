@@ -6,7 +6,7 @@ using System.IO.Compression;
 /// <summary>
 /// Clase de descompresion Hyper-Text-Transfer-Protocol
 /// </summary>
-public class brDecompressionProvider : IRequestDecompressionProvider
+public class brDecompressionProvider : IDecompressionProvider
 {
     public Stream CreateStream(Stream outputStream) // returns a decompression stream for the outputStream
     {
