@@ -68,10 +68,10 @@ namespace JaltaBex
                                 TSqlScript deploymentScript = (TSqlScript)fragment;
                                 if (deploymentScript.Batches.Count == 1 && deploymentScript.Batches[0].Statements.Count == 1 && deploymentScript.Batches[0].Statements[0] is IfStatement)
                                 {
-                                    DeploymentScriptStep script_ = GetNewStepFromIfExistsStep(deploymentScript);
-                                    if (script_ != null)
+                                    DeploymentScriptStep newStep = GetNewStepFromIfExistsStep(deploymentScript);
+                                    if (newStep != null)
                                     {
-                                        AddAfter(context.PlanHandle, currentNode, script_);
+                                        AddAfter(context.PlanHandle, currentNode, newStep);
                                     }
                                     Remove(context.PlanHandle, currentNode);
                                 }
@@ -124,10 +124,10 @@ namespace JaltaBex
 
                                         case "ScalarFunction":
 
-                                            DeploymentScriptStep script_ = GetNewStepFromCreateFunctionStepWhenParametersChanged(alter.SourceElement, alter.TargetElement, "ALTER");
-                                            if (script_ != null)
+                                            DeploymentScriptStep newStep = GetNewStepFromCreateFunctionStepWhenParametersChanged(alter.SourceElement, alter.TargetElement, "ALTER");
+                                            if (newStep != null)
                                             {
-                                                AddAfter(context.PlanHandle, currentNode, script_);
+                                                AddAfter(context.PlanHandle, currentNode, newStep);
                                             }
                                             break;
                                         case "Procedure":
@@ -357,7 +357,6 @@ namespace JaltaBex
             {
                 IEnumerable<TSqlObject> sourceParams = source.GetChildren(DacQueryScopes.All).Where(o => o.ObjectType.Name == "Parameter");
                 IEnumerable<TSqlObject> targetParams = target.GetChildren(DacQueryScopes.All).Where(o => o.ObjectType.Name == "Parameter");
-                string sourceProcName = source.Name.Parts.Last();
                 bool anularBucle = false;
                 if (sourceParams.Count() != targetParams.Count())
                 {
@@ -390,7 +389,7 @@ namespace JaltaBex
                         }
                     }
                 }
-                if (anularBucle == false)
+                if (!anularBucle)
                 {
                     return null;
                 }
@@ -462,7 +461,6 @@ namespace JaltaBex
 
                 IEnumerable<TSqlObject> sourceParams = source.GetChildren(DacQueryScopes.All).Where(o => o.ObjectType.Name == "Parameter");
                 IEnumerable<TSqlObject> targetParams = target.GetChildren(DacQueryScopes.All).Where(o => o.ObjectType.Name == "Parameter");
-                string sourceProcName = source.Name.Parts.Last();
                 bool anularBucle = false;
                 if (sourceParams.Count() != targetParams.Count())
                 {
@@ -494,7 +492,7 @@ namespace JaltaBex
                         }
                     }
                 }
-                if (anularBucle == false)
+                if (!anularBucle)
                 {
                     return null;
                 }
