@@ -18,22 +18,22 @@ public class EncryptAESConfigProvider : JsonConfigurationProvider
     public override void Load(Stream stream)
     {
         base.Load(stream);
-        var _protectorProvider = new ApiObjects.ApiEncryption();
+        var apiEncryption = new ApiObjects.ApiEncryption();
         if (Data.ContainsKey("Data:user") && !string.IsNullOrEmpty(Data["Data:user"]))
         {
-            Data["Data:user"] = _protectorProvider.AESDecrypt(Data["Data:user"], false);
+            Data["Data:user"] = apiEncryption.AESDecrypt(Data["Data:user"], false);
         }
         if (Data.ContainsKey("Data:password") && !string.IsNullOrEmpty(Data["Data:password"]))
         {
-            Data["Data:password"] = _protectorProvider.AESDecrypt(Data["Data:password"], false);
+            Data["Data:password"] = apiEncryption.AESDecrypt(Data["Data:password"], false);
         }
         if (Data.ContainsKey("MI:user") && !string.IsNullOrEmpty(Data["MI:user"]))
         {
-            Data["MI:user"] = _protectorProvider.AESDecrypt(Data["MI:user"], false);
+            Data["MI:user"] = apiEncryption.AESDecrypt(Data["MI:user"], false);
         }
         if (Data.ContainsKey("MI:password") && !string.IsNullOrEmpty(Data["MI:password"]))
         {
-            Data["MI:password"] = _protectorProvider.AESDecrypt(Data["MI:password"], false);
+            Data["MI:password"] = apiEncryption.AESDecrypt(Data["MI:password"], false);
         }
     }
 }

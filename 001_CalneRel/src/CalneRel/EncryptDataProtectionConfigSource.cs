@@ -21,16 +21,16 @@ public class EncryptDataProtectionConfigProvider : JsonConfigurationProvider
     {
         base.Load(stream);
         var services = new ServiceCollection();
-        Microsoft.Extensions.DependencyInjection.DataProtectionServiceCollectionExtensions.AddDataProtection(services);
+        services.AddDataProtection();
         using var serviceProvider = services.BuildServiceProvider();
-        var _protectorProvider = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateInstance<ApiObjects.ApiEncryption>(serviceProvider);
+        var apiEncryption = ActivatorUtilities.CreateInstance<ApiObjects.ApiEncryption>(serviceProvider);
         if (Data.ContainsKey("Data:user"))
         {
-            Data["Data:user"] = _protectorProvider.Decrypt(Data["Data:user"]);
+            Data["Data:user"] = apiEncryption.Decrypt(Data["Data:user"]);
         }
         if (Data.ContainsKey("Data:password"))
         {
-            Data["Data:password"] = _protectorProvider.Decrypt(Data["Data:password"]);
+            Data["Data:password"] = apiEncryption.Decrypt(Data["Data:password"]);
         }
     }
 }

@@ -24,7 +24,7 @@ public static class InitstartAppProvider
 
             instanceDatabase = new Connection(_databaseOptions);
 
-            DataSet dataSetParametro = instanceDatabase.GetDataSet(@$";SELECT P.Valor AS PathImagenes 
+            DataSet dataSetParametro = instanceDatabase.GetDataSet(@";SELECT P.Valor AS PathImagenes 
                                                                  FROM  dbo.funTblValorParametro('PATHIMAGENES') AS P"
             , CommandType.Text, null, null, null);
 

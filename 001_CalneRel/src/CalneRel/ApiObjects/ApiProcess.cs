@@ -97,7 +97,7 @@ namespace ApiObjects
                             {
                                 cmd.CommandTimeout = 0;
                                 cmd.Parameters.AddWithValue("@ObjectName", ParamsConsulta.From.ToString());
-                                var result = cmd.ExecuteScalar();
+                                cmd.ExecuteScalar();
                                 if (!string.IsNullOrEmpty(connection.sqlInfoMessage))
                                 {
                                     throw new ProcException(connection.sqlInfoMessage, connection.sqlState);
@@ -137,7 +137,7 @@ namespace ApiObjects
                                 using (SqlCommand cmdreverting = new SqlCommand("REVERT;", conn))
                                 {
                                     cmdreverting.CommandTimeout = 0;
-                                    var result = cmdreverting.ExecuteScalar();
+                                    cmdreverting.ExecuteScalar();
                                     if (!string.IsNullOrEmpty(connection.sqlInfoMessage))
                                     {
                                         throw new ProcException(connection.sqlInfoMessage, connection.sqlState);
@@ -150,8 +150,8 @@ namespace ApiObjects
                         {
                             if (connection.IsDeadLockException(ex))
                             {
-                                _logger.LogDebug("{Origen} {Intentos} {Parametros} {Error}", $"INTERBLOQUEO: DatosPaginados", retrys, JsonConvert.SerializeObject(ParamsConsulta), ex.Message);
-                                retrys = --retrys;
+                                _logger.LogDebug("{Origen} {Intentos} {Parametros} {Error}", "INTERBLOQUEO: DatosPaginados", retrys, JsonConvert.SerializeObject(ParamsConsulta), ex.Message);
+                                retrys--;
                                 connection.ResetConnectionInfo();
                                 Thread.Sleep(retryrate);
                             }
@@ -309,7 +309,7 @@ namespace ApiObjects
                             {
                                 cmd.CommandTimeout = 0;
                                 cmd.Parameters.AddWithValue("@ProcName", processName ?? (object)DBNull.Value);
-                                var result = cmd.ExecuteScalar();
+                                cmd.ExecuteScalar();
                                 if (!string.IsNullOrEmpty(connection.sqlInfoMessage))
                                 {
                                     throw new ProcException(connection.sqlInfoMessage, connection.sqlState);
@@ -433,7 +433,7 @@ namespace ApiObjects
                                 using (SqlCommand cmdreverting = new SqlCommand("REVERT;", conn))
                                 {
                                     cmdreverting.CommandTimeout = 0;
-                                    var result = cmdreverting.ExecuteScalar();
+                                    cmdreverting.ExecuteScalar();
                                     if (!string.IsNullOrEmpty(connection.sqlInfoMessage))
                                     {
                                         throw new ProcException(connection.sqlInfoMessage, connection.sqlState);
@@ -447,7 +447,7 @@ namespace ApiObjects
                             if (connection.IsDeadLockException(ex))
                             {
                                 _logger.LogDebug("{Origen} {Intentos} {Parametros} {Error}", $"INTERBLOQUEO: ExecDirect {processName}", retrys, JsonConvert.SerializeObject(processParams), ex.Message);
-                                retrys = --retrys;
+                                retrys--;
                                 connection.ResetConnectionInfo();
                                 Thread.Sleep(retryrate);
                             }
@@ -527,8 +527,8 @@ namespace ApiObjects
                     {
                         if (connection.IsDeadLockException(ex))
                         {
-                            _logger.LogDebug("{Origen} {Intentos} {Parametros} {Error}", $"INTERBLOQUEO: ExecRenraviaAPI", retrys, JsonConvert.SerializeObject(apiXML), ex.Message);
-                            retrys = --retrys;
+                            _logger.LogDebug("{Origen} {Intentos} {Parametros} {Error}", "INTERBLOQUEO: ExecRenraviaAPI", retrys, JsonConvert.SerializeObject(apiXML), ex.Message);
+                            retrys--;
                             connection.ResetConnectionInfo();
                             Thread.Sleep(retryrate);
                         }

@@ -296,7 +296,7 @@ namespace ApiObjects
             }
             catch (Exception ex)
             {
-                throw new Exception(string.IsNullOrEmpty(sqlInfoMessage) ? ex.Message : sqlInfoMessage); ;
+                throw new Exception(string.IsNullOrEmpty(sqlInfoMessage) ? ex.Message : sqlInfoMessage);
             }
         }
 
@@ -541,7 +541,7 @@ namespace ApiObjects
                                         {
                                             if (cmdParametro.Value != null)
                                             {
-                                                procParam salida = parametros.parametros.Where(p => "@" + p.Nombre.ToString() == cmdParametro.ParameterName.ToString()).FirstOrDefault();
+                                                procParam salida = parametros.parametros.Where(p => "@" + p.Nombre.ToString() == cmdParametro.ParameterName).FirstOrDefault();
                                                 if (salida != null)
                                                 {
                                                     salida.Valor = cmdParametro.Value;
@@ -693,7 +693,7 @@ namespace ApiObjects
                 using (SqlCommand cmdSelect = new SqlCommand(sqlStatement, sqlConn))
                 {
                     cmdSelect.CommandTimeout = 0;
-                    object ct = cmdSelect.ExecuteScalar();
+                    cmdSelect.ExecuteScalar();
                     if (!string.IsNullOrEmpty(sqlInfoMessage))
                     {
                         throw new ProcException(sqlInfoMessage, sqlState);
@@ -712,7 +712,7 @@ namespace ApiObjects
             //Me aseguro de devolver la misma conexion que me han dado
             //Descontextualizar la conexión (si se ha contecxtualizado antes) para que se pueda volver a coger del pool de conexiones
 
-            string temp = "";
+            string sqlStatement = "";
             try
             {
                 if (_dbContext == null)
@@ -724,11 +724,11 @@ namespace ApiObjects
                     return;
                 }
 
-                temp = @"REVERT;";
-                using (SqlCommand cmdSelect = new SqlCommand(temp, sqlConn))
+                sqlStatement = @"REVERT;";
+                using (SqlCommand cmdSelect = new SqlCommand(sqlStatement, sqlConn))
                 {
                     cmdSelect.CommandTimeout = 0;
-                    object ct = cmdSelect.ExecuteScalar();
+                    cmdSelect.ExecuteScalar();
                     if (!string.IsNullOrEmpty(sqlInfoMessage))
                     {
                         throw new ProcException(sqlInfoMessage, sqlState);

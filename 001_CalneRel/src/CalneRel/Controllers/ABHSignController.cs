@@ -32,7 +32,7 @@ namespace ApiControllers
             if (!Boolean.TryParse(_iconfiguration["Serilog:ManualLog"], out _isDebug))
             {
                 _isDebug = false;
-            };
+            }
         }
 
         /// <summary>
@@ -54,8 +54,8 @@ namespace ApiControllers
             {
 
                 // Enviamos el documento a firmar
-                ApiObjects.ABHSign abhSing = new ABHSign(_iconfiguration,  _dbOptions, _abhService, _logger);
-                abhSing.Firmar(abhSignParams);
+                ApiObjects.ABHSign abhSign = new ABHSign(_iconfiguration,  _dbOptions, _abhService, _logger);
+                abhSign.Firmar(abhSignParams);
 
                 var API = new ApiConstructorRespuesta<string>("Documento enviado correctamente.");
 
@@ -89,8 +89,8 @@ namespace ApiControllers
         {
             try
             {
-                ApiObjects.ABHSign abhSing = new ABHSign(_iconfiguration, _dbOptions, _abhService, _logger);
-                abhSing.Consultar();
+                ApiObjects.ABHSign abhSign = new ABHSign(_iconfiguration, _dbOptions, _abhService, _logger);
+                abhSign.Consultar();
 
                 var API = new ApiConstructorRespuesta<string>("Acción ejecutándose correctamente.");
 
@@ -124,8 +124,8 @@ namespace ApiControllers
         {
             try
             {
-                ApiObjects.ABHSign abhSing = new ABHSign(_iconfiguration, _dbOptions, _abhService, _logger);
-                string creditos = abhSing.Creditos();
+                ApiObjects.ABHSign abhSign = new ABHSign(_iconfiguration, _dbOptions, _abhService, _logger);
+                string creditos = abhSign.Creditos();
 
                 return Ok(creditos);
 

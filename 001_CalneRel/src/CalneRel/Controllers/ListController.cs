@@ -66,7 +66,8 @@ namespace ApiControllers
                 {
                     _logger.LogWarning("{ListName} {HoraInicio} {Filter}", ObjectName, DateTime.Now.ToString(new CultureInfo("es-ES")), JsonConvert.SerializeObject(Filter));
                 }
-                XmlDocument _XmlResult = _process.GetCollection(ObjectName, Filter?.Select, (Filter?.Where == null) ? Filter?.Where : Filter.Where.Replace("'", "''"), new Connection(UserName, ApplicationId, IdDocSesion, _dbOptions));                return Ok(_XmlResult);
+                XmlDocument _XmlResult = _process.GetCollection(ObjectName, Filter?.Select, (Filter?.Where == null) ? Filter?.Where : Filter.Where.Replace("'", "''"), new Connection(UserName, ApplicationId, IdDocSesion, _dbOptions));
+                return Ok(_XmlResult);
             }
             catch (Exception e)
             {

@@ -78,7 +78,6 @@ namespace ApiControllers
                                 if (Cadena != nodoHijo.InnerText)
                                 {
                                     Contador = 1;
-                                    Cadena = nodoHijo.InnerText;
                                 }
                                 Cadena = nodoHijo.InnerText;
 
