@@ -104,8 +104,7 @@ namespace CalneRel.Services
 				List<Lazy<INuGetResourceProvider>> providers = new List<Lazy<INuGetResourceProvider>>();
 				providers.AddRange(global::NuGet.Protocol.Core.Types.Repository.Provider.GetCoreV3());  // Add v3 API support
 				PackageSource packageSource = new PackageSource(folderPath, "local");
-				SourceRepository localRepo = new SourceRepository(packageSource, providers);
-				return localRepo;
+				return new SourceRepository(packageSource, providers);
 			}
 			catch (Exception ex)
 			{

@@ -101,8 +101,8 @@ namespace CalneRel.Services
                     
                     _logger.LogInformation("ActualizadorService.DoUpdateAPIActualizador: actualización finalizada, proceso cerrado.");
                 }
-                //eliminar carpeta api y APIAcualizadorRuta
-                ApiUtilities.Util.DeleteFolder(this.APIAcualizadorRuta);
+                //eliminar carpeta api y APIActualizadorRuta
+                ApiUtilities.Util.DeleteFolder(this.APIActualizadorRuta);
                 return;
             }
             catch (Exception e)
@@ -136,8 +136,7 @@ namespace CalneRel.Services
         {
             int retries = 0;
             Exception lastException = null;
-            Connection cn = null;
-            cn = new Connection(_dbOptions);
+            Connection cn = new Connection(_dbOptions);
             while (retries < 10)
             {
                 try
@@ -349,14 +348,14 @@ namespace CalneRel.Services
 
                 // en ejecución local de pruebas API Actualizador no debe quedar colgada
                 APIKill(idActualizacion);
-                _logger.LogInformation("ActualizadorService.APIDeploy: borrar carpeta " + this.APIAcualizadorRuta + " si existe.");
-                Util.DeleteFolder(this.APIAcualizadorRuta);                
-                _logger.LogInformation($"ActualizadorService.APIDeploy: extraer zip {packagePath} en {this.APIAcualizadorRuta}.");
-                ZipFile.ExtractToDirectory(packagePath, this.APIAcualizadorRuta);
+                _logger.LogInformation("ActualizadorService.APIDeploy: borrar carpeta " + this.APIActualizadorRuta + " si existe.");
+                Util.DeleteFolder(this.APIActualizadorRuta);                
+                _logger.LogInformation($"ActualizadorService.APIDeploy: extraer zip {packagePath} en {this.APIActualizadorRuta}.");
+                ZipFile.ExtractToDirectory(packagePath, this.APIActualizadorRuta);
 
                 _logger.LogInformation("ActualizadorService.APIDeploy: copiar directorio packages de API padre a API Actualizador");
                 // Copiamos carpeta packages del padre en caso de que actualicen prerelease y algunos paquetes no estén completamente actualizados
-                ApiUtilities.Util.CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages"), Path.Combine(this.APIAcualizadorRuta, "packages"),  null, null, true);
+                ApiUtilities.Util.CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages"), Path.Combine(this.APIActualizadorRuta, "packages"),  null, null, true);
 
 
                 int port = ApiUtilities.Util.GetAvailablePort(8080);
@@ -409,7 +408,7 @@ namespace CalneRel.Services
         {
             try
             {
-                DirectoryInfo folder = Directory.GetParent(this.APIAcualizadorRuta);
+                DirectoryInfo folder = Directory.GetParent(this.APIActualizadorRuta);
                 string procName = Process.GetCurrentProcess().ProcessName;
                 var processes = Process.GetProcesses().Where(p => p.ProcessName == procName).ToArray();
                 _logger.LogInformation($"ActualizadorService.APIKill: buscando API's {procName} previas. Encontradas {processes.Length}");
@@ -496,7 +495,7 @@ namespace CalneRel.Services
                     }
                     retries++;
                     System.Threading.Thread.Sleep(5000);
-                };
+                }
                  return;
 
             }

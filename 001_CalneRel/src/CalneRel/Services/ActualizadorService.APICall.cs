@@ -18,7 +18,7 @@ namespace CalneRel.Services
 
             try
             {
-                _logger.LogInformation($"ActualizadorService.APICall. Ejecutando operación {Operacion.ToString()} sobre API {apiUrl.ToString()}, IdActualización {idActualizacion.ToString()}, IdDocSesion {idDocSesion.ToString()}");
+                _logger.LogInformation($"ActualizadorService.APICall. Ejecutando operación {Operacion.ToString()} sobre API {apiUrl}, IdActualización {idActualizacion.ToString()}, IdDocSesion {idDocSesion.ToString()}");
 
                 using (var httpClientHandler = new HttpClientHandler())
                 {

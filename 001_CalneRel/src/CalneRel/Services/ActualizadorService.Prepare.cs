@@ -76,10 +76,10 @@ namespace CalneRel.Services
                 {
                     #region Localizar MSI
 
-                    var aa = versionPackages.Where(p => p.Id.EndsWith(".MSI", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                    if (aa != null)
+                    var msiPackage = versionPackages.Where(p => p.Id.EndsWith(".MSI", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    if (msiPackage != null)
                     {
-                        PackageIdentity packageIdentity = new PackageIdentity(aa.Id, aa.Version);
+                        PackageIdentity packageIdentity = new PackageIdentity(msiPackage.Id, msiPackage.Version);
                         PackageMetadataResource packageMetadataResource = repository.GetResource<PackageMetadataResource>();
 
                         IPackageSearchMetadata metadata = packageMetadataResource
@@ -153,10 +153,10 @@ namespace CalneRel.Services
                 try
                 {
 
-                    var aa = versionPackages.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                    if (aa != null)
+                    var erpDbPackage = versionPackages.Where(p => p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    if (erpDbPackage != null)
                     {
-                        PackageIdentity packageIdentity = new PackageIdentity(aa.Id, aa.Version);
+                        PackageIdentity packageIdentity = new PackageIdentity(erpDbPackage.Id, erpDbPackage.Version);
                         PackageMetadataResource packageMetadataResource = repository.GetResource<PackageMetadataResource>();
 
                         IPackageSearchMetadata metadata = packageMetadataResource
@@ -200,10 +200,10 @@ namespace CalneRel.Services
                 string externalDacPacPath = null;
                 try
                 {
-                    var aa = versionPackages.Where(p => p.Id.EndsWith(".DB", StringComparison.OrdinalIgnoreCase) && !p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                    if (aa != null)
+                    var externalDbPackage = versionPackages.Where(p => p.Id.EndsWith(".DB", StringComparison.OrdinalIgnoreCase) && !p.Id.Equals("RenraviaERP.DB", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    if (externalDbPackage != null)
                     {
-                        PackageIdentity packageIdentity = new PackageIdentity(aa.Id, aa.Version);
+                        PackageIdentity packageIdentity = new PackageIdentity(externalDbPackage.Id, externalDbPackage.Version);
                         PackageMetadataResource packageMetadataResource = repository.GetResource<PackageMetadataResource>();
 
                         IPackageSearchMetadata metadata = packageMetadataResource
@@ -221,7 +221,7 @@ namespace CalneRel.Services
                         string localPath = ((LocalPackageSearchMetadata)metadata).PackagePath;
                         string localDir = new DirectoryInfo(localPath).Parent.FullName;
                         localDir = Path.Combine(localDir, @"content\db\");
-                        string dbName = aa.Id.Replace(".DB", "") + ".dacpac";
+                        string dbName = externalDbPackage.Id.Replace(".DB", "") + ".dacpac";
                         var files = Directory.GetFiles(localDir, "*.dacpac");
                         foreach (var file in files)
                         {
@@ -417,9 +417,9 @@ namespace CalneRel.Services
                                             subtotal += linea.ToLower().StartsWith("print") ? 1 : 0;
                                             return subtotal;
                                         },
-                                        sutbotal =>
+                                        subtotal =>
                                         {
-                                            Interlocked.Add(ref pasos, sutbotal);
+                                            Interlocked.Add(ref pasos, subtotal);
                                         });
 
                                         string dir = new DirectoryInfo(dacpacPath).Parent.FullName;
@@ -552,9 +552,9 @@ namespace CalneRel.Services
                                             subtotal += linea.ToLower().StartsWith("print") ? 1 : 0;
                                             return subtotal;
                                         },
-                                        sutbotal =>
+                                        subtotal =>
                                         {
-                                            Interlocked.Add(ref pasos, sutbotal);
+                                            Interlocked.Add(ref pasos, subtotal);
                                         });
 
                                         string dir = new DirectoryInfo(externalDacPacPath).Parent.FullName;

@@ -59,8 +59,8 @@ namespace CalneRel.Services
                     apiProcess = null;
                     _logger.LogInformation("ActualizadorService.DoPrepareUpdateAPIActualizador: preparación finalizada, proceso cerrado.");
                 }
-                _logger.LogInformation("ActualizadorService.DoPrepareUpdateAPIActualizador: preparación finalizada, eliminando carpeta " + APIAcualizadorRuta);
-                Util.DeleteFolder(APIAcualizadorRuta);
+                _logger.LogInformation("ActualizadorService.DoPrepareUpdateAPIActualizador: preparación finalizada, eliminando carpeta " + APIActualizadorRuta);
+                Util.DeleteFolder(APIActualizadorRuta);
             }
             catch (Exception ex)
             {

@@ -173,8 +173,7 @@ namespace CalneRel.Services
                     if(apiProcess.ExitCode!=0)
                     {
                         string operation = command == "create" ? "instalando" : command == "delete" ? "desinstalando" : command == "stop"?"parando" : "";
-                        string err = $"Error {operation} API Actualizador.";
-                        throw new Exception(err);
+                        throw new Exception($"Error {operation} API Actualizador.");
                     }
 
                     UpdateLog($"API Actualizador { (command == "create" ? "instalada" : "desinstalada") }", idActualizacion);
@@ -197,7 +196,7 @@ namespace CalneRel.Services
         {
             Connection db = new Connection(_dbOptions);
 
-            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIAcualizadorRuta).FullName);
+            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIActualizadorRuta).FullName);
             string apiName = $"AHORA API {parentInfo.Name}";
 
             try {
@@ -284,7 +283,7 @@ namespace CalneRel.Services
             {
                 _logger.LogError("ActualizadorService.APIUpdate:" + ex.ToString());
                 UpdateLog("Error actualizando la API:" + ex.ToString(), idActualizacion);
-                db.ExecuteSql($"UPDATE Ahora_Actualizaciones SET IdEstado = {-2} WHERE IdActualizacion = {idActualizacion}");
+                db.ExecuteSql($"UPDATE Ahora_Actualizaciones SET IdEstado = {(int)UpdateRecordState.ErrorEjecutandoActualizacion} WHERE IdActualizacion = {idActualizacion}");
 
                 //Intentar rearrancar api principal
                 try
@@ -306,7 +305,7 @@ namespace CalneRel.Services
         private void EFacturaUpdate(NuGet.Versioning.NuGetVersion v, int idActualizacion)
         {
             Connection db = new Connection(_dbOptions);
-            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIAcualizadorRuta).FullName);
+            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIActualizadorRuta).FullName);
             string eFacturaName = $"AHORA eFactura {parentInfo.Name}";
             bool servicioParado = false;
 
@@ -456,7 +455,7 @@ namespace CalneRel.Services
         private void ServicioUpdate(NuGet.Versioning.NuGetVersion v, int idActualizacion)
         {
             Connection db = new Connection(_dbOptions);
-            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIAcualizadorRuta).FullName);
+            DirectoryInfo parentInfo = Directory.GetParent(Directory.GetParent(APIActualizadorRuta).FullName);
             string ServicioName = $"AHORA Servicio {parentInfo.Name}";
             bool servicioParado = false;
 

@@ -138,7 +138,7 @@ namespace CalneRel.Services
                         if (uri.IsFile)
                         {
                             var setting = Settings.LoadDefaultSettings(repo.PackageSource.Source);
-                            var xc = new PackageExtractionContext(
+                            var extractionContext = new PackageExtractionContext(
                                 PackageSaveMode.Defaultv3,
                                 XmlDocFileSaveMode.Skip,
                                 ClientPolicyContext.GetClientPolicy(setting, NullLogger.Instance),
@@ -146,7 +146,7 @@ namespace CalneRel.Services
 
                             IPackageDownloader downloader = new NuGet.Packaging.LocalPackageArchiveDownloader(source.Source, (downloadResult.PackageStream as FileStream).Name, identity, NullLogger.Instance);
                             VersionFolderPathResolver versionFolderPathResolver = new VersionFolderPathResolver(repo.PackageSource.Source);
-                            var packageSaved = PackageExtractor.InstallFromSourceAsync(identity, downloader, versionFolderPathResolver, xc, CancellationToken.None, default(Guid)).Result;
+                            var packageSaved = PackageExtractor.InstallFromSourceAsync(identity, downloader, versionFolderPathResolver, extractionContext, CancellationToken.None, default(Guid)).Result;
 
                             if (localVersion == null)
                             {
@@ -420,7 +420,7 @@ namespace CalneRel.Services
 
                 IdDocSesion = int.TryParse(_httpContextAccessor.HttpContext.User.FindFirst(c => c.Type == "IdDocSesion")?.Value, out int IdDocSesionInt) ? IdDocSesionInt : 0;
 
-                IdAplicacion = (_httpContextAccessor.HttpContext.User.FindFirst(c => c.Type == "ApplicationId")?.Value);
+                IdAplicacion = _httpContextAccessor.HttpContext.User.FindFirst(c => c.Type == "ApplicationId")?.Value;
 
                 lock (lockUpdateTask)
                 {

@@ -64,22 +64,22 @@ namespace CalneRel.Services
                         if (msi != null)
                         {
                             var msiPackage = new PackageIdentity(msi.Id, msi.Version);
-                            var PackageMetadataResource = repo.GetResource<PackageMetadataResource>();
-                            var msiMetadata = PackageMetadataResource.GetMetadataAsync(msiPackage, cache, NullLogger.Instance, CancellationToken.None).Result;
+                            var metadataResource = repo.GetResource<PackageMetadataResource>();
+                            var msiMetadata = metadataResource.GetMetadataAsync(msiPackage, cache, NullLogger.Instance, CancellationToken.None).Result;
                             if (msiMetadata == null)
                             {
                                 throw new Exception("No se encontró el paquete " + msiPackage.ToString() + " en la caché local de paquetes");
                             }
                             string package = ((LocalPackageSearchMetadata)msiMetadata).PackagePath;
-                            string caperta = new System.IO.DirectoryInfo(package).Parent.FullName;
+                            string carpeta = new System.IO.DirectoryInfo(package).Parent.FullName;
                             var version = v.ToString();
                             if (version.Split('.').Length == 3)
                             {
                                 version = version + ".0";
                             }
                             string sufijo = id.Equals("RenraviaERP", StringComparison.OrdinalIgnoreCase) ? "" : id + " ";
-                            var intaladorPacket = $"content\\msi\\Instalador Renravia ERP {sufijo}{version}.exe";
-                            instalador = System.IO.Path.Combine(caperta, intaladorPacket);
+                            var instaladorPaquete = $"content\\msi\\Instalador Renravia ERP {sufijo}{version}.exe";
+                            instalador = System.IO.Path.Combine(carpeta, instaladorPaquete);
                             if (!System.IO.File.Exists(instalador))
                             {
                                 throw new Exception("No se encontró el instalador " + instalador);
@@ -123,18 +123,17 @@ namespace CalneRel.Services
                         var reports = newDependencies.Where(p => p.Id.EndsWith(".Reports", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                         if (reports != null)
                         {
-                            var currentPackage2 = new PackageIdentity(reports.Id, reports.Version);
-                            var PackageMetadataResource = repo.GetResource<PackageMetadataResource>();
-                            var currentMetadata = PackageMetadataResource.GetMetadataAsync(currentPackage2, cache, NullLogger.Instance, CancellationToken.None).Result;
-                            if (currentMetadata == null)
+                            var reportsPackage = new PackageIdentity(reports.Id, reports.Version);
+                            var metadataResource = repo.GetResource<PackageMetadataResource>();
+                            var reportsMetadata = metadataResource.GetMetadataAsync(reportsPackage, cache, NullLogger.Instance, CancellationToken.None).Result;
+                            if (reportsMetadata == null)
                             {
-                                throw new Exception("No se encontró el paquete " + currentPackage2.ToString() + " en la caché local de paquetes");
+                                throw new Exception("No se encontró el paquete " + reportsPackage.ToString() + " en la caché local de paquetes");
                             }
-                            string package = ((LocalPackageSearchMetadata)currentMetadata).PackagePath;
+                            string package = ((LocalPackageSearchMetadata)reportsMetadata).PackagePath;
                             string carpeta = new System.IO.DirectoryInfo(package).Parent.FullName;
-                            var version = v.ToString();
-                            version = @"content\reports\";
-                            dirReports = System.IO.Path.Combine(carpeta, version);
+                            var rutaRelativa = @"content\reports\";
+                            dirReports = System.IO.Path.Combine(carpeta, rutaRelativa);
                             if (!System.IO.Directory.Exists(dirReports))
                             {
                                 throw new Exception("No se encontró el directorio de listados " + dirReports);
@@ -157,18 +156,17 @@ namespace CalneRel.Services
                         var tpl = newDependencies.Where(p => p.Id.EndsWith(".Plantillas", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                         if (tpl != null)
                         {
-                            var currentPackage2 = new PackageIdentity(tpl.Id, tpl.Version);
-                            var PackageMetadataResource = repo.GetResource<PackageMetadataResource>();
-                            var currentMetadata = PackageMetadataResource.GetMetadataAsync(currentPackage2, cache, NullLogger.Instance, CancellationToken.None).Result;
-                            if (currentMetadata == null)
+                            var tplPackage = new PackageIdentity(tpl.Id, tpl.Version);
+                            var metadataResource = repo.GetResource<PackageMetadataResource>();
+                            var tplMetadata = metadataResource.GetMetadataAsync(tplPackage, cache, NullLogger.Instance, CancellationToken.None).Result;
+                            if (tplMetadata == null)
                             {
-                                throw new Exception("No se encontró el paquete " + currentPackage2.ToString() + " en la caché local de paquetes");
+                                throw new Exception("No se encontró el paquete " + tplPackage.ToString() + " en la caché local de paquetes");
                             }
-                            string package = ((LocalPackageSearchMetadata)currentMetadata).PackagePath;
+                            string package = ((LocalPackageSearchMetadata)tplMetadata).PackagePath;
                             string carpeta = new System.IO.DirectoryInfo(package).Parent.FullName;
-                            var version = v.ToString();
-                            version = @"content\plantillas\Plantillas.zip";
-                            plantillas = System.IO.Path.Combine(carpeta, version);
+                            var rutaRelativa = @"content\plantillas\Plantillas.zip";
+                            plantillas = System.IO.Path.Combine(carpeta, rutaRelativa);
                             if (!System.IO.File.Exists(plantillas))
                             {
                                 throw new Exception("No se encontró las plantillas de importación " + plantillas);
@@ -191,18 +189,17 @@ namespace CalneRel.Services
                         var tpv = newDependencies.Where(p => p.Id.EndsWith(".TPV", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                         if (tpv != null)
                         {
-                            var currentPackage2 = new PackageIdentity(tpv.Id, tpv.Version);
-                            var PackageMetadataResource = repo.GetResource<PackageMetadataResource>();
-                            var currentMetadata = PackageMetadataResource.GetMetadataAsync(currentPackage2, cache, NullLogger.Instance, CancellationToken.None).Result;
-                            if (currentMetadata == null)
+                            var tpvPackage = new PackageIdentity(tpv.Id, tpv.Version);
+                            var metadataResource = repo.GetResource<PackageMetadataResource>();
+                            var tpvMetadata = metadataResource.GetMetadataAsync(tpvPackage, cache, NullLogger.Instance, CancellationToken.None).Result;
+                            if (tpvMetadata == null)
                             {
-                                throw new Exception("No se encontró el paquete " + currentPackage2.ToString() + " en la caché local de paquetes");
+                                throw new Exception("No se encontró el paquete " + tpvPackage.ToString() + " en la caché local de paquetes");
                             }
-                            string package = ((LocalPackageSearchMetadata)currentMetadata).PackagePath;
+                            string package = ((LocalPackageSearchMetadata)tpvMetadata).PackagePath;
                             string carpeta = new System.IO.DirectoryInfo(package).Parent.FullName;
-                            var version = v.ToString();
-                            version = @"content\tpv\AhoraTPV.zip";
-                            TPV = System.IO.Path.Combine(carpeta, version);
+                            var rutaRelativa = @"content\tpv\AhoraTPV.zip";
+                            TPV = System.IO.Path.Combine(carpeta, rutaRelativa);
                             if (!System.IO.File.Exists(TPV))
                             {
                                 throw new Exception("No se encontró la TPV " + TPV);
@@ -504,7 +501,7 @@ namespace CalneRel.Services
                 {
                     versionProducto = versionProducto + ".0";
                 }
-                int existeSpFinActualizacion = (int)Convert.ToInt32(cn.GetValue("SELECT ISNULL(OBJECT_ID('pAhora_Actualizaciones_FinalizarActualizacion'),0)"));
+                int existeSpFinActualizacion = Convert.ToInt32(cn.GetValue("SELECT ISNULL(OBJECT_ID('pAhora_Actualizaciones_FinalizarActualizacion'),0)"));
                 if (existeSpFinActualizacion == 0)
                 {
                     cn.ExecuteSql($"UPDATE Ahora_Actualizaciones SET IdEstado = {(int)UpdateRecordState.ActualizadoOK}, FechaFinEjecucion=GETDATE() WHERE IdActualizacion = {idActualizacion}");

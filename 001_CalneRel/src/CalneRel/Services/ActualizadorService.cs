@@ -44,7 +44,7 @@ public partial class ActualizadorService
     private string ApiToken { get; set; }
     private bool singleUserUpdate;
     private DateTime singleUserUpdateStart;
-    private string APIAcualizadorRuta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "APIActualizador");
+    private string APIActualizadorRuta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "APIActualizador");
     private string eFacturaRuta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eFactura");
     private string ServicioRuta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Servicio");
 
@@ -86,11 +86,11 @@ public partial class ActualizadorService
             {
                 try
                 {
-                    var sourceRepositoryProvider = new NuGet.Protocol.Core.Types.SourceCacheContext();
+                    var cacheContext = new NuGet.Protocol.Core.Types.SourceCacheContext();
                     var packageSource = new NuGet.Configuration.PackageSource(rep);
                     var sourceRepository = NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(packageSource);
                     var findPackageResource = sourceRepository.GetResource<NuGet.Protocol.Core.Types.FindPackageByIdResource>();
-                    var packages = findPackageResource.GetAllVersionsAsync(checkParams.PackageName, sourceRepositoryProvider, NuGet.Common.NullLogger.Instance, CancellationToken.None).Result;
+                    var packages = findPackageResource.GetAllVersionsAsync(checkParams.PackageName, cacheContext, NuGet.Common.NullLogger.Instance, CancellationToken.None).Result;
                     var packVer = packages.Where(v => v.IsPrerelease == checkParams.PrereleaseVersions).OrderByDescending(v => v.Version).FirstOrDefault();
                     if (packVer != null)
                     {
@@ -100,8 +100,8 @@ public partial class ActualizadorService
                             repoUrl = rep;
                         }
                     }
-                    var aviables = packages.Where(v => v.IsPrerelease == checkParams.PrereleaseVersions && v > currentVer).Select(v => v.ToString());
-                    response.VersionesDisponibles = response.VersionesDisponibles.Concat(aviables);
+                    var disponibles = packages.Where(v => v.IsPrerelease == checkParams.PrereleaseVersions && v > currentVer).Select(v => v.ToString());
+                    response.VersionesDisponibles = response.VersionesDisponibles.Concat(disponibles);
                 }
                 catch (Exception ex)
                 {
@@ -117,12 +117,12 @@ public partial class ActualizadorService
             if (LastVersion != null && LastVersion > currentVersion)
             {
                 NuGet.Packaging.Core.PackageIdentity packageIdentity = new NuGet.Packaging.Core.PackageIdentity(checkParams.PackageName, LastVersion);
-                NuGet.Protocol.Core.Types.SourceCacheContext sourceRepositoryProvider = new NuGet.Protocol.Core.Types.SourceCacheContext();
+                NuGet.Protocol.Core.Types.SourceCacheContext cacheContext = new NuGet.Protocol.Core.Types.SourceCacheContext();
                 var packageSource = new NuGet.Configuration.PackageSource(repoUrl);
                 var sourceRepository = NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(packageSource);
-                var findPackageResource = sourceRepository.GetResource<NuGet.Protocol.Core.Types.PackageMetadataResource>();
-                var packageSearchMetadata = findPackageResource.GetMetadataAsync(
-                    packageIdentity, sourceRepositoryProvider, NuGet.Common.NullLogger.Instance, CancellationToken.None).Result;
+                var metadataResource = sourceRepository.GetResource<NuGet.Protocol.Core.Types.PackageMetadataResource>();
+                var packageSearchMetadata = metadataResource.GetMetadataAsync(
+                    packageIdentity, cacheContext, NuGet.Common.NullLogger.Instance, CancellationToken.None).Result;
                 response.LastVersion = LastVersion.Version.ToString();
                 response.ReleaseNotes = ObtenerReleaseNotes(repoUrl, packageIdentity.Id, packageIdentity.Version.ToString());
                 Task.Run(() =>
@@ -360,7 +360,7 @@ public partial class ActualizadorService
                     apiProcess = null;
                     _logger.LogInformation("ActualizadorService.CancelTask: parando API, proceso cerrado.");
                 }
-                Util.DeleteFolder(APIAcualizadorRuta);
+                Util.DeleteFolder(APIActualizadorRuta);
             }
             else
             {
@@ -499,8 +499,8 @@ public partial class ActualizadorService
                 return response;
             }
             var connection = new Connection(_dbOptions);
-            var versionDestino = connection.GetValue($"SELECT IdActualizacion FROM Ahora_Actualizaciones WHERE IdActualizacion = {idActualizacion}");
-            if (versionDestino == null || versionDestino.Equals(DBNull.Value))
+            var idRegistro = connection.GetValue($"SELECT IdActualizacion FROM Ahora_Actualizaciones WHERE IdActualizacion = {idActualizacion}");
+            if (idRegistro == null || idRegistro.Equals(DBNull.Value))
             {
                 throw new Exception("No se encontró registro de actualización");
             }

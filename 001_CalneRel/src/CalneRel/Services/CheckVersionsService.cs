@@ -35,9 +35,9 @@ namespace CalneRel.Services
                 return Task.CompletedTask;
             }
             _logger.LogInformation("CheckVersionsService Service running.");
-            int dasToSearchForNewVersion = Convert.ToInt32(_configuration["Actualizador:HoursToSearchForNewVersion"]);
-            if(dasToSearchForNewVersion == 0) { return Task.CompletedTask; }
-            _timer = new Timer(state => { try { DoWork(state); } catch (Exception ex) { _logger.LogError("CheckVersionsService.DoWork:" + ex.ToString()); } }, null, TimeSpan.Zero, TimeSpan.FromHours(dasToSearchForNewVersion));
+            int hoursToSearchForNewVersion = Convert.ToInt32(_configuration["Actualizador:HoursToSearchForNewVersion"]);
+            if(hoursToSearchForNewVersion == 0) { return Task.CompletedTask; }
+            _timer = new Timer(state => { try { DoWork(state); } catch (Exception ex) { _logger.LogError("CheckVersionsService.DoWork:" + ex.ToString()); } }, null, TimeSpan.Zero, TimeSpan.FromHours(hoursToSearchForNewVersion));
 
             return Task.CompletedTask;
         }
@@ -72,7 +72,6 @@ namespace CalneRel.Services
                             remoteRepositoryPath = repo;
                         }
                     }
-                    var listOfVersions = allVersions.Where(v => !v.IsPrerelease && v > currentVer).Select(v => v.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -135,24 +134,24 @@ namespace CalneRel.Services
                             {
                                 continue;
                             }
-                            var packageMetadata2 = localRepository.GetResource<PackageUpdateResource>();
-                            packageMetadata2.Delete(dependencyPackage.Id, dependencyPackage.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
+                            var dependencyUpdateResource = localRepository.GetResource<PackageUpdateResource>();
+                            dependencyUpdateResource.Delete(dependencyPackage.Id, dependencyPackage.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
                         }
-                        var packageMetadata = localRepository.GetResource<PackageUpdateResource>();
-                        packageMetadata.Delete(publishedPackageIdentity.Id, publishedPackageIdentity.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
+                        var packageUpdateResource = localRepository.GetResource<PackageUpdateResource>();
+                        packageUpdateResource.Delete(publishedPackageIdentity.Id, publishedPackageIdentity.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
                     }
                     else if (publishedVersion > version && !publishedVersion.Equals(latestVersion) && days != 0)
                     {
                         //borramos atendiendo a la fecha.
-                        var dMResource = localRepository.GetResource<PackageMetadataResource>();
-                        var checkResult = dMResource.GetMetadataAsync(publishedPackageIdentity, cache, NullLogger.Instance, CancellationToken.None).Result;
+                        var metadataResource = localRepository.GetResource<PackageMetadataResource>();
+                        var checkResult = metadataResource.GetMetadataAsync(publishedPackageIdentity, cache, NullLogger.Instance, CancellationToken.None).Result;
                         if(checkResult != null && checkResult is LocalPackageSearchMetadata)
                         {
                             FileInfo fileSummary = new System.IO.FileInfo((checkResult as LocalPackageSearchMetadata)!.PackagePath);
                             if (fileSummary.CreationTime.AddDays(days) < DateTime.Now)
                             {
-                                var packageMetadata2 = localRepository.GetResource<PackageUpdateResource>();
-                                packageMetadata2.Delete(publishedPackageIdentity.Id, publishedPackageIdentity.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
+                                var packageUpdateResource = localRepository.GetResource<PackageUpdateResource>();
+                                packageUpdateResource.Delete(publishedPackageIdentity.Id, publishedPackageIdentity.Version.ToString(), (s) => { return null!; }, (s) => { return true; }, false, NullLogger.Instance);
                             }
                         }
                     }
@@ -173,24 +172,24 @@ namespace CalneRel.Services
                 SourceRepository localRepository = ActualizadorHelper.GetLocalPackageRepo();
                 FindPackageByIdResource resource = localRepository.GetResource<FindPackageByIdResource>();
                 var allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
-                var currentVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
+                var localVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
 
                 IEnumerable<string> nugetRepositories = ActualizadorHelper.GetNugetRepositories(_configuration, null);
                 foreach (var repo in nugetRepositories!)
                 {
                     //descargamos la última versión del paquete.
-                    SourceCacheContext cache2 = new SourceCacheContext();
+                    SourceCacheContext cacheContext = new SourceCacheContext();
                     PackageSource packageSource = new PackageSource(repo);
                     SourceRepository repository = Repository.Factory.GetCoreV3(packageSource);
-                    FindPackageByIdResource resource2 = repository.GetResource<FindPackageByIdResource>();
+                    FindPackageByIdResource findResource = repository.GetResource<FindPackageByIdResource>();
                     NuGet.Packaging.Core.PackageIdentity packageIdentity = new(packageName, version);
-                    DownloadResource resource3 = repository.GetResourceAsync<DownloadResource>(CancellationToken.None).Result;
-                    using DownloadResourceResult resourceResult = resource3.GetDownloadResourceResultAsync(packageIdentity, new PackageDownloadContext(cache2), localRepository.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
+                    DownloadResource downloadResource = repository.GetResourceAsync<DownloadResource>(CancellationToken.None).Result;
+                    using DownloadResourceResult resourceResult = downloadResource.GetDownloadResourceResultAsync(packageIdentity, new PackageDownloadContext(cacheContext), localRepository.PackageSource.Source, NullLogger.Instance, CancellationToken.None).Result;
                     if (resourceResult.Status == DownloadResourceResultStatus.Available)
                     {
                         resource = localRepository.GetResource<FindPackageByIdResource>();
                         allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
-                        currentVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
+                        localVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
                         //ya lo descarga.
                         var uriResult = new Uri(repo);
                         if (uriResult.IsFile)
@@ -205,16 +204,16 @@ namespace CalneRel.Services
                                 context,
                                 CancellationToken.None).Result;
 
-                            if(currentVersion == null)
+                            if(localVersion == null)
                             {
                                 resource = localRepository.GetResource<FindPackageByIdResource>();
                                 allVersions = resource.GetAllVersionsAsync(packageName, cache, NullLogger.Instance, CancellationToken.None).Result;
-                                currentVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
+                                localVersion = allVersions.Where(v => v.Equals(version)).FirstOrDefault();
                             }
                         }
                         //download dependencies
                         HashSet<SourcePackageDependencyInfo> availablePackages = new HashSet<SourcePackageDependencyInfo>(PackageIdentityComparer.Default);
-                        ActualizadorHelper.GetPackageDependencies(packageIdentity, NuGet.Frameworks.NuGetFramework.AnyFramework, cache2, NullLogger.Instance, repository, availablePackages);
+                        ActualizadorHelper.GetPackageDependencies(packageIdentity, NuGet.Frameworks.NuGetFramework.AnyFramework, cacheContext, NullLogger.Instance, repository, availablePackages);
                         if (availablePackages.Count != 0)
                         {
                             foreach (var pack in availablePackages.First().Dependencies)
@@ -222,7 +221,7 @@ namespace CalneRel.Services
                                 packageIdentity = new PackageIdentity(pack.Id, pack.VersionRange.MinVersion);
                                 resource = localRepository.GetResource<FindPackageByIdResource>();
                                 allVersions = resource.GetAllVersionsAsync(packageIdentity.Id, cache, NullLogger.Instance, CancellationToken.None).Result;
-                                currentVersion = allVersions.Where(v => v.Equals(packageIdentity.Version)).FirstOrDefault();
+                                localVersion = allVersions.Where(v => v.Equals(packageIdentity.Version)).FirstOrDefault();
                                 DownloadNuget(packageIdentity.Id, packageIdentity.Version);
                             }
                         }
