@@ -316,10 +316,8 @@ namespace ApiObjects
 
                             responseTask.Result.EnsureSuccessStatusCode();
 
-                            ABHSignSignResult signResult = JsonConvert.DeserializeObject<ABHSignSignResult>(responseTask.Result.Content.ReadAsStringAsync().Result) ??
+                            return JsonConvert.DeserializeObject<ABHSignSignResult>(responseTask.Result.Content.ReadAsStringAsync().Result) ??
                                 throw new Exception("No ha sido posible obtener los datos de la firma.");
-
-                            return signResult;
 
                         }
                         catch (HttpRequestException)
@@ -411,10 +409,8 @@ namespace ApiObjects
 
                             responseTask.Result.EnsureSuccessStatusCode();
 
-                            ABHSignSignResult signResult = JsonConvert.DeserializeObject<ABHSignSignResult>(responseTask.Result.Content.ReadAsStringAsync().Result) ??
+                            return JsonConvert.DeserializeObject<ABHSignSignResult>(responseTask.Result.Content.ReadAsStringAsync().Result) ??
                                 throw new Exception("No ha sido posible obtener los datos de la firma.");
-
-                            return signResult;
 
                         }
                         catch (HttpRequestException)

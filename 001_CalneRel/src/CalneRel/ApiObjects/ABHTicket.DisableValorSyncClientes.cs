@@ -48,7 +48,7 @@ namespace ApiObjects
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", abhToken.access_token);
 
                     string[] vector = { abhToken.EndPointEntorno, abhToken.TenantId, abhTicketValoresParams.companyId, abhTicketValoresParams.fieldId, abhTicketValoresParams.id, };
-                    string emptyJsonContent = string.Format("{0}", "{}");
+                    string emptyJsonContent = "{}";
                     var httpContent = new StringContent(emptyJsonContent, Encoding.UTF8, "application/json");
                     
                     using (Task<HttpResponseMessage> result = httpClient.PatchAsync(string.Format("{0}/{1}/api/v1/Ticket/DisableValue/{2}/{3}/{4}", vector), httpContent))
@@ -59,8 +59,7 @@ namespace ApiObjects
                             result.Result.EnsureSuccessStatusCode();
                             //Devolvemos el valor
                             string strRes = result.Result.Content.ReadAsStringAsync().Result;
-                            ABHTicketValorResult abhTicketValorResult = JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(strRes)["data"].ToString()) ?? throw new Exception("No ha sido posible obtener el valor desactivado.");
-                            return abhTicketValorResult;
+                            return JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(strRes)["data"].ToString()) ?? throw new Exception("No ha sido posible obtener el valor desactivado.");
                         }
                         catch (HttpRequestException)
                         {
@@ -74,7 +73,7 @@ namespace ApiObjects
                             {
                                 string strError = string.Format("{0}", (string)JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"]?.ToString());
                                 _logger.LogError(strError);
-                                throw new Exception(string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString()));
+                                throw new Exception(JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString());
                             }
                             else
                             {
@@ -144,7 +143,7 @@ namespace ApiObjects
                             {
                                 string strError = string.Format("{0}", (string)JsonConvert.DeserializeObject<dynamic>(errMsg)["errors"]?.ToString());
                                 _logger.LogError(strError);
-                                throw new Exception(string.Format("{0}", JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString()));
+                                throw new Exception(JsonConvert.DeserializeObject<dynamic>(errMsg)["title"].ToString());
                             }
                             else
                             {
@@ -179,15 +178,15 @@ namespace ApiObjects
 
             try
             {
-                foreach (ABHTicketEmpresaResult tmpEmpresa in abhTicketEmpresasResult)
+                foreach (ABHTicketEmpresaResult abhTicketEmpresaResult in abhTicketEmpresasResult)
                 {
-                    dsResultado = ABHTicketClientesSync(tmpEmpresa.id);
+                    dsResultado = ABHTicketClientesSync(abhTicketEmpresaResult.id);
 
                     if (dsResultado == null || dsResultado.Tables.Count == 0 || dsResultado.Tables[0].Rows.Count == 0)
                         continue;
 
                     //Creando Clientes
-                    DataRow[] rowsCreados = dsResultado.Tables[0].Select(string.Format("{0} = 1", "Operacion"));
+                    DataRow[] rowsCreados = dsResultado.Tables[0].Select("Operacion = 1");
                     foreach (DataRow row in rowsCreados)
                     {
                         ABHTicketValorResult abhTicketValorResult = null;
@@ -218,7 +217,7 @@ namespace ApiObjects
                     }
 
                     //Desactivando Clientes
-                    DataRow[] rowsDesactivados = dsResultado.Tables[0].Select(string.Format("{0} = 2", "Operacion"));
+                    DataRow[] rowsDesactivados = dsResultado.Tables[0].Select("Operacion = 2");
                     foreach (DataRow row in rowsDesactivados)
                     {
                         ABHTicketValorResult abhTicketValorResult = null;
@@ -250,7 +249,7 @@ namespace ApiObjects
                     }
 
                     //Activando Clientes
-                    DataRow[] rowsActivados = dsResultado.Tables[0].Select(string.Format("{0} = 3", "Operacion"));
+                    DataRow[] rowsActivados = dsResultado.Tables[0].Select("Operacion = 3");
                     foreach (DataRow row in rowsActivados)
                     {
                         ABHTicketValorResult abhTicketValorResult = null;
@@ -282,7 +281,7 @@ namespace ApiObjects
                     }
 
                     //Actualizando datos de los clientes
-                    DataRow[] rowsActualizados = dsResultado.Tables[0].Select(string.Format("{0} = 4", "Operacion"));
+                    DataRow[] rowsActualizados = dsResultado.Tables[0].Select("Operacion = 4");
                     foreach (DataRow row in rowsActualizados)
                     {
                         ABHTicketValorResult abhTicketValorResult = null;
@@ -314,7 +313,7 @@ namespace ApiObjects
                     }
 
                     //Eliminando Clientes
-                    DataRow[] rowsEliminados = dsResultado.Tables[0].Select(string.Format("{0} = 5", "Operacion"));
+                    DataRow[] rowsEliminados = dsResultado.Tables[0].Select("Operacion = 5");
                     foreach (DataRow row in rowsEliminados)
                     {
                         ABHTicketValoresParams abhTicketValoresParams = new ABHTicketValoresParams() { fieldId = fieldId, companyId = row["IdTicketEmpresa"].ToString(), id = row["IdTicketCliente"].ToString() };

@@ -38,21 +38,19 @@ namespace ApiObjects
 
                 using (HttpClientHandler httpClientHandler = new HttpClientHandler { ClientCertificateOptions = ClientCertificateOption.Manual, ServerCertificateCustomValidationCallback = ( (HttpRequestMessage httpRequestMessage, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain cetChain, System.Net.Security.SslPolicyErrors policyErrors ) =>     { return policyErrors == System.Net.Security.SslPolicyErrors.None; }),  SslProtocols=System.Security.Authentication.SslProtocols.Tls| System.Security.Authentication.SslProtocols.Tls11 |   System.Security.Authentication.SslProtocols.Tls12 })
                 {
-                    using (HttpClient httpClientKeyVault = new HttpClient( httpClientHandler ))
+                    using (HttpClient httpClient = new HttpClient( httpClientHandler ))
                     {
-                        httpClientKeyVault.DefaultRequestHeaders.Authorization =
+                        httpClient.DefaultRequestHeaders.Authorization =
                        new AuthenticationHeaderValue("Bearer", abhToken.access_token);
 
-                        using (Task<HttpResponseMessage> response = httpClientKeyVault.GetAsync(string.Format("{0}/{1}/api/v1/Ticket/GetExpense/{2}",abhToken.EndPointEntorno,abhToken.TenantId, id) ))
+                        using (Task<HttpResponseMessage> response = httpClient.GetAsync(string.Format("{0}/{1}/api/v1/Ticket/GetExpense/{2}",abhToken.EndPointEntorno,abhToken.TenantId, id) ))
                         {
                             Task.WaitAll(new Task[] { response });
                             try {
                                 response.Result.EnsureSuccessStatusCode();
                                 var content = response.Result.Content.ReadAsStringAsync().Result;
 
-                                ABHTicketGastoResult abhTicketGastoResult  = JsonConvert.DeserializeObject<ABHTicketGastoResult>((JObject.Parse(content)["data"]).ToString()) ?? throw new Exception("No ha sido posible obtener el gasto.");
-
-                                return abhTicketGastoResult;
+                                return JsonConvert.DeserializeObject<ABHTicketGastoResult>((JObject.Parse(content)["data"]).ToString()) ?? throw new Exception("No ha sido posible obtener el gasto.");
                             }
                             catch (HttpRequestException)
                             {
@@ -69,8 +67,8 @@ namespace ApiObjects
                                 if (Util.IsJson(content))
                                 {
                                     var errors = JsonConvert.DeserializeObject<dynamic>(content)["errors"];
-                                    string s = errors?.ToString();
-                                    _logger.LogError(s);
+                                    string strmsg = errors?.ToString();
+                                    _logger.LogError(strmsg);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(content)["title"].ToString());
                                 }
                                 else
@@ -119,20 +117,19 @@ namespace ApiObjects
 
                 using (HttpClientHandler httpClientHandler = new HttpClientHandler { ClientCertificateOptions = ClientCertificateOption.Manual, ServerCertificateCustomValidationCallback = ((HttpRequestMessage httpRequestMessage, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain cetChain, System.Net.Security.SslPolicyErrors policyErrors) => { return policyErrors == System.Net.Security.SslPolicyErrors.None; }), SslProtocols = System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 })
                 {
-                    using (HttpClient httpClientKeyVault = new HttpClient(httpClientHandler))
+                    using (HttpClient httpClient = new HttpClient(httpClientHandler))
                     {
-                        httpClientKeyVault.DefaultRequestHeaders.Authorization =
+                        httpClient.DefaultRequestHeaders.Authorization =
                        new AuthenticationHeaderValue("Bearer", abhToken.access_token);
 
                         UriBuilder uriBuilder = new UriBuilder(string.Format("{0}/{1}/api/v1/Ticket/GetExpenseImage/{2}",abhToken.EndPointEntorno,abhToken.TenantId , WebUtility.UrlEncode(remoteUri)));
-                        using (Task<HttpResponseMessage> response = httpClientKeyVault.GetAsync(uriBuilder.ToString()))
+                        using (Task<HttpResponseMessage> response = httpClient.GetAsync(uriBuilder.ToString()))
                         {
                             Task.WaitAll(new Task[] { response });
                             try
                             {
                                 response.Result.EnsureSuccessStatusCode();
-                                string content = response.Result.Content.ReadAsStringAsync().Result;
-                                return content;
+                                return response.Result.Content.ReadAsStringAsync().Result;
                             }
                             catch (HttpRequestException)
                             {

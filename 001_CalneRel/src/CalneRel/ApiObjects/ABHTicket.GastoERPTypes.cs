@@ -59,11 +59,11 @@ namespace ApiObjects
                 spparams.parametros.Add(new procParam() { Nombre = "FechaCreacion", Valor = abhTicketGastosResult.created_at });
                 spparams.parametros.Add(new procParam() { Nombre = "FechaActualizacion", Valor = abhTicketGastosResult.updated_at });
                 spparams.parametros.Add(new procParam() { Nombre = "Mensaje", Valor = mensaje });
-                JToken cost_center = (abhTicketGastosResult.custom_fields == null) ? null : abhTicketGastosResult.custom_fields.SelectToken("client[0].id");
+                JToken ticketClienteID = (abhTicketGastosResult.custom_fields == null) ? null : abhTicketGastosResult.custom_fields.SelectToken("client[0].id");
                 JToken project = (abhTicketGastosResult.custom_fields == null) ? null : abhTicketGastosResult.custom_fields.SelectToken("project[0].id");
                 JToken billable = (abhTicketGastosResult.custom_fields == null) ? null : abhTicketGastosResult.custom_fields.SelectToken("facturable");
                 spparams.parametros.Add(new procParam() { Nombre = "IdTicketProyecto", Valor = project });
-                spparams.parametros.Add(new procParam() { Nombre = "IdTicketCliente", Valor = cost_center });
+                spparams.parametros.Add(new procParam() { Nombre = "IdTicketCliente", Valor = ticketClienteID });
                 spparams.parametros.Add(new procParam() { Nombre = "Facturable", Valor = billable });
                 
                 cn.EjecutaStore("pABHTicket_GastoActualizar", ref spparams);

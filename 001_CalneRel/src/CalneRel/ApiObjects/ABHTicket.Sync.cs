@@ -20,7 +20,7 @@ public partial class ABHTicket
             {
                 dataSetQuery = ABHTicketProyectosSync(abhTicketEmpresaResult.id);
 
-                if (dataSetQuery == null || dataSetQuery!.Tables.Count == 0 || dataSetQuery!.Tables[0].Rows.Count == 0)
+                if (dataSetQuery == null || dataSetQuery.Tables.Count == 0 || dataSetQuery.Tables[0].Rows.Count == 0)
                 {
                     continue;
                 }         
@@ -57,7 +57,7 @@ public partial class ABHTicket
                             label = drCrear["Label"].ToString(),
                             value = drCrear["Value"].ToString()
                         };
-                    };
+                    }
                     ABHTicketProyectoCrear(abhTicketValorResult, vMessage);
                     vMessage = "";
                 }
@@ -94,7 +94,7 @@ public partial class ABHTicket
                             label = drActualizarDesactivar["Label"].ToString(),
                             value = drActualizarDesactivar["Value"].ToString()
                         };
-                    };
+                    }
                     ABHTicketProyectoActualizar(abhTicketValorResult, vMessage);
                     vMessage = "";
                 }
@@ -130,7 +130,7 @@ public partial class ABHTicket
                             label = drActualizarActivar["Label"].ToString(),
                             value = drActualizarActivar["Value"].ToString()
                         };
-                    };
+                    }
                     ABHTicketProyectoActualizar(abhTicketValorResult, vMessage);
                     vMessage = "";
                 }
@@ -173,7 +173,7 @@ public partial class ABHTicket
                             label = drActualizar["Label"].ToString(),
                             value = drActualizar["Value"].ToString()
                         };
-                    };
+                    }
                     ABHTicketProyectoActualizar(abhTicketValorResult, vMessage);
                     vMessage = "";
                 }
@@ -221,47 +221,47 @@ public partial class ABHTicket
         {
             Connection cn = new Connection(_dbOptions, _dbContext);                
 
-            foreach (ABHTicketGastoResult abhTicketGastosResultX in abhTicketGastosResult)
+            foreach (ABHTicketGastoResult abhTicketGastoResult in abhTicketGastosResult)
             {
                 try
                 {
-                    if (Convert.ToBoolean(cn.GetValue(@"SELECT 1 FROM ABHTicket_Gastos WHERE IdTicketGasto = '" + abhTicketGastosResultX.id?.Replace("'", "''") + "'")))
+                    if (Convert.ToBoolean(cn.GetValue(@"SELECT 1 FROM ABHTicket_Gastos WHERE IdTicketGasto = '" + abhTicketGastoResult.id?.Replace("'", "''") + "'")))
                     {
-                        ABHTicketGastoActualizar(cn, abhTicketGastosResultX, null);
+                        ABHTicketGastoActualizar(cn, abhTicketGastoResult, null);
                     }
                     else
                     {
-                        ABHTicketGastoCrear(cn, abhTicketGastosResultX);
+                        ABHTicketGastoCrear(cn, abhTicketGastoResult);
                     }
                 }
                 catch (Exception ex)
                 {
-                    ABHTicketGastoError(cn, abhTicketGastosResultX.id, "Error creando registro de relación: " + ex.Message);
+                    ABHTicketGastoError(cn, abhTicketGastoResult.id, "Error creando registro de relación: " + ex.Message);
                     vError = true;
                     continue;
                 }
                 
                 try
                 {
-                    ABHTicketGastoERPCrear(cn, abhTicketGastosResultX);
+                    ABHTicketGastoERPCrear(cn, abhTicketGastoResult);
                 }
                 catch (Exception ex)
                 {
-                    ABHTicketGastoError(cn, abhTicketGastosResultX.id, "Error creando gasto en ERP: " + ex.Message);
+                    ABHTicketGastoError(cn, abhTicketGastoResult.id, "Error creando gasto en ERP: " + ex.Message);
                     vError = true;
                     continue;
                 }
 
                 try
                 {
-                    if (!String.IsNullOrEmpty(abhTicketGastosResultX.remote_uri))
+                    if (!String.IsNullOrEmpty(abhTicketGastoResult.remote_uri))
                     {
-                        ABHTicketDocumentoERPCrear(cn, abhTicketGastosResultX, GetGastoImagen(abhTicketGastosResultX.remote_uri));
+                        ABHTicketDocumentoERPCrear(cn, abhTicketGastoResult, GetGastoImagen(abhTicketGastoResult.remote_uri));
                     }
                 }
                 catch (Exception ex)
                 {
-                    ABHTicketGastoError(cn, abhTicketGastosResultX.id, "Error creando documento: " + ex.Message);
+                    ABHTicketGastoError(cn, abhTicketGastoResult.id, "Error creando documento: " + ex.Message);
                     vError = true;
                     continue;
                 }
@@ -269,16 +269,16 @@ public partial class ABHTicket
 
                 try
                 {
-                    if (abhTicketGastosResultX.type_id.Value != 1)
+                    if (abhTicketGastoResult.type_id.Value != (int)ABHTicketTipos.Factura)
                     {
                         continue;
                     }
 
-                    ABHTicketFacturaERPCrear(cn, abhTicketGastosResultX);
+                    ABHTicketFacturaERPCrear(cn, abhTicketGastoResult);
                 }
                 catch (Exception ex)
                 {
-                    ABHTicketGastoError(cn, abhTicketGastosResultX.id, "Error creando factura de acreedor: " + ex.Message);
+                    ABHTicketGastoError(cn, abhTicketGastoResult.id, "Error creando factura de acreedor: " + ex.Message);
                     vError = true;
                 }
             }
@@ -300,23 +300,23 @@ public partial class ABHTicket
             Connection cn = new Connection(_dbOptions, _dbContext);
             foreach (ABHTicketEmpresaResult abhTicketEmpresaResult in abhTicketEmpresasResult)
             {
-                procParams pPacu = new procParams();
-                pPacu.parametros = new List<procParam>();
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketEmpresaResult.id });
-                pPacu.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketEmpresaResult.name });
-                pPacu.parametros.Add(new procParam { Nombre = "CIF", Valor = abhTicketEmpresaResult.cif });
-                pPacu.parametros.Add(new procParam { Nombre = "DireccionFiscal", Valor = abhTicketEmpresaResult.fiscal_address });
-                pPacu.parametros.Add(new procParam { Nombre = "CodigoPostal", Valor = abhTicketEmpresaResult.postal_code });
-                pPacu.parametros.Add(new procParam { Nombre = "Ciudad", Valor = abhTicketEmpresaResult.city });
-                pPacu.parametros.Add(new procParam { Nombre = "TelefonoContacto", Valor = abhTicketEmpresaResult.contact_number });
-                pPacu.parametros.Add(new procParam { Nombre = "EmailContacto", Valor = abhTicketEmpresaResult.contact_email });
-                pPacu.parametros.Add(new procParam { Nombre = "Idioma", Valor = abhTicketEmpresaResult.language });
-                pPacu.parametros.Add(new procParam { Nombre = "UsuariosMaximos", Valor = abhTicketEmpresaResult.max_users });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketEmpresaResult.created_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketEmpresaResult.updated_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketEmpresaResult.deleted_at });
+                procParams parameters = new procParams();
+                parameters.parametros = new List<procParam>();
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketEmpresaResult.id });
+                parameters.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketEmpresaResult.name });
+                parameters.parametros.Add(new procParam { Nombre = "CIF", Valor = abhTicketEmpresaResult.cif });
+                parameters.parametros.Add(new procParam { Nombre = "DireccionFiscal", Valor = abhTicketEmpresaResult.fiscal_address });
+                parameters.parametros.Add(new procParam { Nombre = "CodigoPostal", Valor = abhTicketEmpresaResult.postal_code });
+                parameters.parametros.Add(new procParam { Nombre = "Ciudad", Valor = abhTicketEmpresaResult.city });
+                parameters.parametros.Add(new procParam { Nombre = "TelefonoContacto", Valor = abhTicketEmpresaResult.contact_number });
+                parameters.parametros.Add(new procParam { Nombre = "EmailContacto", Valor = abhTicketEmpresaResult.contact_email });
+                parameters.parametros.Add(new procParam { Nombre = "Idioma", Valor = abhTicketEmpresaResult.language });
+                parameters.parametros.Add(new procParam { Nombre = "UsuariosMaximos", Valor = abhTicketEmpresaResult.max_users });
+                parameters.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketEmpresaResult.created_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketEmpresaResult.updated_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketEmpresaResult.deleted_at });
 
-                cn.EjecutaStore("pABHTicket_Empresa", ref pPacu);
+                cn.EjecutaStore("pABHTicket_Empresa", ref parameters);
             }
         }
         catch (Exception ex)
@@ -333,19 +333,19 @@ public partial class ABHTicket
             Connection cn = new Connection(_dbOptions, _dbContext);
             foreach (ABHTicketUsuarioResult abhTicketUsuarioResult in abhTicketUsuariosResult)
             {
-                procParams pPacu = new procParams();
-                pPacu.parametros = new List<procParam>();
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketUsuario", Valor = abhTicketUsuarioResult.id });
-                pPacu.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketUsuarioResult.name });
-                pPacu.parametros.Add(new procParam { Nombre = "Email", Valor = abhTicketUsuarioResult.email });
-                pPacu.parametros.Add(new procParam { Nombre = "IdEstado", Valor = abhTicketUsuarioResult.status_id });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTipoEmpresa", Valor = abhTicketUsuarioResult.company_type_id });
-                pPacu.parametros.Add(new procParam { Nombre = "CustomId", Valor = abhTicketUsuarioResult.custom_id });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketUsuarioResult.created_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketUsuarioResult.updated_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketUsuarioResult.deleted_at });
+                procParams parameters = new procParams();
+                parameters.parametros = new List<procParam>();
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketUsuario", Valor = abhTicketUsuarioResult.id });
+                parameters.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketUsuarioResult.name });
+                parameters.parametros.Add(new procParam { Nombre = "Email", Valor = abhTicketUsuarioResult.email });
+                parameters.parametros.Add(new procParam { Nombre = "IdEstado", Valor = abhTicketUsuarioResult.status_id });
+                parameters.parametros.Add(new procParam { Nombre = "IdTipoEmpresa", Valor = abhTicketUsuarioResult.company_type_id });
+                parameters.parametros.Add(new procParam { Nombre = "CustomId", Valor = abhTicketUsuarioResult.custom_id });
+                parameters.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketUsuarioResult.created_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketUsuarioResult.updated_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketUsuarioResult.deleted_at });
 
-                cn.EjecutaStore("pABHTicket_Usuario", ref pPacu);
+                cn.EjecutaStore("pABHTicket_Usuario", ref parameters);
             }
         }
         catch (Exception ex)
@@ -362,20 +362,20 @@ public partial class ABHTicket
             Connection cn = new Connection(_dbOptions, _dbContext);
             foreach (ABHTicketCategoriaResult abhTicketCategoriaResult in abhTicketCategoriasResult)
             {
-                procParams pPacu = new procParams();
-                pPacu.parametros = new List<procParam>();
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketTipoGasto", Valor = abhTicketCategoriaResult.id });
-                pPacu.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketCategoriaResult.name });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketCategoriaResult.company_id });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketTipoGastoPadre", Valor = abhTicketCategoriaResult.parent });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTipoNegocio", Valor = abhTicketCategoriaResult.business_category_id });
-                pPacu.parametros.Add(new procParam { Nombre = "Liquidable", Valor = abhTicketCategoriaResult.liquidable });
-                pPacu.parametros.Add(new procParam { Nombre = "CustomId", Valor = abhTicketCategoriaResult.custom_id });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketCategoriaResult.created_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketCategoriaResult.updated_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketCategoriaResult.deleted_at });
+                procParams parameters = new procParams();
+                parameters.parametros = new List<procParam>();
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketTipoGasto", Valor = abhTicketCategoriaResult.id });
+                parameters.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketCategoriaResult.name });
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketCategoriaResult.company_id });
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketTipoGastoPadre", Valor = abhTicketCategoriaResult.parent });
+                parameters.parametros.Add(new procParam { Nombre = "IdTipoNegocio", Valor = abhTicketCategoriaResult.business_category_id });
+                parameters.parametros.Add(new procParam { Nombre = "Liquidable", Valor = abhTicketCategoriaResult.liquidable });
+                parameters.parametros.Add(new procParam { Nombre = "CustomId", Valor = abhTicketCategoriaResult.custom_id });
+                parameters.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketCategoriaResult.created_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketCategoriaResult.updated_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketCategoriaResult.deleted_at });
 
-                cn.EjecutaStore("pABHTicket_TipoGasto", ref pPacu);
+                cn.EjecutaStore("pABHTicket_TipoGasto", ref parameters);
             }
         }
         catch (Exception ex)
@@ -392,16 +392,16 @@ public partial class ABHTicket
             Connection cn = new Connection(_dbOptions, _dbContext);
             foreach (ABHTicketFormaPagoResult abhTicketFormaPagoResult in abhTicketFormasPagoResult)
             {
-                procParams pPacu = new procParams();
-                pPacu.parametros = new List<procParam>();
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketFormaPago", Valor = abhTicketFormaPagoResult.id });
-                pPacu.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketFormaPagoResult.name });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketFormaPagoResult.company_id });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketFormaPagoResult.created_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketFormaPagoResult.updated_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketFormaPagoResult.deleted_at });
+                procParams parameters = new procParams();
+                parameters.parametros = new List<procParam>();
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketFormaPago", Valor = abhTicketFormaPagoResult.id });
+                parameters.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketFormaPagoResult.name });
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketFormaPagoResult.company_id });
+                parameters.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketFormaPagoResult.created_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketFormaPagoResult.updated_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketFormaPagoResult.deleted_at });
 
-                cn.EjecutaStore("pABHTicket_FormaPago", ref pPacu);
+                cn.EjecutaStore("pABHTicket_FormaPago", ref parameters);
             }
         }
         catch (Exception ex)
@@ -418,19 +418,19 @@ public partial class ABHTicket
             Connection cn = new Connection(_dbOptions, _dbContext);
             foreach (ABHTicketCentroCosteResult abhTicketCentroCosteResult in abhTicketCentrosCosteResult)
             {
-                procParams pPacu = new procParams();
-                pPacu.parametros = new List<procParam>();
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketCentroCoste", Valor = abhTicketCentroCosteResult.id });
-                pPacu.parametros.Add(new procParam { Nombre = "Codigo", Valor = abhTicketCentroCosteResult.code });
-                pPacu.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketCentroCosteResult.name });
-                pPacu.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketCentroCosteResult.company_id });
-                pPacu.parametros.Add(new procParam { Nombre = "Activo", Valor = abhTicketCentroCosteResult.active });
-                pPacu.parametros.Add(new procParam { Nombre = "Global", Valor = abhTicketCentroCosteResult.global });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketCentroCosteResult.created_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketCentroCosteResult.updated_at });
-                pPacu.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketCentroCosteResult.deleted_at });
+                procParams parameters = new procParams();
+                parameters.parametros = new List<procParam>();
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketCentroCoste", Valor = abhTicketCentroCosteResult.id });
+                parameters.parametros.Add(new procParam { Nombre = "Codigo", Valor = abhTicketCentroCosteResult.code });
+                parameters.parametros.Add(new procParam { Nombre = "Nombre", Valor = abhTicketCentroCosteResult.name });
+                parameters.parametros.Add(new procParam { Nombre = "IdTicketEmpresa", Valor = abhTicketCentroCosteResult.company_id });
+                parameters.parametros.Add(new procParam { Nombre = "Activo", Valor = abhTicketCentroCosteResult.active });
+                parameters.parametros.Add(new procParam { Nombre = "Global", Valor = abhTicketCentroCosteResult.global });
+                parameters.parametros.Add(new procParam { Nombre = "FechaCreacion", Valor = abhTicketCentroCosteResult.created_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaActualizacion", Valor = abhTicketCentroCosteResult.updated_at });
+                parameters.parametros.Add(new procParam { Nombre = "FechaBorrado", Valor = abhTicketCentroCosteResult.deleted_at });
 
-                cn.EjecutaStore("pABHTicket_CentroCoste", ref pPacu);
+                cn.EjecutaStore("pABHTicket_CentroCoste", ref parameters);
             }
         }
         catch (Exception ex)

@@ -42,9 +42,7 @@ namespace ApiObjects
                                 result.Result.EnsureSuccessStatusCode();
 
                                 string resultContent = result.Result.Content.ReadAsStringAsync().Result;
-                                ABHTicketValorResult abhTicketValorResult = JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString())?? throw new Exception("No ha sido posible obtener el valor actualizado.");
-
-                                return abhTicketValorResult;
+                                return JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString())?? throw new Exception("No ha sido posible obtener el valor actualizado.");
                             }
                             catch (HttpRequestException )
                             {
@@ -114,8 +112,7 @@ namespace ApiObjects
                                 result.Result.EnsureSuccessStatusCode();
 
                                 string resultContent = result.Result.Content.ReadAsStringAsync().Result;
-                                ABHTicketValorResult abhTicketValorResult = JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString()) ?? throw new Exception("No ha sido posible obtener el valor activado.");
-                                return abhTicketValorResult;
+                                return JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString()) ?? throw new Exception("No ha sido posible obtener el valor activado.");
                             }
                             catch (HttpRequestException )
                             {

@@ -58,9 +58,9 @@ namespace ApiObjects
                         }
                         else
                         {
-                            int tipoResultado = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                            if (tipoResultado > 0)
-                                mensaje = mensaje[..tipoResultado];
+                            int posicion = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
+                            if (posicion > 0)
+                                mensaje = mensaje[..posicion];
 
                             _logger.LogError(mensaje);
                             throw new Exception(mensaje);
@@ -122,9 +122,9 @@ namespace ApiObjects
                         }
                         else
                         {
-                            int tipoResultado = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
-                            if (tipoResultado > 0)
-                                mensaje = mensaje[..tipoResultado];
+                            int posicion = mensaje.ToUpper().IndexOf("<!DOCTYPE HTML>");
+                            if (posicion > 0)
+                                mensaje = mensaje[..posicion];
 
                             _logger.LogError(mensaje);
                             throw new Exception(mensaje);

@@ -83,8 +83,8 @@ namespace ApiObjects
                                 string err = task.Result.Content.ReadAsStringAsync().Result;
                                 if (Util.IsJson(err))
                                 {
-                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
-                                    _logger.LogError(tmp);
+                                    string errores = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
+                                    _logger.LogError(errores);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(err)["title"].ToString());
                                 }
                                 else
@@ -168,8 +168,8 @@ namespace ApiObjects
                                 string err = task.Result.Content.ReadAsStringAsync().Result;
                                 if (Util.IsJson(err))
                                 {
-                                    string tmp = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
-                                    _logger.LogError(tmp);
+                                    string errores = JsonConvert.DeserializeObject<dynamic>(err)["errors"]?.ToString();
+                                    _logger.LogError(errores);
                                     throw new Exception(JsonConvert.DeserializeObject<dynamic>(err)["title"].ToString());
                                 }
                                 else

@@ -62,9 +62,7 @@ namespace ApiObjects
 
                             var content = result.Result.Content.ReadAsStringAsync().Result;
 
-                            var abhTicketValorResult = JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(content)["data"].ToString()) ?? throw new System.Exception("No ha sido posible obtener el valor.");
-
-                            return abhTicketValorResult;
+                            return JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(content)["data"].ToString()) ?? throw new System.Exception("No ha sido posible obtener el valor.");
                         }
                         catch (HttpRequestException)
                         {
@@ -157,9 +155,7 @@ namespace ApiObjects
 
                             var resultContent = result.Result.Content.ReadAsStringAsync().Result;
 
-                            var abhTicketValorResult = JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString()) ?? throw new System.Exception("No ha sido posible obtener el valor creado.");
-
-                            return abhTicketValorResult;
+                            return JsonConvert.DeserializeObject<ABHTicketValorResult>(JObject.Parse(resultContent)["data"].ToString()) ?? throw new System.Exception("No ha sido posible obtener el valor creado.");
                         }
                         catch (HttpRequestException)
                         {

@@ -246,8 +246,7 @@ namespace ApiObjects
                             {
                                 getExpensesTask.Result.EnsureSuccessStatusCode();
                                 string content = getExpensesTask.Result.Content.ReadAsStringAsync().Result;
-                                ABHTicketGastosResult response = JsonConvert.DeserializeObject<ABHTicketGastosResult>(content) ?? throw new Exception("No ha sido posible obtener los gastos.");
-                                return response;
+                                return JsonConvert.DeserializeObject<ABHTicketGastosResult>(content) ?? throw new Exception("No ha sido posible obtener los gastos.");
                             }
                             catch (HttpRequestException)
                             {
@@ -267,7 +266,7 @@ namespace ApiObjects
                                 {
                                     string errorMessageAPI = $"{JsonConvert.DeserializeObject<dynamic>(responseMessage)["errors"]?.ToString()}";
                                     _logger.LogError(errorMessageAPI);
-                                    throw new Exception($"{JsonConvert.DeserializeObject<dynamic>(responseMessage)["title"].ToString()}");
+                                    throw new Exception(JsonConvert.DeserializeObject<dynamic>(responseMessage)["title"].ToString());
                                 }
                                 else
                                 {
@@ -277,8 +276,8 @@ namespace ApiObjects
                                         responseMessage = responseMessage.Substring(0, indexOfHTML);
                                     }
 
-                                    _logger.LogError($"{responseMessage}");
-                                    throw new Exception($"{responseMessage}");
+                                    _logger.LogError(responseMessage);
+                                    throw new Exception(responseMessage);
                                 }
 
 

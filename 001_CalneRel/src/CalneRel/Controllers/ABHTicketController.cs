@@ -48,7 +48,6 @@ namespace ApiControllers
             {
                 _isDebug = false;
             }
-            _dbContext = dbContext;
         }
 
 

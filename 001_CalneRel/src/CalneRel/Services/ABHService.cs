@@ -71,7 +71,7 @@ namespace CalneRel.Services
 
 				DataRow dr = ds.Tables[0].Rows[0];
 
-				ABHParams abhParams = new ABHParams()
+				return new ABHParams()
 				{
 					IdAplicacion = dr["IdAplicacion"].ToString(),
 					ClientId = dr["ClientId"].ToString(),
@@ -81,8 +81,6 @@ namespace CalneRel.Services
 					EndPointEntorno = dr["EndPointEntorno"].ToString(),
 					EndPointLogin = dr["EndPointLogin"].ToString()
 				};
-
-				return abhParams;
 			}
 			catch (Exception ex)
 			{
