@@ -43,7 +43,7 @@ public class StreamString
             int len = outBuffer.Length;
             if (len > UInt16.MaxValue)
             {
-                len = (int)Convert.ToUInt16(UInt16.MaxValue);
+                len = (int)UInt16.MaxValue;
             }
             ioStream.WriteByte(Convert.ToByte(len / 256));
             ioStream.WriteByte(Convert.ToByte(len & 255));

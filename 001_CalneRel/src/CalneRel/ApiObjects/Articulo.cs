@@ -50,7 +50,7 @@ namespace ApiObjects
                 {
                     throw new Exception($"El artículo no tiene imagen asociada.");
                 }
-                pathImagen = xmlImagen.GetElementsByTagName("PathImagen")[0].InnerText.ToString();
+                pathImagen = xmlImagen.GetElementsByTagName("PathImagen")[0].InnerText;
 
                 //Comprobaciones de formato fichero imagen.
                 if (!EsImagen(Path.GetExtension(pathImagen)))

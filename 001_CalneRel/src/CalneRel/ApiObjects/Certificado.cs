@@ -362,8 +362,7 @@ namespace ApiObjects
                             MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(documento.OuterXml));
 
                             XadesService servicioFirma = new XadesService();
-                            SignatureDocument docFirmado;
-                            docFirmado = servicioFirma.Sign(stream, parametrosFirma);
+                            SignatureDocument docFirmado = servicioFirma.Sign(stream, parametrosFirma);
 
                             xmlFirmado = docFirmado.Document;
 
@@ -374,7 +373,7 @@ namespace ApiObjects
                                 return false;
                             }
 
-                            if (anulacion == false)
+                            if (!anulacion)
                             {
                                 string urlQR = Generar_urlQR(xmlFirmado, identificativo, iddoc, ref aErrores);
                                 if (urlQR.Length == 0)
@@ -478,10 +477,10 @@ namespace ApiObjects
                     parametrosFirma.DigestMethod = DigestMethod.SHA256;
                     parametrosFirma.SignatureMethod = SignatureMethod.RSAwithSHA256;
                     parametrosFirma.SignaturePackaging = SignaturePackaging.ENVELOPED;
-                    parametrosFirma.SignaturePolicyInfo.PolicyIdentifier = UrlPolicy.ToString();
-                    parametrosFirma.SignaturePolicyInfo.PolicyHash = HashPolicy.ToString();
+                    parametrosFirma.SignaturePolicyInfo.PolicyIdentifier = UrlPolicy;
+                    parametrosFirma.SignaturePolicyInfo.PolicyHash = HashPolicy;
                     parametrosFirma.SignaturePolicyInfo.PolicyDigestAlgorithm = parametrosFirma.DigestMethod;
-                    parametrosFirma.SignaturePolicyInfo.PolicyUri = UrlPolicy.ToString();
+                    parametrosFirma.SignaturePolicyInfo.PolicyUri = UrlPolicy;
 
                     return parametrosFirma;
                 }
@@ -517,7 +516,7 @@ namespace ApiObjects
                 valorIdentificativo += documento.GetElementsByTagName("FechaExpedicionFactura").Item(0).InnerText.Replace("-", "").Substring(0, 4);
                 valorIdentificativo += documento.GetElementsByTagName("FechaExpedicionFactura").Item(0).InnerText.Replace("-", "").Substring(6, 2);
                 valorIdentificativo += "-";
-                valorIdentificativo += documento.GetElementsByTagName("ds:SignatureValue")[0].InnerText.ToString().Substring(0, 13);
+                valorIdentificativo += documento.GetElementsByTagName("ds:SignatureValue")[0].InnerText.Substring(0, 13);
                 valorIdentificativo += "-";
                 valorIdentificativo += CRC8.calculate(valorIdentificativo);
 
@@ -560,10 +559,10 @@ namespace ApiObjects
                     if (reader.Read())
                     {
                         docAnterior.LoadXml(reader.GetSqlXml(reader.GetOrdinal("XMLFirmado")).Value);
-                        serieFACanterior = docAnterior.GetElementsByTagName("SerieFactura")[0].InnerText.ToString();
-                        numFACanterior = docAnterior.GetElementsByTagName("NumFactura")[0].InnerText.ToString();
-                        fechaExpFACanterior = docAnterior.GetElementsByTagName("FechaExpedicionFactura")[0].InnerText.ToString();
-                        firmaFACanterior = docAnterior.GetElementsByTagName("ds:SignatureValue")[0].InnerText.ToString().Substring(0, 100);
+                        serieFACanterior = docAnterior.GetElementsByTagName("SerieFactura")[0].InnerText;
+                        numFACanterior = docAnterior.GetElementsByTagName("NumFactura")[0].InnerText;
+                        fechaExpFACanterior = docAnterior.GetElementsByTagName("FechaExpedicionFactura")[0].InnerText;
+                        firmaFACanterior = docAnterior.GetElementsByTagName("ds:SignatureValue")[0].InnerText.Substring(0, 100);
                     }
                     reader.Close();
 
@@ -718,8 +717,7 @@ namespace ApiObjects
                 byte[] imageBytes = ms.ToArray();
 
                 // Convert byte[] to Base64 String
-                string base64String = Convert.ToBase64String(imageBytes);
-                return base64String;
+                return Convert.ToBase64String(imageBytes);
             }
         }
 
@@ -732,8 +730,7 @@ namespace ApiObjects
 
                 // Convert byte[] to Image
                 ms.Write(imageBytes, 0, imageBytes.Length);
-                Image image = Image.FromStream(ms, true);
-                return image;
+                return Image.FromStream(ms, true);
             }
         }
 

@@ -57,7 +57,6 @@ namespace ApiObjects
                         throw new Exception("Session error.");
                     }
                 }
-                return;
             }
             catch (Exception ex)
             {

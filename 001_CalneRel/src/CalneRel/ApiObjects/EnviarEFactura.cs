@@ -100,8 +100,7 @@ namespace ApiObjects
                 EFacturaResultado eFacturaResultado = new EFacturaResultado();
 
                 // Get all services
-                ServiceController[] services = null;
-                services = ServiceController.GetServices();
+                ServiceController[] services = ServiceController.GetServices();
 
                 // Encuentra el servicio que nos interesa
                 var service = services.FirstOrDefault(s => s.ServiceName.Equals(eFacturaParams.ServidorServicioNombre, StringComparison.InvariantCultureIgnoreCase));
@@ -248,8 +247,7 @@ namespace ApiObjects
                 }
                 using (StreamWriter escritor = new StreamWriter(pipeCliente))
                 {
-                    string instruccion = eFacturaParams.Instruccion;
-                    escritor.WriteLine(instruccion);
+                    escritor.WriteLine(eFacturaParams.Instruccion);
                     escritor.Flush();
                 }
                 pipeCliente.Close();

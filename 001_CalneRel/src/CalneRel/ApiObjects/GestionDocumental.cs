@@ -67,8 +67,8 @@ namespace ApiObjects
             try
             {
                 Conexion = new Connection(_dbOptions);
-                var eItems = Conexion.GetDataSet("SELECT * FROM vAPI_GestDoc_Documentos", System.Data.CommandType.Text, null, null, null);
-                var dtItems = eItems.Tables[0];
+                var dsItems = Conexion.GetDataSet("SELECT * FROM vAPI_GestDoc_Documentos", System.Data.CommandType.Text, null, null, null);
+                var dtItems = dsItems.Tables[0];
 
                 foreach (DataRow drItem in dtItems.Rows)
                 {
@@ -131,7 +131,7 @@ namespace ApiObjects
         {
             if (!Directory.Exists(folder))
             {
-                DirectoryInfo Directorio = Directory.CreateDirectory(folder);
+                Directory.CreateDirectory(folder);
                 if (SetPermission)
                 {
                     FolderPermission(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), folder);
@@ -141,23 +141,21 @@ namespace ApiObjects
 
         private void FolderPermission(SecurityIdentifier Sid, string folderPath)
         {
-            FileSystemRights Isolated = FileSystemRights.FullControl;
+            FileSystemRights Rights = FileSystemRights.FullControl;
             bool modified;
 
             // Membership access  
             InheritanceFlags Flags = InheritanceFlags.None;
-            Flags = InheritanceFlags.None;
 
-            FileSystemAccessRule FolderSecurity = new FileSystemAccessRule(Sid, Isolated, Flags, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
+            FileSystemAccessRule FolderSecurity = new FileSystemAccessRule(Sid, Rights, Flags, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
 
             DirectoryInfo DirInfo = new DirectoryInfo(folderPath);
             DirectorySecurity Seguridad = DirInfo.GetAccessControl();
             Seguridad.ModifyAccessRule(AccessControlModification.Set, FolderSecurity, out modified);
 
             // Aplica a ficheros/Carpetas
-            InheritanceFlags ContainerInherit = InheritanceFlags.None;
-            ContainerInherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-            FileSystemAccessRule FileSecurity = new FileSystemAccessRule(Sid, Isolated, ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
+            InheritanceFlags ContainerInherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            FileSystemAccessRule FileSecurity = new FileSystemAccessRule(Sid, Rights, ContainerInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
             Seguridad.ModifyAccessRule(AccessControlModification.Add, FileSecurity, out modified);
             // Applay the new settings  
             DirInfo.SetAccessControl(Seguridad);

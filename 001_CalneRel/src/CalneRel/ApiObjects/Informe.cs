@@ -62,10 +62,8 @@ namespace ApiObjects
             // Serial number of the converter. Should be set with license key that you buy.
             htmlToPdfConverter.SerialNumber = "<HIQPDF_SERIAL_NUMBER>";
 
-            byte[] pdfBuffer = null;
             // convert HTML to PDF - from memory to memory
-            pdfBuffer = htmlToPdfConverter.ConvertHtmlToMemory(_html, "");
-            return pdfBuffer;
+            return htmlToPdfConverter.ConvertHtmlToMemory(_html, "");
         }
 
         #region .: Eventos del pdf :.
@@ -117,8 +115,8 @@ namespace ApiObjects
             float footerHeight = htmlToPdfDocument.Footer.Height;
 
             // create a text element for page number
-            System.Drawing.Font alertFont = new System.Drawing.Font(new System.Drawing.FontFamily("Times New Roman"), 8, GraphicsUnit.Point);
-            PdfText pageNumberingText = new PdfText(5, footerHeight - 12, "Página {CrtPage} de {PageCount}", alertFont);
+            System.Drawing.Font pageNumberingFont = new System.Drawing.Font(new System.Drawing.FontFamily("Times New Roman"), 8, GraphicsUnit.Point);
+            PdfText pageNumberingText = new PdfText(5, footerHeight - 12, "Página {CrtPage} de {PageCount}", pageNumberingFont);
             pageNumberingText.HorizontalAlign = PdfTextHAlign.Right;
             pageNumberingText.EmbedSystemFont = true;
             // add the text element to PDF footer

@@ -208,10 +208,10 @@ namespace ApiObjects
                             }
                         }
 
-                        XmlNodeList noduloIdInforme = XMLResultado.DocumentElement.GetElementsByTagName("IdImpresion");
+                        XmlNodeList noduloIdImpresion = XMLResultado.DocumentElement.GetElementsByTagName("IdImpresion");
 
-                        if (noduloIdInforme.Count != 0)
-                        { nIdImpresion = int.Parse(noduloIdInforme[0].InnerText); }
+                        if (noduloIdImpresion.Count != 0)
+                        { nIdImpresion = int.Parse(noduloIdImpresion[0].InnerText); }
                     }
                     else
                     {

@@ -150,7 +150,7 @@ namespace ApiObjects
                 
                 if (finalResult == null || (!finalResult.Any()))
                 {
-                  throw new Exception(string.Format("No se ha encontrado el fichero.", finalResult));
+                  throw new Exception("No se ha encontrado el fichero.");
                 }
 
                 return finalResult;
@@ -289,10 +289,10 @@ namespace ApiObjects
         {
             using (MD5 md5Hash = MD5.Create())
             {
-                string returnDeleteImag = GetMd5Hash(md5Hash, imagenLocal);
+                string hashImagenLocal = GetMd5Hash(md5Hash, imagenLocal);
                 StringComparer comparer = StringComparer.OrdinalIgnoreCase;
 
-                if (comparer.Compare(imagenExterna, returnDeleteImag) == 0)
+                if (comparer.Compare(imagenExterna, hashImagenLocal) == 0)
                 {
                     return false;
                 }

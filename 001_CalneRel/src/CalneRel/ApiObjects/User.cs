@@ -98,8 +98,8 @@ namespace ApiObjects
         {
             SqlConnection sqlConnection = null;
             Connection baseDatos = null;
-            short idEmpresa = 0;
-            int idDocSesion = 0;
+            short idShort = 0;
+            int idInt = 0;
 
             try
             {
@@ -118,16 +118,16 @@ namespace ApiObjects
                 {
                     if (reader.Read())
                     {
-                        IdEmpresa = (short.TryParse(reader["IdEmpresa"].ToString(), out idEmpresa) ? idEmpresa : 0);
-                        IdDelegacion = (int.TryParse(reader["IdDelegacion"].ToString(), out idDocSesion) ? idDocSesion : 0);
-                        IdEmpleado = (int.TryParse(reader["IdEmpleado"].ToString(), out idDocSesion) ? idDocSesion : 0);
-                        IdDepartamento = (short.TryParse(reader["IdDepartamento"].ToString(), out idEmpresa) ? idEmpresa : (short)0);
-                        IdGrupoSeguridad = (int.TryParse(reader["IdGrupoSeguridad"].ToString(), out idDocSesion) ? idDocSesion : 0);
+                        IdEmpresa = (short.TryParse(reader["IdEmpresa"].ToString(), out idShort) ? idShort : 0);
+                        IdDelegacion = (int.TryParse(reader["IdDelegacion"].ToString(), out idInt) ? idInt : 0);
+                        IdEmpleado = (int.TryParse(reader["IdEmpleado"].ToString(), out idInt) ? idInt : 0);
+                        IdDepartamento = (short.TryParse(reader["IdDepartamento"].ToString(), out idShort) ? idShort : (short)0);
+                        IdGrupoSeguridad = (int.TryParse(reader["IdGrupoSeguridad"].ToString(), out idInt) ? idInt : 0);
                         ApplicationID = Convert.ToString(reader["IdAplic"]);
                         Equipo = Convert.ToString(reader["Equipo"]);
-                        IdDocSesion = (int.TryParse(reader["IdDoc"].ToString(), out idDocSesion) ? idDocSesion : 0);
-                        Nombre      = Convert.ToString(reader["Nombre"].ToString());
-                        Apellidos   = Convert.ToString(reader["Apellidos"].ToString());
+                        IdDocSesion = (int.TryParse(reader["IdDoc"].ToString(), out idInt) ? idInt : 0);
+                        Nombre      = reader["Nombre"].ToString();
+                        Apellidos   = reader["Apellidos"].ToString();
                     }
                     else
                     {
@@ -422,8 +422,8 @@ namespace ApiObjects
                     IdGrupoSeguridad = (int.TryParse(row["IdGrupoSegDoc"].ToString(), out idInt) ? idInt : 0);
                     IdDelegacion = (int.TryParse(row["IdDelegacion"].ToString(), out idInt) ? idInt : 0);
                     IdEmpresa = (short.TryParse(row["IdEmpresa"].ToString(), out idShort) ? idShort : (short)0);
-                    Nombre      = Convert.ToString(row["Nombre"].ToString());
-                    Apellidos   = Convert.ToString(row["Apellidos"].ToString());
+                    Nombre      = row["Nombre"].ToString();
+                    Apellidos   = row["Apellidos"].ToString();
                     EsAdmin     = (bool)row["EsAdmin"];
                 }
             }
@@ -524,12 +524,12 @@ namespace ApiObjects
                 if (rc == -1)
                     throw new Exception("Error creando sesión");
 
-                object idEmpresa = baseDatos.GetValue($"SELECT IdDoc FROM Ahora_Sesion WHERE IdEmpleado = {IdEmpleado} AND IdAplic = '{aplicacion}' AND Equipo = '{equipo}'");
+                object oIdDoc = baseDatos.GetValue($"SELECT IdDoc FROM Ahora_Sesion WHERE IdEmpleado = {IdEmpleado} AND IdAplic = '{aplicacion}' AND Equipo = '{equipo}'");
 
-                if (idEmpresa == null)
+                if (oIdDoc == null)
                     throw new Exception("Error recuperando sesión");
                 else
-                    IdDocSesion = (int)idEmpresa;
+                    IdDocSesion = (int)oIdDoc;
 
             }
             catch (Exception ex)

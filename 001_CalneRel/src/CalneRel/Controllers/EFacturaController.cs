@@ -45,10 +45,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Llamamos a la funcion 
-                EFacturaResultado Resultado = await wsEFecturaEF.DameEnviarEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameEnviarEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (!Resultado.OK)
@@ -80,10 +80,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Llamamos a la funcion 
-                EFacturaResultado Resultado = await wsEFecturaEF.DameEstadoServicioEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameEstadoServicioEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (!Resultado.OK)
@@ -115,10 +115,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Comprobamos si está ejecutándose
-                EFacturaResultado Resultado = await wsEFecturaEF.DameEstadoServicioEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameEstadoServicioEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (Resultado.OK)
@@ -153,10 +153,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Comprobamos si está ejecutándose
-                EFacturaResultado Resultado = await wsEFecturaEF.DameEstadoServicioEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameEstadoServicioEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (!Resultado.OK)
@@ -191,10 +191,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Comprobamos si está ejecutándose
-                EFacturaResultado Resultado = await wsEFecturaEF.DameEstadoServicioEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameEstadoServicioEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (Resultado.OK)
@@ -229,10 +229,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Llamamos a la funcion 
-                StoredCertificateListResultado Resultado = await wsEFecturaEF.DameCertificadosLocales();
+                StoredCertificateListResultado Resultado = await wsEFactura.DameCertificadosLocales();
 
                 // Analizamos los resultados
                 if (!Resultado.OK)
@@ -264,10 +264,10 @@ namespace ApiControllers
             try
             {
                 // Inicializamos el centro de datos que viene de la logica de login
-                EFactura wsEFecturaEF = new EFactura(_iconfiguration, _dbOptions);
+                EFactura wsEFactura = new EFactura(_iconfiguration, _dbOptions);
 
                 // Llamamos a la funcion 
-                EFacturaResultado Resultado = await wsEFecturaEF.DameFrecuenciaEFactura(EFacturaParams);
+                EFacturaResultado Resultado = await wsEFactura.DameFrecuenciaEFactura(EFacturaParams);
 
                 // Analizamos los resultados
                 if (!Resultado.OK)

@@ -27,11 +27,7 @@ namespace ApiControllers
         public async Task<IActionResult> convertirPDF(DataReport data)
         {
             try {
-                string htmlReport = data.html;
-                string orientation = data.orientation;
-                string format = data.format;
-                string header = data.header;
-                return Ok(await (new Informe { _html = htmlReport, _orientation = orientation, _format = format, _header = header}).convertPDF());
+                return Ok(await (new Informe { _html = data.html, _orientation = data.orientation, _format = data.format, _header = data.header}).convertPDF());
             }
             catch(Exception e) {
                 return BadRequest(e.Message);
